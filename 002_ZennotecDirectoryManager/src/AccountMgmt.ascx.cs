@@ -16,7 +16,7 @@ namespace Zennotec.DirectoryManager
     public class AccountMgmt : System.Web.UI.UserControl
     {
         AppSettings _appSettings;
-        readonly Utility.Application _application = Utility.Application.AccountManagement;
+        readonly Utility.Application _application = Utility.Application.DirectoryManager;
         bool _accountMgmtEnabled = false;
         public bool Enabled
         { set { _accountMgmtEnabled = value; } }

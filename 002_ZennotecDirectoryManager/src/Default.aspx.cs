@@ -47,7 +47,7 @@ namespace Zennotec.DirectoryManager
 
                         Session["userGroups"] = groups;
                         //Confirm user has permission to access the tool
-                        if (!_appSettings.IsAuthorizedUser(groups, Utility.Tab.General)) throw new Exception(_appSettings.LoginPage.Attribute("unauthorizedUserErrorMessage").Value);
+                        if (!_appSettings.IsAuthorizedUser(groups, Utility.Tab.all)) throw new Exception(_appSettings.LoginPage.Attribute("unauthorizedUserErrorMessage").Value);
                     }
 
                     ValidateLicenseKey(out var advancedMode);
@@ -156,13 +156,13 @@ namespace Zennotec.DirectoryManager
         {
             var userGroups = (List<string>)Session["userGroups"];
 
-            ViewState["userInfo"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.UserProperties);
-            ViewState["passwordMgmt"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.PasswordManagement);
-            ViewState["identityVerification"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.IdentityVerification);
-            ViewState["accountMgmt"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.AccountManagement);
-            ViewState["userCreation"] = _advancedModeSettings.IsAuthorizedUser(userGroups, Utility.AdvancedMode.UserCreation);
-            ViewState["userDeletion"] = _advancedModeSettings.IsAuthorizedUser(userGroups, Utility.AdvancedMode.UserDeletion);
-            ViewState["groupMgmt"] = _advancedModeSettings.IsAuthorizedUser(userGroups, Utility.AdvancedMode.GroupManagement);
+            ViewState["userInfo"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.userInformationTab);
+            ViewState["passwordMgmt"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.passwordManagementTab);
+            ViewState["identityVerification"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.identityVerificationTab);
+            ViewState["accountMgmt"] = _appSettings.IsAuthorizedUser(userGroups, Utility.Tab.accountManagementTab);
+            ViewState["userCreation"] = _advancedModeSettings.IsAuthorizedUser(userGroups, Utility.AdvancedMode.userCreation);
+            ViewState["userDeletion"] = _advancedModeSettings.IsAuthorizedUser(userGroups, Utility.AdvancedMode.userDeletion);
+            ViewState["groupMgmt"] = _advancedModeSettings.IsAuthorizedUser(userGroups, Utility.AdvancedMode.groupManagement);
         }
 
         private void InitializeUserCreation(bool advancedMode)

@@ -28,7 +28,7 @@ namespace Zennotec.DirectoryManager
         /// Defaults to false, so nothing is initialised until the host page sets Enabled before
         /// this control's load.
         /// </summary>
-        private readonly Utility.Application _application = Utility.Application.Portal;
+        private readonly Utility.Application _application = Utility.Application.DirectoryManager;
 
         private bool _identityVerificationEnabled = false;
 

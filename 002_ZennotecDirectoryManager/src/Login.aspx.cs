@@ -138,7 +138,7 @@ namespace Zennotec.DirectoryManager
 
                     List<string> userGroups = user.GetGroups(_userName);
 
-                    if (_appSettings.IsAuthorizedUser(userGroups, Utility.Tab.UserInfo))
+                    if (_appSettings.IsAuthorizedUser(userGroups, Utility.Tab.all))
                     {
                         args.IsValid = true;
 

@@ -13,7 +13,7 @@ namespace Zennotec.DirectoryManager
     public partial class SearchBox : UserControl
     {
         // Variables for UI characteristics
-        private readonly Zennotec.Common.Utility.Application _application = Zennotec.Common.Utility.Application.SelfService;
+        private readonly Zennotec.Common.Utility.Application _application = Zennotec.Common.Utility.Application.DirectoryManager;
         /// <summary>
         /// Loaded fresh on every request in Page_Load, so these are never null in handlers that run
         /// after Page_Load.

@@ -1708,7 +1708,7 @@ namespace Zennotec.DirectoryManager
         #endregion
         #region Private members
 
-        private readonly Utility.Application _application = Utility.Application.Directory_Management;
+        private readonly Utility.Application _application = Utility.Application.DirectoryManager;
         private const string _qsKey = "QUERY_STRING_KEY_PLACEHOLDER";
         private AppSettings _appSettings;
         private DirectorySettings _dirSettings;

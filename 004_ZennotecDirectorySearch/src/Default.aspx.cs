@@ -31,7 +31,7 @@ namespace Zennotec.DirectorySearch
   {
     #region Declarations
 
-    private readonly Utility.Application _application = Utility.Application.Directory;
+    private readonly Utility.Application _application = Utility.Application.DirSearch;
 
     #region Configuration Settings
 
@@ -161,13 +161,12 @@ namespace Zennotec.DirectorySearch
       {
         if (isTrial)
         {
-          // For a valid trial, the days-left value is passed as 0. For a valid full license,
-          // daysLeft is passed through as it is.
-          Master.SetVersion(isTrialVersion: true, isTrialExpired: isExpired, daysLeft: 0);
+          // A licensed version passes 0 days left; an evaluation passes its days left.
+          Master.SetVersion(licensedVersion: true, advanceMode: isExpired, daysRemaining: 0);
         }
         else
         {
-          Master.SetVersion(isTrialVersion: false, isTrialExpired: false, daysLeft: daysLeft);
+          Master.SetVersion(licensedVersion: false, advanceMode: false, daysRemaining: daysLeft);
         }
       }
       else

@@ -13,7 +13,7 @@ namespace Zennotec.DirectorySearch
 {
     public partial class UserInfo : System.Web.UI.Page
     {
-        Utility.Application application = Utility.Application.UserInformation;
+        Utility.Application application = Utility.Application.DirSearch;
         AppSettings _appSettings;
         DirectorySettings _dirSettings;
         List<string> _fieldList;

@@ -207,7 +207,7 @@ namespace Zennotec.DirectoryUpdate
                 filter += "(displayName=" + EscapeLdapFilterValue(e.Text) + "*)";
                 // DomainName, MaxResults and UseGlobalCatalog must all be set on the page, or the
                 // casts from ViewState fail here.
-                ADUserList adUserList = new ADUserList(Utility.Application.Common, (string)ViewState["domainName"], (int)ViewState["maxResults"]);
+                ADUserList adUserList = new ADUserList(Utility.Application.DirectoryUpdate, (string)ViewState["domainName"], (int)ViewState["maxResults"]);
                 this.inputComboBox.DataSource = adUserList.GetLookupFieldDataSource(filter, (bool)ViewState["useGlobalCatalog"]);
                 this.inputComboBox.DataValueField = "distinguishedName";
                 this.inputComboBox.DataBind();

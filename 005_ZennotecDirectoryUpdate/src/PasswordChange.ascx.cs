@@ -13,7 +13,7 @@ namespace Zennotec.DirectoryUpdate
 
         AppSettings _appSettings;
         PasswordSettings _pwdSettings;
-        readonly Utility.Application _application = Utility.Application.Directory_Update_Application;
+        readonly Utility.Application _application = Utility.Application.DirectoryUpdate;
         XElement _pwdChangeTab;
         const string  _emailFolder = "~/EmailTemplates/";
 
