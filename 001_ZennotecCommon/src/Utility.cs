@@ -220,7 +220,8 @@ namespace Zennotec.Common
             return CryptoHelper.Decrypt(value.Replace('-', '+').Replace('_', '/').Replace('.', '='), key);
         }
 
-        // keyed: HMAC-SHA256 with the key; otherwise SHA-256 of the value and key.
+        // keyed: HMAC-SHA256 with the key; otherwise SHA-256 of the value and key. Hex text, so
+        // it stands in "question=answer;..." lists.
         public static string GetHashedValue(string value, string key, bool keyed)
         {
             byte[] hash;
@@ -238,7 +239,7 @@ namespace Zennotec.Common
                     hash = sha.ComputeHash(Encoding.UTF8.GetBytes(value + key));
                 }
             }
-            return Convert.ToBase64String(hash);
+            return BitConverter.ToString(hash).Replace("-", "");
         }
 
         public static bool IsUPN(string userName)

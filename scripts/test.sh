@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds the solution and runs the xunit tests under Mono; prints "N passed, N failed".
+# The tests write the registry (Mono's machine store) into a folder of their own.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/Zennotec.Tests.csproj -nologo -v quiet
+export MONO_REGISTRY_PATH="$(mktemp -d)" MONO_IOMAP=all
+result="$(mktemp)"
+set +e
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
+    tests/bin/Debug/net48/Zennotec.Tests.dll -noshadow -xml "$result" "$@"
+status=$?
+set -e
+total=$(grep -o '<assembly [^>]*' "$result" | sed -n 's/.* passed="\([0-9]*\)".* failed="\([0-9]*\)".*/\1 passed, \2 failed/p')
+echo "${total:-0 passed, 0 failed}"
+exit $status
