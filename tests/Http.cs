@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace Zennotec.Tests
+{
+    // A browser as far as the page jobs need one: keeps cookies, GETs a page and posts it back
+    // with its hidden fields (__VIEWSTATE, __EVENTVALIDATION, ...), the inputs and the button.
+    public class Http
+    {
+        private readonly HttpClient _client;
+        public string Html { get; private set; } = "";
+        public HttpResponseMessage Response { get; private set; }
+        public string Url { get; private set; }
+
+        public Http(int port)
+        {
+            _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true })
+            { BaseAddress = new System.Uri("http://127.0.0.1:" + port + "/") };
+        }
+
+        public string Get(string path)
+        {
+            return Send(new HttpRequestMessage(HttpMethod.Get, path));
+        }
+
+        // Posts the current page back: its hidden and text inputs, then the given fields
+        // (input name = value; a button by its name, or __EVENTTARGET/__EVENTARGUMENT).
+        public string Post(params string[] fields)
+        {
+            var form = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(Html, "<input[^>]*>"))
+            {
+                var type = Attr(input.Value, "type") ?? "text";
+                var name = Attr(input.Value, "name");
+                if (name != null && (type == "hidden" || type == "text" || (type == "checkbox" || type == "radio") && input.Value.Contains("checked")))
+                {
+                    form[name] = WebUtility.HtmlDecode(Attr(input.Value, "value") ?? (type == "checkbox" ? "on" : ""));
+                }
+            }
+            foreach (Match select in Regex.Matches(Html, "<select[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
+            {
+                var selected = Regex.Match(select.Groups[2].Value, "<option[^>]*selected[^>]*value=\"([^\"]*)\"|<option selected=\"selected\" value=\"([^\"]*)\"");
+                var first = Regex.Match(select.Groups[2].Value, "<option[^>]*value=\"([^\"]*)\"");
+                var value = selected.Success ? selected.Groups[1].Value + selected.Groups[2].Value : first.Success ? first.Groups[1].Value : null;
+                if (value != null) form[WebUtility.HtmlDecode(select.Groups[1].Value)] = WebUtility.HtmlDecode(value);
+            }
+            foreach (Match area in Regex.Matches(Html, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
+            {
+                form[WebUtility.HtmlDecode(area.Groups[1].Value)] = WebUtility.HtmlDecode(area.Groups[2].Value.TrimStart('\r', '\n'));
+            }
+            foreach (var field in fields)
+            {
+                var i = field.IndexOf('=');
+                form[field.Substring(0, i)] = field.Substring(i + 1);
+            }
+            var action = Attr(Regex.Match(Html, "<form[^>]*>").Value, "action") ?? Url;
+            var target = new System.Uri(new System.Uri(_client.BaseAddress, Url), WebUtility.HtmlDecode(action));
+            return Send(new HttpRequestMessage(HttpMethod.Post, target) { Content = new FormUrlEncodedContent(form) });
+        }
+
+        // The name attribute of the first input or select whose id ends with the given id.
+        public string Name(string id)
+        {
+            var element = Regex.Match(Html, "<(input|select|textarea)[^>]*id=\"[^\"]*" + Regex.Escape(id) + "\"[^>]*>").Value;
+            return Attr(element, "name");
+        }
+
+        private string Send(HttpRequestMessage request)
+        {
+            Response = Task.Run(() => _client.SendAsync(request)).Result;
+            Url = Response.RequestMessage.RequestUri.PathAndQuery;
+            Html = Task.Run(() => Response.Content.ReadAsStringAsync()).Result;
+            return Html;
+        }
+
+        private static string Attr(string element, string name)
+        {
+            var match = Regex.Match(element, "\\s" + name + "=\"([^\"]*)\"");
+            return match.Success ? match.Groups[1].Value : null;
+        }
+    }
+}
