@@ -5,6 +5,9 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/Zennotec.Tests.csproj -nologo -v quiet
 export MONO_REGISTRY_PATH="$(mktemp -d)" MONO_IOMAP=all
+# what the start gives the apps: the domain and the identity the directory stand-in uses
+export USERDNSDOMAIN=example.test DIRECTORY_USER='EXAMPLE\svc-directory' DIRECTORY_PASSWORD='Svc-Passw0rd!'
+
 result="$(mktemp)"
 set +e
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \

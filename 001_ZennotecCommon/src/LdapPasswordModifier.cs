@@ -24,7 +24,9 @@ namespace Zennotec.Common
 
         public void SetPassword(string distinguishedName, string newPassword, bool enforceHistory)
         {
-            var value = (sbyte[])(Array)Encoding.Unicode.GetBytes("\"" + newPassword + "\"");
+            var bytes = Encoding.Unicode.GetBytes("\"" + newPassword + "\"");
+            var value = new sbyte[bytes.Length];
+            Buffer.BlockCopy(bytes, 0, value, 0, bytes.Length);
             var modification = new LdapModification(LdapModification.REPLACE, new LdapAttribute("unicodePwd", value));
             var constraints = _connection.Constraints;
             if (enforceHistory)
