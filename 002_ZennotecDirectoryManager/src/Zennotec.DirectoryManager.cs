@@ -622,7 +622,7 @@ namespace Zennotec.DirectoryManager
 					CallPowerShellScript(detailPageElem.Element("powerShell"), _userUpdateScript);
 
 					// update M365 photo
-					RegisterAsyncTask(new PageAsyncTask(UpdateM365PhotoAsync));
+					RegisterAsyncTask(new PageAsyncTask((s, e, cb, st) => { var t = UpdateM365PhotoAsync(); t.ContinueWith(_ => cb(t)); return t; }, ar => ((System.Threading.Tasks.Task)ar).GetAwaiter().GetResult(), null, null));
 				}
 			}
 			catch (Exception ex)

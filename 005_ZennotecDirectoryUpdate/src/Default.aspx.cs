@@ -893,7 +893,7 @@ namespace Zennotec.DirectoryUpdate
 
                         System.Threading.Thread.Sleep(500);
 
-                        this.RegisterAsyncTask(new PageAsyncTask(this.UpdateM365PhotoAsync));
+                        this.RegisterAsyncTask(new PageAsyncTask((s, e, cb, st) => { var t = this.UpdateM365PhotoAsync(); t.ContinueWith(_ => cb(t)); return t; }, ar => ((System.Threading.Tasks.Task)ar).GetAwaiter().GetResult(), null, null));
 
                     }
                     //Update audit if enabled
