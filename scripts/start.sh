@@ -6,7 +6,10 @@
 set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
 ROOT="$(dirname "$HERE")"
-RUN="${ZENNOTEC_RUN:-/var/lib/zennotec}"
+# Folders the apps' settings name (photos, logs, mail pickup, exports) are under DATA; RUN holds
+# what one start leaves (pids, sockets, Apache's configuration and logs).
+DATA=/var/lib/zennotec
+RUN="${ZENNOTEC_RUN:-$DATA}"
 APPS="${ZENNOTEC_APPS:-004_ZennotecDirectorySearch:8004}"
 
 # What the application pool's identity and domain logon give on Windows.
@@ -24,8 +27,8 @@ stop() {
 
 start() {
     bash "$HERE/directory.sh" start
-    mkdir -p "$RUN"/{photos,logs,mail,exports}
-    chown -R www-data "$RUN"
+    mkdir -p "$DATA"/{photos,logs,mail,exports} "$RUN/logs"
+    chown -R www-data "$DATA"
     csharp -r:"$ROOT/001_ZennotecCommon/bin/Debug/net48/Zennotec.Common.dll" "$HERE/configure.csx"
 
     local conf="$RUN/apache.conf"
