@@ -14,7 +14,7 @@ APPS="${ZENNOTEC_APPS:-004_ZennotecDirectorySearch:8004}"
 
 # What the application pool's identity and domain logon give on Windows.
 export USERDNSDOMAIN=example.test DIRECTORY_USER='EXAMPLE\svc-directory' DIRECTORY_PASSWORD='Svc-Passw0rd!'
-export MONO_IOMAP=all
+export MONO_IOMAP=all PATH="$PATH:$HOME/.dotnet/tools"
 
 stop() {
     for pidfile in "$RUN"/*.pid; do
