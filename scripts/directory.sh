@@ -5,9 +5,9 @@
 #   scripts/directory.sh stop    stop the Samba this script started
 #
 # Data folder: ${DIRECTORY_DIR:-/var/lib/zennotec-dc} (smb.conf in <dir>/etc/smb.conf,
-# pid in <dir>/samba.pid, output in <dir>/samba.log, seed marker <dir>/seeded). The system
-# smb.conf is not touched. Runs as root. Adds "127.0.0.1 dc1.example.test example.test dc1"
-# to /etc/hosts if missing.
+# pid in <dir>/samba.pid, output in <dir>/samba.log, seed marker <dir>/seeded, Exchange
+# schema marker <dir>/exchange-schema). The system smb.conf is not touched. Runs as root.
+# Adds "127.0.0.1 dc1.example.test example.test dc1" to /etc/hosts if missing.
 #
 # Domain EXAMPLE.TEST, NetBIOS EXAMPLE, DC dc1.example.test, base DC=example,DC=test.
 # LDAP 389 (simple binds allowed over plain LDAP), LDAPS 636, Global Catalog 3268/3269.
@@ -27,6 +27,11 @@
 # Password policy: complexity on, min length 7, max age 42 days, min age 0, history 24,
 # lockout after 3 bad passwords for 5 minutes (counter reset after 5 minutes).
 # The seed itself is scripts/seed.ldif.
+# Schema: Samba's plus the Exchange attributes the apps use (scripts/exchange-schema.ldif):
+#   mailNickname, msExchHideFromAddressLists (user, contact, group), msExchMasterAccountSid
+#   (user), msExchCoManagedByLink (group, linked DN). Seeded users have mailNickname=<sam>.
+#   A folder provisioned before this gets the schema (and the users their mailNickname) on
+#   its next start.
 set -e
 
 DIR="${DIRECTORY_DIR:-/var/lib/zennotec-dc}"
@@ -67,6 +72,9 @@ start() {
         # writes over plain LDAP, as the apps make them
         sed -i 's/^\[global\]$/[global]\n\tldap server require strong auth = no/' "$CONF"
     fi
+    # schema changes over LDAP (Administrator) for the Exchange attributes
+    grep -q 'dsdb:schema update allowed' "$CONF" \
+        || sed -i 's/^\[global\]$/[global]\n\tdsdb:schema update allowed = true/' "$CONF"
 
     if ! grep -qE '^127\.0\.0\.1([[:space:]]+[^[:space:]]+)*[[:space:]]+dc1\.example\.test([[:space:]]|$)' /etc/hosts; then
         echo "127.0.0.1 dc1.example.test example.test dc1" >> /etc/hosts
@@ -81,6 +89,27 @@ start() {
     done
     answers || { echo "directory: no LDAP answer"; tail -20 "$DIR/samba.log"; exit 1; }
     echo "directory: running (pid $(cat "$PIDFILE")), LDAP on ldap://dc1.example.test"
+
+    if [ ! -f "$DIR/exchange-schema" ]; then
+        echo "directory: adding the Exchange schema attributes"
+        ldapmodify -x -H ldap://127.0.0.1 -D Administrator@example.test -w "$ADMIN_PASS" \
+            -f "$HERE/exchange-schema.ldif" >> "$DIR/schema.log" 2>&1 \
+            || { tail -5 "$DIR/schema.log"; exit 1; }
+        if [ -f "$DIR/seeded" ]; then
+            # seeded before the schema: give the seeded users their mailNickname now
+            awk 'BEGIN { RS = ""; FS = "\n" } /\nmailNickname: / {
+                    for (i = 1; i <= NF; i++) {
+                        if ($i ~ /^dn: /) dn = $i
+                        if ($i ~ /^mailNickname: /) nick = $i
+                    }
+                    printf "%s\nchangetype: modify\nreplace: mailNickname\n%s\n-\n\n", dn, nick }' \
+                "$HERE/seed.ldif" \
+            | ldapmodify -c -x -H ldap://127.0.0.1 -D Administrator@example.test \
+                -w "$ADMIN_PASS" >> "$DIR/schema.log" 2>&1 \
+                || echo "directory: some seeded users are gone (see $DIR/schema.log)"
+        fi
+        touch "$DIR/exchange-schema"
+    fi
 
     if [ ! -f "$DIR/seeded" ]; then
         echo "directory: seeding"
