@@ -59,14 +59,15 @@ namespace Zennotec.Tests
             var managed = new ADGroup(App, Domain).GetGroupsManagedByUser("CN=John Doe," + People, "");
             Assert.Equal("Sales Team", Assert.Single(managed).DisplayName);
 
-            var members = helper.GetGroupMembers("Sales Team");
+            var salesTeam = "CN=Sales Team,OU=Groups,DC=example,DC=test";
+            var members = helper.GetGroupMembers(salesTeam);
             Assert.Equal(new[] { "Alice Smith", "Bob Jones", "John Doe" }, members.Select(m => m.DisplayName));
 
             var carol = "CN=Carol White," + People;
-            helper.UpdateGroupMembers("Sales Team", new List<GroupMember> { new GroupMember { DistinguishedName = carol, Action = Utility.GroupAction.Add } });
-            Assert.Contains(helper.GetGroupMembers("Sales Team"), m => m.DisplayName == "Carol White");
-            helper.UpdateGroupMembers("Sales Team", new List<GroupMember> { new GroupMember { DistinguishedName = carol, Action = Utility.GroupAction.Remove } });
-            Assert.DoesNotContain(helper.GetGroupMembers("Sales Team"), m => m.DisplayName == "Carol White");
+            helper.UpdateGroupMembers(salesTeam, new List<GroupMember> { new GroupMember { DistinguishedName = carol, Action = Utility.GroupAction.Add } });
+            Assert.Contains(helper.GetGroupMembers(salesTeam), m => m.DisplayName == "Carol White");
+            helper.UpdateGroupMembers(salesTeam, new List<GroupMember> { new GroupMember { DistinguishedName = carol, Action = Utility.GroupAction.Remove } });
+            Assert.DoesNotContain(helper.GetGroupMembers(salesTeam), m => m.DisplayName == "Carol White");
         }
 
         [Fact]
