@@ -27,6 +27,7 @@ stop() {
 
 start() {
     bash "$HERE/directory.sh" start
+    bash "$HERE/m365.sh" start
     mkdir -p "$DATA"/{photos,logs,mail,exports} "$RUN/logs"
     chown -R www-data "$DATA"
     csharp -r:"$ROOT/001_ZennotecCommon/bin/Debug/net48/Zennotec.Common.dll" "$HERE/configure.csx"
@@ -54,12 +55,12 @@ CONF
         echo $! > "$RUN/mono-$port.pid"
         cat >> "$conf" <<CONF
 Listen 127.0.0.1:$port
-MonoUnixSocket app$port $socket
-MonoRunXSP app$port False
 <VirtualHost 127.0.0.1:$port>
     DocumentRoot $ROOT/$app/src
-    MonoSetServerAlias app$port
+    MonoUnixSocket app$port $socket
+    MonoRunXSP app$port False
     <Location />
+        MonoSetServerAlias app$port
         SetHandler mono
         Require all granted
     </Location>
@@ -84,6 +85,6 @@ CONF
 
 case "${1:-start}" in
     start) start ;;
-    stop) stop; bash "$HERE/directory.sh" stop ;;
+    stop) stop; bash "$HERE/m365.sh" stop; bash "$HERE/directory.sh" stop ;;
     *) echo "usage: $0 [start|stop]" >&2; exit 2 ;;
 esac
