@@ -113,6 +113,14 @@ namespace Zennotec.Common
                     Host = _emailSmtp.Attribute("server").Value,
                     Port = Convert.ToInt32(_emailSmtp.Attribute("port").Value)
                 };
+                // Mono's SmtpClient takes only the network part of <system.net><mailSettings><smtp>
+                // from the configuration; a pickup folder named there is applied here as .NET does.
+                var smtpSection = System.Configuration.ConfigurationManager.GetSection("system.net/mailSettings/smtp") as System.Net.Configuration.SmtpSection;
+                if (smtpSection != null && smtpSection.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                {
+                    smtp.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                    smtp.PickupDirectoryLocation = smtpSection.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                }
 
                 mailMsg = GetMailMessage(messageBody, recipientTo);
 

@@ -104,18 +104,19 @@ namespace Zennotec.Common
 
         public static string GetInitialFilter(bool showContacts, bool showDisabledUsers, bool showOnlyExchangeEnabledUsers, string accountFilterAttribute, string accountFilterValue, string customLdapFilter)
         {
-            var filter = new StringBuilder(showContacts ? "(objectCategory=Person)" : "(&(objectCategory=Person)(objectClass=user))");
+            // The search boxes' object-type choice rewrites these user and contact clauses as text.
+            var filter = new StringBuilder(showContacts ? "(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))" : "(&(objectCategory=Person)(objectClass=user))");
             if (!showDisabledUsers)
             {
-                filter.Append("(!userAccountControl:1.2.840.113556.1.4.803:=2)");
+                filter.Append("(!(userAccountControl:1.2.840.113556.1.4.803:=2))");
             }
             if (showOnlyExchangeEnabledUsers)
             {
-                filter.Append("(mailNickName=*)(!msExchHideFromAddressLists=TRUE)");
+                filter.Append("(mailNickName=*)(!(msExchHideFromAddressLists=TRUE))");
             }
             if (!string.IsNullOrEmpty(accountFilterAttribute) && !string.IsNullOrEmpty(accountFilterValue))
             {
-                filter.Append("(!" + accountFilterAttribute + "=" + accountFilterValue + ")");
+                filter.Append("(!(" + accountFilterAttribute + "=" + accountFilterValue + "))");
             }
             if (!string.IsNullOrEmpty(customLdapFilter))
             {

@@ -392,7 +392,7 @@ namespace Zennotec.DirectoryManager
                 userGrid.MasterTableView.GetColumn("objectTypeColumn").Visible = false;
             }
 
-            userGrid.MasterTableView.DataKeyNames = fieldAttributeList.ToArray();
+            userGrid.MasterTableView.DataKeyNames = fieldAttributeList.Concat(new[] { "userId", "objectType" }).ToArray();
             //Create object type column for export
             if (Utility.IsTrue(_appSettings.ObjectType.Attribute("export").Value))
             {

@@ -121,7 +121,29 @@ namespace System.DirectoryServices
                 return op(c);
             }
             catch (LdapException e) { throw ComError(e); }
-            finally { if (c != null) try { c.Disconnect(); } catch { } }
+            finally { Close(c); }
+        }
+
+        /// <summary>
+        /// Disconnect aborts the connection's reader thread and closes the socket under it; when the
+        /// close wins, the reader dies of an ObjectDisposedException it doesn't catch, which ends the
+        /// whole process. Shutting the socket down first lets the reader end on end-of-stream.
+        /// </summary>
+        public static void Close(LdapConnection c)
+        {
+            if (c == null) return;
+            try
+            {
+                const System.Reflection.BindingFlags f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                object conn = typeof(LdapConnection).GetField("conn", f)?.GetValue(c);
+                var socket = conn?.GetType().GetField("socket", f)?.GetValue(conn) as System.Net.Sockets.TcpClient;
+                var reader = conn?.GetType().GetField("reader", f)?.GetValue(conn) as System.Threading.Thread;
+                var sock = socket?.Client ?? conn?.GetType().GetField("sock", f)?.GetValue(conn) as System.Net.Sockets.Socket;  // sock: TLS
+                sock?.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+                reader?.Join(2000);
+            }
+            catch { }
+            try { c.Disconnect(); } catch { }
         }
 
         /// <summary>AD takes DOMAIN\user, user@domain and DNs for a simple bind; a bare name gets the domain's UPN suffix.</summary>

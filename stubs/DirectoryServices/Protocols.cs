@@ -80,7 +80,7 @@ namespace System.DirectoryServices.Protocols
 
         public void Dispose()
         {
-            if (_c != null) try { _c.Disconnect(); } catch { }
+            System.DirectoryServices.Ldap.Close(_c);
             _c = null;
         }
     }

@@ -119,6 +119,7 @@ namespace Telerik.Web.UI
             {
                 for (int i = 0; i < _items.Count; i++) _items[i].Selected = i == value;
                 ViewState["Text"] = value >= 0 && value < _items.Count ? _items[value].Text : "";
+                ViewState.Remove("SelectedValue");
             }
         }
 
@@ -126,8 +127,11 @@ namespace Telerik.Web.UI
 
         public string SelectedValue
         {
-            get => SelectedItem?.Value ?? "";
-            set { int i = _items.FindIndex(x => x.Value == value); if (i >= 0) SelectedIndex = i; }
+            // With a text input (load on demand) a value with no item of its own is kept, as the
+            // real control keeps a preselected Text + SelectedValue, until the selection or the
+            // typed text changes.
+            get => SelectedItem?.Value ?? ViewState.G("SelectedValue", "");
+            set { int i = _items.FindIndex(x => x.Value == value); if (i >= 0) SelectedIndex = i; else if (HasTextInput) ViewState["SelectedValue"] = value ?? ""; }
         }
 
         /// <summary>The typed text (custom text), or the selected item's text.</summary>
@@ -142,7 +146,7 @@ namespace Telerik.Web.UI
             }
         }
 
-        public void ClearSelection() { foreach (var i in _items) i.Selected = false; ViewState["Text"] = ""; }
+        public void ClearSelection() { foreach (var i in _items) i.Selected = false; ViewState["Text"] = ""; ViewState.Remove("SelectedValue"); }
 
         protected override void EnsureDataBound() { if (RequiresDataBinding && DataSourceID.Length > 0) DataBind(); }
 
@@ -191,7 +195,7 @@ namespace Telerik.Web.UI
             {
                 int m = _items.FindIndex(i => i.Text == txt);
                 if (m >= 0 && !EnableLoadOnDemand) { SelectedIndex = m; _selChanged = m != oldIdx; }
-                else { if (oldIdx >= 0) _items[oldIdx].Selected = false; ViewState["Text"] = txt; _selChanged = oldIdx >= 0; }
+                else { if (oldIdx >= 0) _items[oldIdx].Selected = false; ViewState["Text"] = txt; ViewState.Remove("SelectedValue"); _selChanged = oldIdx >= 0; }
                 _textChanged = true;
             }
             return _selChanged || _textChanged;

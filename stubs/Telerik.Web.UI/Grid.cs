@@ -105,7 +105,7 @@ namespace Telerik.Web.UI
         public int PageCount => AllowPaging ? Math.Max(1, (ViewState.G("_total", 0) + PageSize - 1) / Math.Max(1, PageSize)) : 1;
         public int TotalItemCount => ViewState.G("_total", 0);
         public GridDataItemCollection Items => MasterTableView.Items;
-        public GridItemCollection SelectedItems { get { var c = new GridItemCollection(); c.AddRange(DataItems.Where(i => i.Selected)); return c; } }
+        public GridItemCollection SelectedItems { get { EnsureChildControls(); var c = new GridItemCollection(); c.AddRange(DataItems.Where(i => i.Selected)); return c; } }
 
         public event GridNeedDataSourceEventHandler NeedDataSource;
         public event GridCommandEventHandler ItemCommand;
@@ -217,7 +217,13 @@ namespace Telerik.Web.UI
                 _filterItem.Cells.Add(cell);
                 if (!col.Filterable) continue;
                 var tb = new TextBox { ID = "fv" + c, Text = col.CurrentFilterValue, AutoPostBack = col.AutoPostBackOnFilter, Width = col.FilterControlWidth };
-                tb.TextChanged += (s, e) => { col.CurrentFilterValue = ((TextBox)s).Text.Trim(); _filterChanged = true; };
+                tb.TextChanged += (s, e) =>
+                {
+                    col.CurrentFilterValue = ((TextBox)s).Text.Trim();
+                    // Typing into a column whose filter was reset to NoFilter filters with Contains, as Telerik's does.
+                    if (col.CurrentFilterFunction == GridKnownFunction.NoFilter) col.CurrentFilterFunction = GridKnownFunction.Contains;
+                    _filterChanged = true;
+                };
                 cell.Controls.Add(tb);
                 if (col.ShowFilterIcon)
                 {
