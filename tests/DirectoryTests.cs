@@ -136,7 +136,7 @@ namespace Zennotec.Tests
             Assert.Equal(photo, (byte[])read[1].Value);
             Assert.Equal("Emma Brown", read[2].Text);
 
-            fields[0].Value = "Account Executive";
+            fields[0].Value = "Sales Representative";
             fields[1].Value = null;
             fields[2].Value = "CN=John Doe," + People;
             new ADPerson(App, Domain, "bjones", IdentityType.SamAccountName).SetProperties(fields);

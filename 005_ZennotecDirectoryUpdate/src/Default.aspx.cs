@@ -43,6 +43,7 @@ namespace Zennotec.DirectoryUpdate
             {
                 //Load AppSettings.xml file   
                 this._appSettings = new AppSettings(Server.MapPath("~/Settings/AppSettings.xml"));
+                this._requiredErrorMessage = this._appSettings.RequiredFieldErrorMessage;
                 //Load DirectorySettings.xml file        
                 this._dirSettings = new DirectorySettings(Server.MapPath("~/Settings/DirectorySettings.xml"));
                 //Load SubsetSettings.xml file if subset is enabled           
@@ -200,7 +201,6 @@ namespace Zennotec.DirectoryUpdate
             }
 
             this.validationSummary.HeaderText = Utility.GetErrorIcon() + this._appSettings.DefaultPage.Attribute("validationHeaderText").Value;
-            this._requiredErrorMessage = this._appSettings.RequiredFieldErrorMessage;
 
             //Page Text
             var userInfoTab = this._appSettings.UserInfoTab;

@@ -160,6 +160,9 @@ namespace System.DirectoryServices
             int sizeLimit, int pageSize, string sortAttr)
         {
             var list = new List<LdapEntry>();
+            // Windows' filter parser takes a negated item without its own parentheses,
+            // "(!attr=value)"; Novell's takes only the RFC form "(!(attr=value))".
+            filter = Regex.Replace(filter, @"\(!([^()]+)\)", "(!($1))");
             byte[] cookie = new byte[0];
             bool sorted = sortAttr == null;
             do
