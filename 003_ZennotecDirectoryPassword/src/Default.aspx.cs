@@ -227,8 +227,8 @@ namespace Zennotec.DirectoryPassword
                     // User Principal Name
                     user = new ADUser(_application, domainName, userName, IdentityType.UserPrincipalName);
 
-                    // Capture the user name for the log file generation.
-                    userName = user.SamAccountName;
+                    // Capture the user name for the log file generation (an unknown UPN is refused below).
+                    userName = user.ValidUser ? user.SamAccountName : userName;
                 }
                 else
                 {
@@ -585,7 +585,7 @@ namespace Zennotec.DirectoryPassword
                             invalidResets += 1;
                             SetLogoutDurationAttribute(logoutDurationAttribute, invalidResets, startInvalidDateTime);
 
-                            if (invalidResets > maxInvalidResets)
+                            if (invalidResets >= maxInvalidResets)
                             {
                                 verificationCodeValidator.ErrorMessage += identityVerification.Attribute("maxInvalidAttemptErrorMessage").Value;
                             }
@@ -728,7 +728,7 @@ namespace Zennotec.DirectoryPassword
                             invalidResets += 1;
                             SetLogoutDurationAttribute(logoutDurationAttribute, invalidResets, startInvalidDateTime);
 
-                            if (invalidResets > maxInvalidResets)
+                            if (invalidResets >= maxInvalidResets)
                             {
                                 securityQuestionValidator.ErrorMessage += identityVerification.Attribute("maxInvalidAttemptErrorMessage").Value;
                             }
@@ -798,7 +798,7 @@ namespace Zennotec.DirectoryPassword
 
         protected void ValidatePassword(object source, ServerValidateEventArgs args)
         {
-            string userName = txtUserName.Text.Trim();
+            string userName = (string)ViewState["userName"];
             string newPassword = txtPassword.Text.Trim();
             XElement passwordReset = _appSettings.PasswordReset;
 
