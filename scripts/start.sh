@@ -10,7 +10,7 @@ ROOT="$(dirname "$HERE")"
 # what one start leaves (pids, sockets, Apache's configuration and logs).
 DATA=/var/lib/zennotec
 RUN="${ZENNOTEC_RUN:-$DATA}"
-APPS="${ZENNOTEC_APPS:-004_ZennotecDirectorySearch:8004}"
+APPS="${ZENNOTEC_APPS:-002_ZennotecDirectoryManager:8002 003_ZennotecDirectoryPassword:8003 004_ZennotecDirectorySearch:8004 005_ZennotecDirectoryUpdate:8005}"
 
 # What the application pool's identity and domain logon give on Windows.
 export USERDNSDOMAIN=example.test DIRECTORY_USER='EXAMPLE\svc-directory' DIRECTORY_PASSWORD='Svc-Passw0rd!'
