@@ -172,7 +172,7 @@ namespace Zennotec.DirectorySearch
       else
       {
         ErrorMessages errorMessages = new ErrorMessages(_application);
-        // An invalid key raises the invalid-key message when the check reports a trial, and the
+        // An invalid key raises the invalid-key message when a key is present, and the
         // expiration message otherwise. Page_Load catches the exception and shows the error panel,
         // and the grid is not initialised.
         if (isTrial)
@@ -388,7 +388,7 @@ namespace Zennotec.DirectorySearch
       //hides the grid's alphabetical browse buttons if needed
       if (!(bool)_appSettings.AlphabeticalBrowse.Attribute("visible"))
       {
-        foreach (RadToolBarButton btnLetter in this.gridToolBar.GetGroupButtons("alphabet"))
+        foreach (RadToolBarButton btnLetter in this.gridToolBar.GetGroupButtons("letter"))
         {
           btnLetter.Visible = false;
         }

@@ -141,7 +141,7 @@ namespace Zennotec.DirectorySearch
                         }
                         else
                         {
-                            searchString.Append("(!userAccountControl:1.2.840.113556.1.4.803:=2)");
+                            searchString.Append("(!(userAccountControl:1.2.840.113556.1.4.803:=2))");
                         }
                     }
                     else if (field == "objecttype")

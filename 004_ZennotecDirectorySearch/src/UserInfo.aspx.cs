@@ -67,10 +67,10 @@ namespace Zennotec.DirectorySearch
             orgChartTab.InnerHtml += _orgChartTab.Attribute("title").Value;
 
             int tabCount = 1;
-            // The org chart tab appears only when the settings enable it and the user has a
-            // manager or direct reports. tabCount counts that tab on top of the always-present
-            // details tab.
-            if (IsTrue(_orgChartTab.Attribute("visible").Value))
+            // The org chart tab appears only when the settings enable it and the user was found
+            // and has a manager or direct reports. tabCount counts that tab on top of the
+            // always-present details tab.
+            if (IsTrue(_orgChartTab.Attribute("visible").Value) && user.ValidUser)
             {
                 if (user.HasManager || user.HasDirectReports)
                 {
@@ -200,7 +200,8 @@ namespace Zennotec.DirectorySearch
         {
             XElement orgSettings = _appSettings.OrgChartTab;
 
-            if (IsTrue(orgSettings.Attribute("visible").Value))
+            // A person who was not found has no chart; GetUserProperties shows the message.
+            if (IsTrue(orgSettings.Attribute("visible").Value) && user.ValidUser)
             {
                 // The field list, detail text and photo flag must be set before any node is built,
                 // because each OrgChartTemplate receives their current values.
