@@ -185,25 +185,22 @@ namespace Zennotec.Tests
             // aspect-ratio-only JFIF header).
             var picture = (byte[])new ADPerson(App, Domain, "jdoe", IdentityType.SamAccountName).GetPropertyObj("thumbnailPhoto");
             picture[13] = 1; picture[14] = 0; picture[15] = 72; picture[16] = 0; picture[17] = 72;
-            var browser = new UploadBrowser(Port);
+            var browser = SignIn("cwhite");
             try
             {
-                browser.Get("Login.aspx");
-                browser.Post(new Dictionary<string, string> { ["txtUserName"] = "cwhite", ["txtPassword"] = Password, ["btnLogIn"] = "Log In" });
-                browser.Post(new Dictionary<string, string> { [UserInfo + "X"] = "4", [UserInfo + "Y"] = "4", [UserInfo + "W"] = "40", [UserInfo + "H"] = "40", [UserInfo + "btnSetPhoto"] = "Set photo" },
-                    UserInfo + "photoUpload", "me.jpg", picture);
+                browser.Upload(UserInfo + "photoUpload", "me.jpg", picture, UserInfo + "X=4", UserInfo + "Y=4", UserInfo + "W=40", UserInfo + "H=40", UserInfo + "btnSetPhoto=Set photo");
                 Assert.Contains("ClosePhotoUploadModal();", browser.Html);
                 Assert.Matches("photo_imgPhoto\" src=\"Photos/cwhite_\\d+\\.jpg\"", browser.Html);
 
-                browser.Post(new Dictionary<string, string> { ["__EVENTTARGET"] = UserInfo + "btnUpdate" });
+                browser.Post("__EVENTTARGET=" + UserInfo + "btnUpdate");
                 Assert.Contains("Your information has been updated.", browser.Html);
                 var stored = (byte[])new ADPerson(App, Domain, "cwhite", IdentityType.SamAccountName).GetPropertyObj("thumbnailPhoto");
                 Assert.NotNull(stored);
                 Assert.Contains("photo_imgPhoto\" src=\"data:image/jpeg;base64," + Convert.ToBase64String(stored) + "\"", browser.Html);
 
-                browser.Post(new Dictionary<string, string> { ["__EVENTTARGET"] = UserInfo + "photo$btnRemove" });
+                browser.Post("__EVENTTARGET=" + UserInfo + "photo$btnRemove");
                 Assert.Contains("photo_imgPhoto\" src=\"Images/noPhoto.jpg\"", browser.Html);
-                browser.Post(new Dictionary<string, string> { ["__EVENTTARGET"] = UserInfo + "btnUpdate" });
+                browser.Post("__EVENTTARGET=" + UserInfo + "btnUpdate");
                 Assert.Null(new ADPerson(App, Domain, "cwhite", IdentityType.SamAccountName).GetPropertyObj("thumbnailPhoto"));
             }
             finally
@@ -385,48 +382,6 @@ namespace Zennotec.Tests
             Assert.Contains("Login.aspx", http.Url);
             http.Get("Default.aspx");
             Assert.Contains("Login.aspx?ReturnUrl=", http.Url);
-        }
-
-        // The photo upload needs a multipart post, which Http doesn't make: the same browser,
-        // posting multipart/form-data.
-        private class UploadBrowser
-        {
-            private readonly HttpClient _client;
-            public string Html { get; private set; } = "";
-            private Uri _url;
-
-            public UploadBrowser(int port)
-            {
-                _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri("http://127.0.0.1:" + port + "/") };
-            }
-
-            public void Get(string path)
-            {
-                Send(new HttpRequestMessage(HttpMethod.Get, path));
-            }
-
-            public void Post(Dictionary<string, string> fields, string fileName = null, string file = null, byte[] data = null)
-            {
-                var form = new Dictionary<string, string>();
-                foreach (Match input in Regex.Matches(Html, "<input[^>]*type=\"(hidden|text)\"[^>]*>"))
-                {
-                    var name = Regex.Match(input.Value, "name=\"([^\"]*)\"");
-                    if (name.Success) form[name.Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value);
-                }
-                foreach (var field in fields) form[field.Key] = field.Value;
-                var content = new MultipartFormDataContent();
-                foreach (var field in form) content.Add(new StringContent(field.Value), "\"" + field.Key + "\"");
-                if (data != null) content.Add(new ByteArrayContent(data), "\"" + fileName + "\"", "\"" + file + "\"");
-                var action = WebUtility.HtmlDecode(Regex.Match(Regex.Match(Html, "<form[^>]*>").Value, "action=\"([^\"]*)\"").Groups[1].Value);
-                Send(new HttpRequestMessage(HttpMethod.Post, new Uri(_url, action)) { Content = content });
-            }
-
-            private void Send(HttpRequestMessage request)
-            {
-                var response = Task.Run(() => _client.SendAsync(request)).Result;
-                _url = response.RequestMessage.RequestUri;
-                Html = Task.Run(() => response.Content.ReadAsStringAsync()).Result;
-            }
         }
     }
 }

@@ -34,6 +34,23 @@ namespace Zennotec.Tests
         // (input name = value; a button by its name, or __EVENTTARGET/__EVENTARGUMENT).
         public string Post(params string[] fields)
         {
+            return Send(new HttpRequestMessage(HttpMethod.Post, Action()) { Content = new FormUrlEncodedContent(Form(fields)) });
+        }
+
+        // The same post as multipart/form-data with a file in the given file input.
+        public string Upload(string fileInput, string fileName, byte[] data, params string[] fields)
+        {
+            var content = new MultipartFormDataContent();
+            foreach (var field in Form(fields))
+            {
+                content.Add(new StringContent(field.Value), "\"" + field.Key + "\"");
+            }
+            content.Add(new ByteArrayContent(data), "\"" + fileInput + "\"", "\"" + fileName + "\"");
+            return Send(new HttpRequestMessage(HttpMethod.Post, Action()) { Content = content });
+        }
+
+        private Dictionary<string, string> Form(string[] fields)
+        {
             var form = new Dictionary<string, string>();
             foreach (Match input in Regex.Matches(Html, "<input[^>]*>"))
             {
@@ -60,9 +77,13 @@ namespace Zennotec.Tests
                 var i = field.IndexOf('=');
                 form[field.Substring(0, i)] = field.Substring(i + 1);
             }
+            return form;
+        }
+
+        private System.Uri Action()
+        {
             var action = Attr(Regex.Match(Html, "<form[^>]*>").Value, "action") ?? Url;
-            var target = new System.Uri(new System.Uri(_client.BaseAddress, Url), WebUtility.HtmlDecode(action));
-            return Send(new HttpRequestMessage(HttpMethod.Post, target) { Content = new FormUrlEncodedContent(form) });
+            return new System.Uri(new System.Uri(_client.BaseAddress, Url), WebUtility.HtmlDecode(action));
         }
 
         // The name attribute of the first input or select whose id ends with the given id.

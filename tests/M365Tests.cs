@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.DirectoryServices.AccountManagement;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -49,6 +51,68 @@ namespace Zennotec.Tests
             var ex = await Assert.ThrowsAsync<Exception>(() =>
                 GraphHelper.UpdatePhotoAsync(Setting("tenantId"), Setting("clientId"), Setting("clientSecret"), "nobody@example.test", Photo()));
             Assert.Contains("unable to locate a user account nobody@example.test", ex.Message);
+        }
+
+        private static readonly string Root = Path.Combine(Path.GetDirectoryName(typeof(M365Tests).Assembly.Location), "../../../..");
+
+        // The apps' registry (Mono's machine store that the start's configure step writes), not the
+        // test's own: changed through Common's RegistryHelper in a csharp process.
+        private static void AppRegistry(string code)
+        {
+            var script = Path.GetTempFileName() + ".csx";
+            File.WriteAllText(script, code);
+            var start = new ProcessStartInfo("csharp", "-r:" + Path.Combine(Root, "001_ZennotecCommon/bin/Debug/net48/Zennotec.Common.dll") + " " + script) { UseShellExecute = false };
+            start.EnvironmentVariables.Remove("MONO_REGISTRY_PATH");
+            using (var process = Process.Start(start))
+            {
+                process.WaitForExit();
+            }
+        }
+
+        private static void Connect(string secret)
+        {
+            AppRegistry("new Zennotec.Common.RegistryHelper().SetM365ConnectionValues(\"" + Setting("tenantId") + "\", \"" + Setting("clientId") + "\", \"" + secret + "\");");
+        }
+
+        // Signs in to Directory Update, uploads a picture (the seeded one, with a resolution that
+        // libgdiplus can read) cropped at x, so that it differs from the stored one, and saves.
+        private static Http SavePhoto(string user, int x)
+        {
+            var picture = (byte[])new ADPerson(Utility.Application.DirectoryUpdate, "example.test", "jdoe", IdentityType.SamAccountName).GetPropertyObj("thumbnailPhoto");
+            picture[13] = 1; picture[14] = 0; picture[15] = 72; picture[16] = 0; picture[17] = 72;
+            var http = new Http(8005);
+            http.Get("Login.aspx");
+            http.Post(http.Name("txtUserName") + "=" + user, http.Name("txtPassword") + "=Passw0rd!", http.Name("btnLogIn") + "=Log In");
+            const string userInfo = "ctl00$userInfoHolder$";
+            http.Upload(userInfo + "photoUpload", "me.jpg", picture, userInfo + "X=" + x, userInfo + "Y=4", userInfo + "W=40", userInfo + "H=40", userInfo + "btnSetPhoto=Set photo");
+            http.Post("__EVENTTARGET=" + userInfo + "btnUpdate");
+            return http;
+        }
+
+        [Fact]
+        public void DirectoryUpdate_PhotoSave_PushesTheM365Copy_OrShowsTheConnectionError()
+        {
+            new RegistryHelper(Utility.Application.DirectoryUpdate, "example.test").SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
+                "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            var pushed = Path.Combine(Setting("photoFolder"), "dgreen@example.test.jpg");
+            File.Delete(pushed);
+            Connect(Setting("clientSecret"));
+            try
+            {
+                SavePhoto("dgreen", 2);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "005_ZennotecDirectoryUpdate/src/Photos/M365/dgreen.jpg")), File.ReadAllBytes(pushed));
+
+                Connect("not-the-secret");
+                Assert.Contains("The client secret is invalid.", SavePhoto("dgreen", 4).Html);
+
+                AppRegistry("Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Zennotec\\M365Connection\");");
+                Assert.Contains(new ErrorMessages().GetMissingM365ConnectionErrorMessage(), SavePhoto("dgreen", 6).Html);
+            }
+            finally
+            {
+                Connect(Setting("clientSecret"));
+                new ADPerson(Utility.Application.DirectoryUpdate, "example.test", "dgreen", IdentityType.SamAccountName).SetProperty("thumbnailPhoto", "");
+            }
         }
     }
 }
