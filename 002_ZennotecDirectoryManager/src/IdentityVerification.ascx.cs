@@ -35,7 +35,7 @@ namespace Zennotec.DirectoryManager
         private AppSettings _appSettings;
         private PasswordSettings _passwordSettings;
 
-        private const string _sqKey = "<security-question-key>";
+        private const string _sqKey = "SECURITY_QUESTION_KEY_PLACEHOLDER";
 
         protected Panel toolBarPanel;
         protected LinkButton btnNext;

@@ -443,7 +443,7 @@ namespace Zennotec.DirectoryManager
                 var accountEnabledDisabledStatus = _appSettings.AccountEnabledDisabledStatus;
                 Field accountStatusField = new Field()
                 {
-                    Id = "accountStatus",
+                    Id = "accountstatus",
                     Attribute = "accountStatus",
                     Label = accountEnabledDisabledStatus.Attribute("label").Value
                 };
@@ -452,7 +452,7 @@ namespace Zennotec.DirectoryManager
                 var accountExpires = _appSettings.AccountExpires;
                 Field accountExpiresField = new Field()
                 {
-                    Id = "accountExpires",
+                    Id = "accountexpires",
                     Attribute = "accountExpires",
                     Label = accountExpires.Attribute("label").Value
                 };
@@ -464,8 +464,9 @@ namespace Zennotec.DirectoryManager
 
         private void InitializeReviewPanel()
         {
-            accountInfoView.ItemTemplate = new ItemTemplate((List<Field>)this.Session["accountFields"]);
-            generalInfoView.ItemTemplate = new ItemTemplate((List<Field>)this.Session["generalFields"]);
+            // After creation the lists are gone from Session; the Edit and Add postbacks still rebuild the views.
+            accountInfoView.ItemTemplate = new ItemTemplate((List<Field>)this.Session["accountFields"] ?? new List<Field>());
+            generalInfoView.ItemTemplate = new ItemTemplate((List<Field>)this.Session["generalFields"] ?? new List<Field>());
         }
 
         /// <summary>
@@ -1288,7 +1289,8 @@ namespace Zennotec.DirectoryManager
         private void SetUserAccount()
         {
             ADUser user = new ADUser(_application, (string)this.Session["domainName"], (string)this.ViewState["distinguishedName"], IdentityType.DistinguishedName);
-            user.SetPassword(passwordField.Value, passwordField.PasswordChangeRequired);
+            // The password box is no longer posted once its step is left; the review kept its value.
+            user.SetPassword(((List<Field>)this.Session["accountFields"]).Find(x => x.Id == "password").Value.ToString(), passwordField.PasswordChangeRequired);
             // The account flags are reset to a normal account before the enabled flag is applied,
             // so the template's accountEnabled decides the final state.
             user.SetProperty("userAccountControl", AdsUserFlags.NormalAccount);

@@ -32,6 +32,7 @@ namespace Zennotec.DirectoryManager
 				_subsetSettings = new SubsetSettings(Server.MapPath("~/Settings/SubsetSettings.xml"));
 				_addrSettings = new AddressSettings(Server.MapPath("~/Settings/AddressSettings.xml"));
 				_advancedModeSettings = new AdvancedModeSettings(Server.MapPath("~/AdvancedMode/Settings/AdvancedModeSettings.xml"));
+				_requiredErrorMessage = _appSettings.RequiredFieldErrorMessage;
 				List<Field> fieldList;
 
 				if (!Page.IsPostBack)
@@ -118,7 +119,6 @@ namespace Zennotec.DirectoryManager
 			btnPrint.InnerHtml += detailPageElem.Attribute("printButtonText").Value;
 			btnClose.Text += detailPageElem.Attribute("closeButtonText").Value;
 			validationSummary.HeaderText = Utility.GetErrorIcon() + _appSettings.DefaultPage.Attribute("validationHeaderText").Value;
-			_requiredErrorMessage = _appSettings.RequiredFieldErrorMessage;
 			lblConfirmationMessage.Text = detailPageElem.Attribute("confirmationMessage").Value;
 
 			// get log file folder

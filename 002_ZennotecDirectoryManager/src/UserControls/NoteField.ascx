@@ -1,0 +1,2 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../NoteField.aspx.cs" Inherits="Zennotec.DirectoryManager.NoteField" %>
+<asp:Panel ID="noteBox" runat="server" CssClass="note" Visible="false"><asp:Label ID="lblNote" runat="server" /></asp:Panel>
