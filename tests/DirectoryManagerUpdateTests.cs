@@ -143,33 +143,6 @@ namespace Zennotec.Tests
                 .Select(File.ReadAllText).FirstOrDefault(mail => Regex.IsMatch(mail, "^To: .*" + Regex.Escape(address), RegexOptions.Multiline));
         }
 
-        // Posts the page back as a multipart form with a file (Http posts url-encoded forms).
-        private static void Upload(Http http, string fileField, byte[] file, params string[] fields)
-        {
-            var form = new MultipartFormDataContent();
-            var values = new Dictionary<string, string>();
-            foreach (Match input in Regex.Matches(http.Html, "<input[^>]*>"))
-            {
-                var name = Regex.Match(input.Value, " name=\"([^\"]*)\"");
-                var type = Regex.Match(input.Value, " type=\"([^\"]*)\"").Groups[1].Value;
-                if (name.Success && (type == "hidden" || type == "text" || type == "radio" && input.Value.Contains("checked")))
-                {
-                    values[name.Groups[1].Value] = HttpUtility.HtmlDecode(Regex.Match(input.Value, " value=\"([^\"]*)\"").Groups[1].Value);
-                }
-            }
-            foreach (var field in fields)
-            {
-                values[field.Substring(0, field.IndexOf('='))] = field.Substring(field.IndexOf('=') + 1);
-            }
-            foreach (var value in values)
-            {
-                form.Add(new StringContent(value.Value), value.Key);
-            }
-            form.Add(new ByteArrayContent(file), fileField, "photo.png");
-            var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri("http://127.0.0.1:" + Port + "/"), http.Url)) { Content = form };
-            typeof(Http).GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(http, new object[] { request });
-        }
-
         // A 200 x 160 PNG picture.
         private static byte[] Picture()
         {
@@ -344,17 +317,20 @@ namespace Zennotec.Tests
         }
 
         [Fact]
-        public void Photo_UploadCropSave_ThenRemove()
+        public void Photo_UploadCropSave_PushesToM365_ThenRemove()
         {
-            var lastName = NewLastName();
-            var dn = CreateUser("Pia", lastName);
+            // A seeded user, as Microsoft 365 (the stand-in) knows only those; the test ends
+            // with the photo removed, as the seed has it.
+            var dn = "CN=Frank Black,OU=Staff,DC=example,DC=test";
+            var pushed = "/var/lib/zennotec/m365/fblack@example.test.jpg";
+            File.Delete(pushed);
             try
             {
-                var http = OpenUpdateWindow("Pia " + lastName);
+                var http = OpenUpdateWindow("Frank Black");
                 Assert.Contains("src=\"Images/noPhoto.jpg\"", http.Html);
-                Upload(http, Info + "photoUpload", Picture(), Info + "btnSetPhoto=Set photo", Info + "X=20", Info + "Y=10", Info + "W=100", Info + "H=100");
+                http.Upload(Info + "photoUpload", "photo.png", Picture(), Info + "btnSetPhoto=Set photo", Info + "X=20", Info + "Y=10", Info + "W=100", Info + "H=100");
                 Assert.Contains("ClosePhotoUploadModal();", http.Html);
-                Assert.Matches("imgPhoto\" src=\"Photos/" + ("p" + lastName).ToLower() + "_\\d+\\.jpg\"", http.Html);
+                Assert.Matches("imgPhoto\" src=\"Photos/fblack_\\d+\\.jpg\"", http.Html);
                 Event(http, Info + "btnSave");
                 Assert.Contains("Your changes have been saved.", http.Html);
                 var photo = (byte[])Person(dn).GetPropertyObj("thumbnailPhoto");
@@ -363,6 +339,8 @@ namespace Zennotec.Tests
                     Assert.Equal((100, 100), (picture.Width, picture.Height));  // the crop box
                 }
                 Assert.Contains("imgPhoto\" src=\"data:image/", http.Html);
+                // the Microsoft 365 copy, at the size the settings give it
+                Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_ZennotecDirectoryManager/src/Photos/M365/fblack.jpg")), File.ReadAllBytes(pushed));
 
                 Event(http, Info + "photo$btnRemove");
                 Assert.Contains("src=\"Images/noPhoto.jpg\"", http.Html);
@@ -371,7 +349,7 @@ namespace Zennotec.Tests
             }
             finally
             {
-                Delete(dn);
+                Person(dn).SetProperty("thumbnailPhoto", "");
             }
         }
 
