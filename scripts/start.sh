@@ -35,6 +35,7 @@ start() {
     local conf="$RUN/apache.conf"
     cat > "$conf" <<CONF
 ServerRoot /etc/apache2
+ServerName 127.0.0.1
 PidFile $RUN/apache.pid
 ErrorLog $RUN/logs/apache-error.log
 User www-data

@@ -21,10 +21,7 @@ namespace Zennotec.Tests
 
         private static Http LogIn(string user, string password = "Passw0rd!")
         {
-            var http = new Http(8002);
-            http.Get("Default.aspx");
-            http.Post("txtUserName=" + user, "txtPassword=" + password, "btnLogIn=Log In");
-            return http;
+            return Http.LogIn(8002, user, password);
         }
 
         private static string Event(Http http, string target, string argument = "", params string[] fields)
@@ -242,8 +239,7 @@ namespace Zennotec.Tests
         {
             var http = LogIn("admin1");
             Assert.Contains(">+1 555 0202<", http.Html);
-            new RegistryHelper(Utility.Application.DirectoryManager, "example.test").SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!",
-                false, "", "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            Http.Configure(Utility.Application.DirectoryManager);
             var admin = new ADPerson(Utility.Application.DirectoryManager, "example.test", "CN=Ada Admin,OU=Staff,DC=example,DC=test", IdentityType.DistinguishedName);
             try
             {

@@ -36,18 +36,14 @@ namespace Zennotec.Tests
 
         static DirectoryManagerUpdateTests()
         {
-            new RegistryHelper(App, Domain).SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
-                "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            Http.Configure(App);
         }
 
         // ---- helpers ----
 
         private static Http LogIn()
         {
-            var http = new Http(Port);
-            http.Get("Default.aspx");
-            http.Post("txtUserName=admin1", "txtPassword=Passw0rd!", "btnLogIn=Log In");
-            return http;
+            return Http.LogIn(Port, "admin1");
         }
 
         private static string Event(Http http, string target, params string[] fields)

@@ -29,8 +29,7 @@ namespace Zennotec.Tests
 
         static DirectoryPasswordTests()
         {
-            new RegistryHelper(App, Domain).SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
-                "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            Http.Configure(App);
         }
 
         private static ADUser User(string sam) => new ADUser(App, Domain, sam, IdentityType.SamAccountName);

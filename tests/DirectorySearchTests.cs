@@ -11,10 +11,7 @@ namespace Zennotec.Tests
 
         private static Http LogIn(string password = "Passw0rd!")
         {
-            var http = new Http(8004);
-            http.Get("Default.aspx");
-            http.Post("txtUserName=jdoe", "txtPassword=" + password, "btnLogIn=Log In");
-            return http;
+            return Http.LogIn(8004, "jdoe", password);
         }
 
         private static string Event(Http http, string target, string argument = "", params string[] fields)

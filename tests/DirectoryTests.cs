@@ -18,8 +18,7 @@ namespace Zennotec.Tests
 
         static DirectoryTests()
         {
-            new RegistryHelper(App, Domain).SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
-                "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            Http.Configure(App);
         }
 
         private static Field NewField(string id, string attribute, string type = "Text")

@@ -33,17 +33,12 @@ namespace Zennotec.Tests
 
         static DirectoryUpdateTests()
         {
-            // The test registry gets the key the app has, for the checks through Common's classes.
-            new RegistryHelper(App, Domain).SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
-                "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            Http.Configure(App);
         }
 
         private static Http SignIn(string user, string password = Password)
         {
-            var http = new Http(Port);
-            http.Get("Login.aspx");
-            http.Post(http.Name("txtUserName") + "=" + user, http.Name("txtPassword") + "=" + password, http.Name("btnLogIn") + "=Log In");
-            return http;
+            return Http.LogIn(Port, user, password);
         }
 
         private static string Value(Http http, string id)

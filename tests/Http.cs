@@ -25,6 +25,23 @@ namespace Zennotec.Tests
             { BaseAddress = new System.Uri("http://127.0.0.1:" + port + "/") };
         }
 
+        // Signs in on the app's login page, reached as a browser reaches it: through Default.aspx.
+        public static Http LogIn(int port, string user, string password = "Passw0rd!")
+        {
+            var http = new Http(port);
+            http.Get("Default.aspx");
+            http.Post(http.Name("txtUserName") + "=" + user, http.Name("txtPassword") + "=" + password, http.Name("btnLogIn") + "=Log In");
+            return http;
+        }
+
+        // The test process's own registry (MONO_REGISTRY_PATH) gets the key that the start's
+        // configure step writes for the app, for the checks through Common's classes.
+        public static void Configure(Zennotec.Common.Utility.Application application)
+        {
+            new Zennotec.Common.RegistryHelper(application, "example.test").SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
+                "LDAP://dc1.example.test/DC=example,DC=test", System.DateTime.Today.ToString("yyyy-MM-dd"), "");
+        }
+
         public string Get(string path)
         {
             return Send(new HttpRequestMessage(HttpMethod.Get, path));

@@ -80,9 +80,7 @@ namespace Zennotec.Tests
         {
             var picture = (byte[])new ADPerson(Utility.Application.DirectoryUpdate, "example.test", "jdoe", IdentityType.SamAccountName).GetPropertyObj("thumbnailPhoto");
             picture[13] = 1; picture[14] = 0; picture[15] = 72; picture[16] = 0; picture[17] = 72;
-            var http = new Http(8005);
-            http.Get("Login.aspx");
-            http.Post(http.Name("txtUserName") + "=" + user, http.Name("txtPassword") + "=Passw0rd!", http.Name("btnLogIn") + "=Log In");
+            var http = Http.LogIn(8005, user);
             const string userInfo = "ctl00$userInfoHolder$";
             http.Upload(userInfo + "photoUpload", "me.jpg", picture, userInfo + "X=" + x, userInfo + "Y=4", userInfo + "W=40", userInfo + "H=40", userInfo + "btnSetPhoto=Set photo");
             http.Post("__EVENTTARGET=" + userInfo + "btnUpdate");
@@ -92,8 +90,7 @@ namespace Zennotec.Tests
         [Fact]
         public void DirectoryUpdate_PhotoSave_PushesTheM365Copy_OrShowsTheConnectionError()
         {
-            new RegistryHelper(Utility.Application.DirectoryUpdate, "example.test").SetRegistryValues("dc1", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "",
-                "LDAP://dc1.example.test/DC=example,DC=test", DateTime.Today.ToString("yyyy-MM-dd"), "");
+            Http.Configure(Utility.Application.DirectoryUpdate);
             var pushed = Path.Combine(Setting("photoFolder"), "dgreen@example.test.jpg");
             File.Delete(pushed);
             Connect(Setting("clientSecret"));
