@@ -26,7 +26,7 @@ namespace Zennotec.Tests
 
         private static string Event(Http http, string target, string argument = "", params string[] fields)
         {
-            return http.Post(new[] { "__EVENTTARGET=" + target, "__EVENTARGUMENT=" + argument }.Concat(fields).ToArray());
+            return http.Event(target, argument, fields);
         }
 
         private static string Search(Http http, string field, string text)

@@ -48,7 +48,7 @@ namespace Zennotec.Tests
 
         private static string Event(Http http, string target, params string[] fields)
         {
-            return http.Post(new[] { "__EVENTTARGET=" + target, "__EVENTARGUMENT=" }.Concat(fields).ToArray());
+            return http.Event(target, "", fields);
         }
 
         private static string Window(Http http, string function)

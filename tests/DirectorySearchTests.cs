@@ -16,11 +16,7 @@ namespace Zennotec.Tests
 
         private static string Event(Http http, string target, string argument = "", params string[] fields)
         {
-            var all = new string[fields.Length + 2];
-            all[0] = "__EVENTTARGET=" + target;
-            all[1] = "__EVENTARGUMENT=" + argument;
-            fields.CopyTo(all, 2);
-            return http.Post(all);
+            return http.Event(target, argument, fields);
         }
 
         // Picks a search field, then searches for the typed text.

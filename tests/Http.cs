@@ -54,6 +54,12 @@ namespace Zennotec.Tests
             return Send(new HttpRequestMessage(HttpMethod.Post, Action()) { Content = new FormUrlEncodedContent(Form(fields)) });
         }
 
+        // Posts the page back as a control's postback event (__doPostBack(target, argument)).
+        public string Event(string target, string argument, params string[] fields)
+        {
+            return Post(new[] { "__EVENTTARGET=" + target, "__EVENTARGUMENT=" + argument }.Concat(fields).ToArray());
+        }
+
         // The same post as multipart/form-data with a file in the given file input.
         public string Upload(string fileInput, string fileName, byte[] data, params string[] fields)
         {
