@@ -15,7 +15,9 @@ namespace Zennotec.Common
 
         public ErrorMessages(Utility.Application application)
         {
-            _product = application.ToString();
+            // "DirectoryManager" reads "Directory Manager"; the key name DirSearch is Directory Search.
+            _product = application == Utility.Application.DirSearch ? "Directory Search"
+                : System.Text.RegularExpressions.Regex.Replace(application.ToString(), "(?<=[a-z])(?=[A-Z])", " ");
         }
 
         public string GetErrorMessage(Exception ex, string message)
