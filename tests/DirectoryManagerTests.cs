@@ -29,17 +29,7 @@ namespace Zennotec.Tests
             return http.Event(target, argument, fields);
         }
 
-        private static string Search(Http http, string field, string text)
-        {
-            Event(http, Box + "ddlSearchField", "", Box + "ddlSearchField=" + field);
-            return Event(http, Box + "btnSearch", "", Box + "txtSearchValue=" + text);
-        }
 
-        private static string Pick(Http http, string field, string value)
-        {
-            Event(http, Box + "ddlSearchField", "", Box + "ddlSearchField=" + field);
-            return Event(http, Box + "ddlSearchValue", "", Box + "ddlSearchValue=" + value);
-        }
 
         // The people of the grid's current page, in order: the hidden userId cell of each row.
         private static List<string> Rows(string html)
@@ -125,12 +115,12 @@ namespace Zennotec.Tests
         {
             var http = LogIn("admin1");
             Assert.Equal(new[] { "Alice Smith", "Bob Jones", "Carol White", "Dora Disabled", "John Doe" },
-                Rows(Search(http, "department|COMBO_BOX", "Sales")));
-            Assert.Equal(new[] { "Emma Brown" }, Rows(Search(http, "all|all", "Brown")));
-            Assert.Equal(new[] { "Ada Admin", "David Green", "Emma Brown", "Frank Black" }, Rows(Pick(http, "searchByOu|Lookup", "OU=Staff")));
-            Assert.Equal(new[] { "Dora Disabled" }, Rows(Pick(http, "accountstatus|Lookup", "disabled")));
+                Rows(http.Search("department|COMBO_BOX", "Sales")));
+            Assert.Equal(new[] { "Emma Brown" }, Rows(http.Search("all|all", "Brown")));
+            Assert.Equal(new[] { "Ada Admin", "David Green", "Emma Brown", "Frank Black" }, Rows(http.Pick("searchByOu|Lookup", "OU=Staff")));
+            Assert.Equal(new[] { "Dora Disabled" }, Rows(http.Pick("accountstatus|Lookup", "disabled")));
             Assert.DoesNotContain("Dora Disabled", Rows(Event(http, Box + "ddlSearchValue", "", Box + "ddlSearchValue=enabled")));
-            Assert.Equal(new[] { "Carl Contact" }, Rows(Pick(http, "objecttype|Lookup", "contact")));
+            Assert.Equal(new[] { "Carl Contact" }, Rows(http.Pick("objecttype|Lookup", "contact")));
             Assert.Null(Error(http.Html));
         }
 
@@ -150,7 +140,7 @@ namespace Zennotec.Tests
         {
             var http = LogIn("admin1");
             var all = Rows(http.Html);
-            Assert.Equal(new[] { "Emma Brown" }, Rows(Search(http, "sn|TEXT_BOX", "Brown")));
+            Assert.Equal(new[] { "Emma Brown" }, Rows(http.Search("sn|TEXT_BOX", "Brown")));
             http.Post(Box + "btnClear=Clear");
             Assert.Equal(all, Rows(http.Html));
             Assert.DoesNotContain("value=\"Brown\"", http.Html);
@@ -173,7 +163,7 @@ namespace Zennotec.Tests
         public void ExpandRow_ShowsThePersonsDetailsWithThePhoto()
         {
             var http = LogIn("admin1");
-            Search(http, "sn|TEXT_BOX", "Doe");  // the first row opens by itself
+            http.Search("sn|TEXT_BOX", "Doe");  // the first row opens by itself
             Event(http, Grid, "RowClick:0");    // closes
             Assert.DoesNotContain("imgPhoto", http.Html);
             Event(http, Grid, "RowClick:0");

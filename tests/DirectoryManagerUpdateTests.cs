@@ -24,7 +24,6 @@ namespace Zennotec.Tests
         private const string Domain = "example.test";
         private const Utility.Application App = Utility.Application.DirectoryManager;
         private const string Ajax = "ctl00$AjaxManager";
-        private const string Box = "ctl00$contentPlaceHolder$searchBox$";
         private const string Info = "ctl00$userInfoHolder$";
         private const string Password = "ctl00$passwordMgmtHolder$passwordMgmt$";
         private const string Verification = "ctl00$identityVerificationHolder$IdentityVerification$";
@@ -61,8 +60,7 @@ namespace Zennotec.Tests
         private static Http OpenUpdateWindow(string displayName)
         {
             var http = LogIn();
-            Event(http, Box + "ddlSearchField", Box + "ddlSearchField=displayname|TEXT_BOX");
-            Event(http, Box + "btnSearch", Box + "txtSearchValue=" + displayName);
+            http.Search("displayname|TEXT_BOX", displayName);
             Event(http, "ctl00$contentPlaceHolder$userGrid", "__EVENTARGUMENT=RowClick:0");
             http.Post("__EVENTTARGET=" + Ajax, "__EVENTARGUMENT=edit");
             http.Get("SingleUpdate.aspx?" + Window(http, "OpenUpdateWindow"));

@@ -19,19 +19,7 @@ namespace Zennotec.Tests
             return http.Event(target, argument, fields);
         }
 
-        // Picks a search field, then searches for the typed text.
-        private static string Search(Http http, string field, string text)
-        {
-            Event(http, Box + "ddlSearchField", "", Box + "ddlSearchField=" + field);
-            return Event(http, Box + "btnSearch", "", Box + "txtSearchValue=" + text);
-        }
 
-        // Picks a search field with a value list, then a value of it.
-        private static string Pick(Http http, string field, string value)
-        {
-            Event(http, Box + "ddlSearchField", "", Box + "ddlSearchField=" + field);
-            return Event(http, Box + "ddlSearchValue", "", Box + "ddlSearchValue=" + value);
-        }
 
         private static string Profile(Http http, string dn)
         {
@@ -99,11 +87,11 @@ namespace Zennotec.Tests
         public void Search_OneField_AllFields_ThenClear()
         {
             var http = LogIn();
-            var html = Search(http, "sn|TEXT_BOX", "Doe");
+            var html = http.Search("sn|TEXT_BOX", "Doe");
             Listed(html, "John Doe");
             NotListed(html, "Alice Smith");
 
-            html = Search(http, "all|all", "partner");
+            html = http.Search("all|all", "partner");
             Listed(html, "Carl Contact");
             NotListed(html, "John Doe");
 
@@ -114,25 +102,25 @@ namespace Zennotec.Tests
         public void Pick_ConfiguredValue_ObjectType_AccountStatus_Ou()
         {
             var http = LogIn();
-            var html = Pick(http, "department|COMBO_BOX", "IT");
+            var html = http.Pick("department|COMBO_BOX", "IT");
             Listed(html, "Emma Brown", "David Green");
             NotListed(html, "John Doe", "Frank Black");
 
-            html = Pick(http, "objecttype|COMBO_BOX", "contact");
+            html = http.Pick("objecttype|COMBO_BOX", "contact");
             Listed(html, "Carl Contact");
             NotListed(html, "John Doe");
-            html = Pick(http, "objecttype|COMBO_BOX", "user");
+            html = http.Pick("objecttype|COMBO_BOX", "user");
             Listed(html, "John Doe");
             NotListed(html, "Carl Contact");
 
-            html = Pick(http, "accountstatus|COMBO_BOX", "disabled");
+            html = http.Pick("accountstatus|COMBO_BOX", "disabled");
             Listed(html, "Dora Disabled");
             NotListed(html, "John Doe");
-            html = Pick(http, "accountstatus|COMBO_BOX", "enabled");
+            html = http.Pick("accountstatus|COMBO_BOX", "enabled");
             Listed(html, "John Doe");
             NotListed(html, "Dora Disabled");
 
-            html = Pick(http, "searchByOu|COMBO_BOX", "OU=Staff");
+            html = http.Pick("searchByOu|COMBO_BOX", "OU=Staff");
             Listed(html, "Emma Brown", "Frank Black");
             NotListed(html, "John Doe");
         }

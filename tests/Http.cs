@@ -60,6 +60,22 @@ namespace Zennotec.Tests
             return Post(new[] { "__EVENTTARGET=" + target, "__EVENTARGUMENT=" + argument }.Concat(fields).ToArray());
         }
 
+        // The search box of 002 and 004 (the same IDs in both): picks a search field, then searches
+        // for the typed text, or picks a value of its value list.
+        private const string SearchBox = "ctl00$contentPlaceHolder$searchBox$";
+
+        public string Search(string field, string text)
+        {
+            Event(SearchBox + "ddlSearchField", "", SearchBox + "ddlSearchField=" + field);
+            return Event(SearchBox + "btnSearch", "", SearchBox + "txtSearchValue=" + text);
+        }
+
+        public string Pick(string field, string value)
+        {
+            Event(SearchBox + "ddlSearchField", "", SearchBox + "ddlSearchField=" + field);
+            return Event(SearchBox + "ddlSearchValue", "", SearchBox + "ddlSearchValue=" + value);
+        }
+
         // The same post as multipart/form-data with a file in the given file input.
         public string Upload(string fileInput, string fileName, byte[] data, params string[] fields)
         {
