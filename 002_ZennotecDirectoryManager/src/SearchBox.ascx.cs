@@ -179,7 +179,7 @@ namespace Zennotec.DirectoryManager
                         if (search_value == "disabled")
                             searchValue.Append("(userAccountControl:1.2.840.113556.1.4.803:=2)");
                         else
-                            searchValue.Append("(!(userAccountControl:1.2.840.113556.1.4.803:=2))");
+                            searchValue.Append("(!userAccountControl:1.2.840.113556.1.4.803:=2)");
                     }
                     else if (attribute == "objecttype")
                     {

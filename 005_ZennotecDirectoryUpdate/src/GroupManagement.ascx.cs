@@ -365,19 +365,19 @@ namespace Zennotec.DirectoryUpdate
             if (!showDisabledUsers)
             {
                 // Excludes disabled accounts whenever showDisabledUsers is false.
-                lookupFilter.Append("(!(userAccountControl:1.2.840.113556.1.4.803:=2))");
+                lookupFilter.Append("(!userAccountControl:1.2.840.113556.1.4.803:=2)");
             }
 
             if (showOnlyExchangeEnabledUsers)
             {
-                lookupFilter.Append("(mailNickName=*)(!(msExchHideFromAddressLists=TRUE))");
+                lookupFilter.Append("(mailNickName=*)(!msExchHideFromAddressLists=TRUE)");
             }
 
             // The exclusion clause is added only when both the attribute and the value are
             // non-empty.
             if (accountFilterAttribute.Length > 0 && accountFilterValue.Length > 0)
             {
-                lookupFilter.Append("(!(" + accountFilterAttribute + "=" + accountFilterValue + "))");
+                lookupFilter.Append("(!" + accountFilterAttribute + "=" + accountFilterValue + ")");
             }
 
             if (customLdapFilterValue.Length > 0)
