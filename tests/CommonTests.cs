@@ -53,6 +53,35 @@ namespace Zennotec.Tests
         }
 
         [Fact]
+        public void RegistryValues_ReadByThreadsAtOnce_NeverComeBackEmpty()
+        {
+            Install(Utility.Application.DirectoryManager, "threads.test", Today);
+            var empty = 0;
+            var readers = Enumerable.Range(0, 4).Select(_ => new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 250; i++)
+                {
+                    try
+                    {
+                        if (new RegistryHelper(Utility.Application.DirectoryManager, "threads.test", false).DomainController.Length > 0
+                            && new RegistryHelper(Utility.Application.DirectoryManager, "threads.test").LdapPath.Length > 0)
+                        {
+                            continue;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // an empty secret doesn't decrypt
+                    }
+                    System.Threading.Interlocked.Increment(ref empty);
+                }
+            })).ToList();
+            readers.ForEach(t => t.Start());
+            readers.ForEach(t => t.Join());
+            Assert.Equal(0, empty);
+        }
+
+        [Fact]
         public void AppSettings_AuthorizesByVisibleTabGroups()
         {
             var path = Path.GetTempFileName();

@@ -180,8 +180,9 @@ namespace Zennotec.Tests
             Event(http, "ctl00$contentPlaceHolder$gridToolbar", "3:1");
             Assert.Equal("attachment; filename=\"DirectoryManager.csv\"", http.Response.Content.Headers.ContentDisposition.ToString());
             Assert.Contains("Name,First name,Last name,Title,Department,E-mail,Phone,Manager,Object type,Account status", http.Html);
-            Assert.Contains("Alice Smith,Alice,Smith,Account Executive,Sales,asmith@example.test,+1 555 0101,John Doe,user,enabled", http.Html);
+            Assert.Contains("Alice Smith,Alice,Smith,Account Executive,Sales,asmith@example.test,+44 20 7946 0101,John Doe,user,enabled", http.Html);
             Assert.Contains("John Doe,", http.Html);  // every page
+            Assert.DoesNotContain("<html", http.Html);  // the file alone
 
             http = LogIn("admin1");
             Event(http, "ctl00$contentPlaceHolder$gridToolbar", "3:0");
@@ -214,10 +215,21 @@ namespace Zennotec.Tests
         }
 
         [Fact]
+        public void UpdateWindow_AfterARowClickAnotherRowsExpand_OpensForTheExpandedOne()
+        {
+            var http = LogIn("admin1");
+            Event(http, Grid, "RowClick:1");
+            Event(http, Grid, "ExpandCollapse:4");
+            Assert.Single(Regex.Matches(http.Html, "rgSelectedRow"));
+            var query = WindowQuery(Event(http, Ajax, "edit"), "OpenUpdateWindow");
+            Assert.Equal("CN=Carol White,OU=People,DC=example,DC=test", query["userId"]);
+        }
+
+        [Fact]
         public void CreationWindow_OpensFromTheTemplateDialog()
         {
             var http = LogIn("admin1");
-            Assert.Contains("<option value=\"0\">Sales user</option>", http.Html);
+            Assert.Contains("<option value=\"0\" selected=\"selected\">Sales user</option>", http.Html);
             var query = WindowQuery(Event(http, Ajax, "add", "ctl00$contentPlaceHolder$cbTemplates=0"), "OpenUserCreationWindow");
             Assert.Equal("SalesUser.xml", query["template"]);
             Assert.Equal("Ada Admin", query["loggedInUserName"]);

@@ -120,6 +120,40 @@ namespace Zennotec.Tests
         }
 
         [Fact]
+        public void SetPassword_EnforcingHistoryTwentyTimes_ProcessSurvivesEachBinds()
+        {
+            // other threads allocate meanwhile, as a web server's do, so that collections run while
+            // a reset closes its connection
+            var user = new ADUser(App, Domain, "dgreen", IdentityType.SamAccountName);
+            var helper = new ADHelper(App, Domain);
+            var done = false;
+            var load = Enumerable.Range(0, 4).Select(_ => new System.Threading.Thread(() =>
+            {
+                var kept = new List<byte[]>();
+                while (!System.Threading.Volatile.Read(ref done))
+                {
+                    kept.Add(new byte[100000]);
+                    if (kept.Count > 100) kept.Clear();
+                }
+            })).ToList();
+            load.ForEach(t => t.Start());
+            try
+            {
+                for (int i = 0; i < 30; i++)
+                {
+                    user.SetPassword("Hist0ry-Passw0rd-" + i, true, false);
+                    Assert.True(helper.IsAuthenticated("EXAMPLE\\dgreen", "Hist0ry-Passw0rd-" + i, out _));
+                }
+            }
+            finally
+            {
+                done = true;
+                load.ForEach(t => t.Join());
+            }
+            user.SetPassword("Passw0rd!", false);
+        }
+
+        [Fact]
         public void Person_PropertiesRoundTrip_WithPhotoAndManager()
         {
             var photo = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "scripts", "seed.ldif")).Take(64).ToArray();

@@ -334,6 +334,37 @@ namespace Zennotec.Tests
         }
 
         [Fact]
+        public void SecurityQuestions_ListsLeftAsShown_EnrollRefused_ChangeKeepsTheQuestions()
+        {
+            const string key = "SECURITY_QUESTION_KEY_PLACEHOLDER";
+            var save = Enumerable.Range(1, 3).Select(i => Verification + "securityQuestion" + i + "$txtAnswer=answer" + i)
+                .Concat(new[] { "__EVENTTARGET=" + Verification + "btnUpdateSecurityQuestions" }).ToArray();
+            try
+            {
+                var http = SignIn("bjones");
+                http.Post("__EVENTTARGET=" + Verification + "linkSetUpSecurityQuestions");
+                http.Post(Verification + "txtPassword=" + Password, "__EVENTTARGET=" + Verification + "btnContinue");
+                http.Post(save);
+                Assert.Contains("Question is required.", http.Html);
+                Assert.Equal("", Person("bjones", "msDS-cloudExtensionAttribute14"));
+
+                var questions = new[] { "In what city were you born?", "What is your favorite book?", "What was your childhood nickname?" };
+                SetPerson("bjones", "msDS-cloudExtensionAttribute14", Utility.GetEncryptedString(string.Join(";", questions.Select(q => q + "=x")), key));
+                http = SignIn("bjones");
+                http.Post("__EVENTTARGET=" + Verification + "linkEditSecurityQuestions");
+                http.Post(Verification + "txtPassword=" + Password, "__EVENTTARGET=" + Verification + "btnContinue");
+                http.Post(save);
+                Assert.Contains("lblSecurityQuestionEnabledStatus\">(set up)", http.Html);
+                var expected = string.Join(";", questions.Select((q, n) => q + "=" + Utility.GetHashedValue("ANSWER" + (n + 1), key, true)));
+                Assert.Equal(expected, Utility.GetDecryptedString(Person("bjones", "msDS-cloudExtensionAttribute14"), key));
+            }
+            finally
+            {
+                SetPerson("bjones", "msDS-cloudExtensionAttribute14", "");
+            }
+        }
+
+        [Fact]
         public void GroupMembers_AddAndRemove_WritesDirectoryLogAndMail()
         {
             const string group = "CN=Sales Team,OU=Groups,DC=example,DC=test";

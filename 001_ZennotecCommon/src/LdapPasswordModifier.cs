@@ -39,10 +39,7 @@ namespace Zennotec.Common
 
         public void Dispose()
         {
-            if (_connection.Connected)
-            {
-                _connection.Disconnect();
-            }
+            System.DirectoryServices.Ldap.Close(_connection);
         }
     }
 }

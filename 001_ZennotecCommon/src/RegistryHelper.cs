@@ -11,6 +11,9 @@ namespace Zennotec.Common
     {
         #region Private Data Members
 
+        // Mono's registry shares one handler between the open keys of a name, and Close drops it for
+        // all of them: keys are opened, read and closed under this lock.
+        private static readonly object RegistryLock = new object();
         private readonly Utility.Application _application;   // application on the registry key
         private readonly string _domainName;                 // domain name on the registry key
         /// <summary>
@@ -94,20 +97,22 @@ namespace Zennotec.Common
 
         private void GetRegistryValues()
         {
-            // retrieve all registry settings for the domain
-            _domainController = _adUser = _adPwd = _secureLdapPort = _ldapPath = "";
-            _useSecureLdap = false;
-            var regKey = GetRegistryKey();
-            if (regKey != null) {
-                _domainController = GetRegistryValue(regKey, "DomainController");
-                _adUser           = GetRegistryValue(regKey, "ADUser");
-                _adPwd            = GetDecryptedValue(GetRegistryValue(regKey, "ADPwd"));
-                // Any non-empty value counts as set. SetRegistryValues writes true (stored as
-                // "True") or "".
-                _useSecureLdap    = GetRegistryValue(regKey, "UseSecureLDAP").Length > 0;
-                _secureLdapPort   = GetRegistryValue(regKey, "SecureLDAPPort");
-                _ldapPath         = GetRegistryValue(regKey, "LDAPPath");
-                regKey.Close();
+            lock (RegistryLock) {
+                // retrieve all registry settings for the domain
+                _domainController = _adUser = _adPwd = _secureLdapPort = _ldapPath = "";
+                _useSecureLdap = false;
+                var regKey = GetRegistryKey();
+                if (regKey != null) {
+                    _domainController = GetRegistryValue(regKey, "DomainController");
+                    _adUser           = GetRegistryValue(regKey, "ADUser");
+                    _adPwd            = GetDecryptedValue(GetRegistryValue(regKey, "ADPwd"));
+                    // Any non-empty value counts as set. SetRegistryValues writes true (stored as
+                    // "True") or "".
+                    _useSecureLdap    = GetRegistryValue(regKey, "UseSecureLDAP").Length > 0;
+                    _secureLdapPort   = GetRegistryValue(regKey, "SecureLDAPPort");
+                    _ldapPath         = GetRegistryValue(regKey, "LDAPPath");
+                    regKey.Close();
+                }
             }
         }
 
@@ -117,62 +122,70 @@ namespace Zennotec.Common
 
         public string[] GetNetBiosList()
         {
-            var regKey = GetRegistryKey();
-            var keyNames = regKey.GetSubKeyNames();
-            var netBiosNames = new string[keyNames.Length];
-            for (int i = 0; i < keyNames.Length; i++) {
-                netBiosNames[i] = regKey.OpenSubKey(keyNames[i]).GetValue("NetBIOSName").ToString();
+            lock (RegistryLock) {
+                var regKey = GetRegistryKey();
+                var keyNames = regKey.GetSubKeyNames();
+                var netBiosNames = new string[keyNames.Length];
+                for (int i = 0; i < keyNames.Length; i++) {
+                    netBiosNames[i] = regKey.OpenSubKey(keyNames[i]).GetValue("NetBIOSName").ToString();
+                }
+                regKey.Close();
+                return netBiosNames;
             }
-            regKey.Close();
-            return netBiosNames;
         }
 
         // make collection of netbios/domain pairs
         public NameValueCollection GetDomainCollection()
         {
-            // NameValueCollection keys are case-insensitive. Subkeys sharing a NetBIOS name are
-            // returned comma-joined under one key.
-            var domainCollection = new NameValueCollection();
+            lock (RegistryLock) {
+                // NameValueCollection keys are case-insensitive. Subkeys sharing a NetBIOS name are
+                // returned comma-joined under one key.
+                var domainCollection = new NameValueCollection();
             
-            var regKey = GetRegistryKey();
-            foreach (var keyName in regKey.GetSubKeyNames()) {
-                var netBiosName = regKey.OpenSubKey(keyName).GetValue("NetBIOSName");
-                // Subkeys without a NetBIOS name, such as Install, are skipped.
-                if (netBiosName != null && netBiosName.ToString().Length > 0) {
-                    domainCollection.Add(netBiosName.ToString(), keyName);
+                var regKey = GetRegistryKey();
+                foreach (var keyName in regKey.GetSubKeyNames()) {
+                    var netBiosName = regKey.OpenSubKey(keyName).GetValue("NetBIOSName");
+                    // Subkeys without a NetBIOS name, such as Install, are skipped.
+                    if (netBiosName != null && netBiosName.ToString().Length > 0) {
+                        domainCollection.Add(netBiosName.ToString(), keyName);
+                    }
                 }
+                regKey.Close();
+                return domainCollection;
             }
-            regKey.Close();
-            return domainCollection;
         }
 
         public List<string> GetApplicationList()
         {
-            // get list of applications
-            var regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zennotec");
-            // The empty entry always sorts to the front of the list.
-            var apps = new List<string> { string.Empty };
-            apps.AddRange(regKey.GetSubKeyNames());
-            apps.Remove("External Credentials");
-            apps.Sort();
-            regKey.Close();
-            return apps;
+            lock (RegistryLock) {
+                // get list of applications
+                var regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zennotec");
+                // The empty entry always sorts to the front of the list.
+                var apps = new List<string> { string.Empty };
+                apps.AddRange(regKey.GetSubKeyNames());
+                apps.Remove("External Credentials");
+                apps.Sort();
+                regKey.Close();
+                return apps;
+            }
         }
 
         public List<string> GetDomainList()
         {
-            // Returns null, not an empty list, when the application key is missing.
-            List<string> keyNames = null;
+            lock (RegistryLock) {
+                // Returns null, not an empty list, when the application key is missing.
+                List<string> keyNames = null;
 
-            var regKey = GetRegistryKey();
-            if (regKey != null) {
-                keyNames = new List<string>(regKey.GetSubKeyNames());
-                // Install holds the web install path, not a domain.
-                keyNames.Remove("Install");
-                keyNames.Sort();
-                regKey.Close();
+                var regKey = GetRegistryKey();
+                if (regKey != null) {
+                    keyNames = new List<string>(regKey.GetSubKeyNames());
+                    // Install holds the web install path, not a domain.
+                    keyNames.Remove("Install");
+                    keyNames.Sort();
+                    regKey.Close();
+                }
+                return keyNames;
             }
-            return keyNames;
         }
 
         public string GetDomainName(string netBiosName)
@@ -188,136 +201,148 @@ namespace Zennotec.Common
 
         public string GetResourceDomain()
         {
-            var regKey = GetRegistryKey();
-            var domains = regKey.GetSubKeyNames();
-            var domain = "";
-            // Returns the first subkey carrying a DomainType value, in GetSubKeyNames order, or ""
-            // if none has one.
-            foreach (var dom in domains) {
-                if (regKey.OpenSubKey(dom).GetValue("DomainType") != null) {
-                    domain = dom;
-                    break;
+            lock (RegistryLock) {
+                var regKey = GetRegistryKey();
+                var domains = regKey.GetSubKeyNames();
+                var domain = "";
+                // Returns the first subkey carrying a DomainType value, in GetSubKeyNames order, or ""
+                // if none has one.
+                foreach (var dom in domains) {
+                    if (regKey.OpenSubKey(dom).GetValue("DomainType") != null) {
+                        domain = dom;
+                        break;
+                    }
                 }
+                regKey.Close();
+                return domain;
             }
-            regKey.Close();
-            return domain;
         }
 
         public bool GetM365Connection(out string tenantId, out string clientId, out string clientSecret)
         {
-            bool connectionDetailsExist = false;
+            lock (RegistryLock) {
+                bool connectionDetailsExist = false;
 
-            clientSecret = clientId = tenantId = "";
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zennotec\M365Connection");
-            if (regKey != null) {
-                // Reports true only when all three values exist. Otherwise the outs stay "".
-                if (regKey.GetValue("TenantID") != null && regKey.GetValue("ApplicationID") != null && regKey.GetValue("ClientSecret") != null) {
-                    connectionDetailsExist = true;
-                    tenantId = regKey.GetValue("TenantID").ToString();
-                    clientId = regKey.GetValue("ApplicationID").ToString();
-                    clientSecret = GetDecryptedValue(regKey.GetValue("ClientSecret").ToString());
+                clientSecret = clientId = tenantId = "";
+                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zennotec\M365Connection");
+                if (regKey != null) {
+                    // Reports true only when all three values exist. Otherwise the outs stay "".
+                    if (regKey.GetValue("TenantID") != null && regKey.GetValue("ApplicationID") != null && regKey.GetValue("ClientSecret") != null) {
+                        connectionDetailsExist = true;
+                        tenantId = regKey.GetValue("TenantID").ToString();
+                        clientId = regKey.GetValue("ApplicationID").ToString();
+                        clientSecret = GetDecryptedValue(regKey.GetValue("ClientSecret").ToString());
+                    }
+                    regKey.Close();
                 }
-                regKey.Close();
+                return connectionDetailsExist;
             }
-            return connectionDetailsExist;
         }
 
         public bool GetExternalCredentials(string credentialType, out string adminUser, out string adminPwd, out string uri)
         {
-            bool connectionDetailsExist = false;
+            lock (RegistryLock) {
+                bool connectionDetailsExist = false;
 
-            adminUser = "";
-            adminPwd = "";
-            uri = "";
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zennotec\ExternalCredentials");
-            if (regKey != null) {
-                var subKey = regKey.OpenSubKey(credentialType);
-                if (subKey != null) {
-                    if (subKey.GetValue("AdminUser") != null && subKey.GetValue("AdminPwd") != null) {
-                        connectionDetailsExist = true;
-                        adminUser = subKey.GetValue("AdminUser").ToString();
-                        adminPwd = GetDecryptedValue(subKey.GetValue("AdminPwd").ToString());
+                adminUser = "";
+                adminPwd = "";
+                uri = "";
+                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zennotec\ExternalCredentials");
+                if (regKey != null) {
+                    var subKey = regKey.OpenSubKey(credentialType);
+                    if (subKey != null) {
+                        if (subKey.GetValue("AdminUser") != null && subKey.GetValue("AdminPwd") != null) {
+                            connectionDetailsExist = true;
+                            adminUser = subKey.GetValue("AdminUser").ToString();
+                            adminPwd = GetDecryptedValue(subKey.GetValue("AdminPwd").ToString());
+                        }
+                        // Read whether or not the credentials were found, so an Office365 subkey must
+                        // have a URI value.
+                        if (credentialType == "Office365") {
+                            uri = subKey.GetValue("URI").ToString();
+                        }
+                        subKey.Close();
                     }
-                    // Read whether or not the credentials were found, so an Office365 subkey must
-                    // have a URI value.
-                    if (credentialType == "Office365") {
-                        uri = subKey.GetValue("URI").ToString();
-                    }
-                    subKey.Close();
+                    regKey.Close();
                 }
-                regKey.Close();
+                return connectionDetailsExist;
             }
-            return connectionDetailsExist;
         }
 
         public string GetInstallPath()
         {
-            var installPath = "";
-            // Example: WebSitePath "C:\inetpub\wwwroot" and WebSiteVirtualDir "App" give
-            // "C:\inetpub\wwwroot\App\", always with a trailing backslash. Both values must exist
-            // once the key does.
-            var subkeyName = @"SOFTWARE\Zennotec\" + _application + @"\Install";
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkeyName);
-            if (regKey != null) {
-                var appPath = new StringBuilder();
-                appPath.Append(regKey.GetValue("WebSitePath").ToString());
-                appPath.Append("\\");
-                appPath.Append(regKey.GetValue("WebSiteVirtualDir").ToString());
-                appPath.Append("\\");
-                regKey.Close();
-                installPath = appPath.ToString();
+            lock (RegistryLock) {
+                var installPath = "";
+                // Example: WebSitePath "C:\inetpub\wwwroot" and WebSiteVirtualDir "App" give
+                // "C:\inetpub\wwwroot\App\", always with a trailing backslash. Both values must exist
+                // once the key does.
+                var subkeyName = @"SOFTWARE\Zennotec\" + _application + @"\Install";
+                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkeyName);
+                if (regKey != null) {
+                    var appPath = new StringBuilder();
+                    appPath.Append(regKey.GetValue("WebSitePath").ToString());
+                    appPath.Append("\\");
+                    appPath.Append(regKey.GetValue("WebSiteVirtualDir").ToString());
+                    appPath.Append("\\");
+                    regKey.Close();
+                    installPath = appPath.ToString();
+                }
+                return installPath;
             }
-            return installPath;
         }
 
         // set all registry settings for the domain
         public void SetRegistryValues(string domainCtrl, string netBiosName, string serviceAcct, string servicePwd, bool useSecureLDAP, 
                                       string secureLDAPPort, string ldapPath, string installDate, string licenseKey)
         {
-            var sb = new StringBuilder(@"SOFTWARE\Zennotec\");
-            sb.Append(_application);
-            sb.Append("\\");
-            sb.Append(_domainName);
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(sb.ToString(), true);
-            // Creates the domain key on first save. Every value is then overwritten, so callers
-            // must pass all settings.
-            if (regKey == null) {
-                regKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(sb.ToString(), true);
-            }
+            lock (RegistryLock) {
+                var sb = new StringBuilder(@"SOFTWARE\Zennotec\");
+                sb.Append(_application);
+                sb.Append("\\");
+                sb.Append(_domainName);
+                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(sb.ToString(), true);
+                // Creates the domain key on first save. Every value is then overwritten, so callers
+                // must pass all settings.
+                if (regKey == null) {
+                    regKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(sb.ToString(), true);
+                }
 
-            regKey.SetValue("DomainController", domainCtrl);
-            regKey.SetValue("DomainName", _domainName);
-            regKey.SetValue("NetBIOSName", netBiosName);
-            regKey.SetValue("ADUser", serviceAcct);
-            // Null secrets throw in GetEncryptedValue. Empty ones are stored as "".
-            regKey.SetValue("ADPwd", GetEncryptedValue(servicePwd));
-            regKey.SetValue("InstallDate", GetEncryptedValue(installDate));
-            regKey.SetValue("LicenseKey", licenseKey);
-            regKey.SetValue("SecureLDAPPort", secureLDAPPort);
-            regKey.SetValue("LDAPPath", ldapPath);
-            // The flag is stored as presence of text. Readers treat any non-empty value as true,
-            // so false must be written as "" rather than false, which would be stored as the text
-            // "False" and read back as true.
-            if (useSecureLDAP) {
-                regKey.SetValue("UseSecureLDAP", true);
-            } else {
-                regKey.SetValue("UseSecureLDAP", "");
+                regKey.SetValue("DomainController", domainCtrl);
+                regKey.SetValue("DomainName", _domainName);
+                regKey.SetValue("NetBIOSName", netBiosName);
+                regKey.SetValue("ADUser", serviceAcct);
+                // Null secrets throw in GetEncryptedValue. Empty ones are stored as "".
+                regKey.SetValue("ADPwd", GetEncryptedValue(servicePwd));
+                regKey.SetValue("InstallDate", GetEncryptedValue(installDate));
+                regKey.SetValue("LicenseKey", licenseKey);
+                regKey.SetValue("SecureLDAPPort", secureLDAPPort);
+                regKey.SetValue("LDAPPath", ldapPath);
+                // The flag is stored as presence of text. Readers treat any non-empty value as true,
+                // so false must be written as "" rather than false, which would be stored as the text
+                // "False" and read back as true.
+                if (useSecureLDAP) {
+                    regKey.SetValue("UseSecureLDAP", true);
+                } else {
+                    regKey.SetValue("UseSecureLDAP", "");
+                }
+                regKey.Close();
             }
-            regKey.Close();
         }
 
         public void SetM365ConnectionValues(string tenantId, string applicationId, string clientSecret)
         {
-            var subKeyName = @"SOFTWARE\Zennotec\M365Connection";
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKeyName, true);
-            if (regKey == null) {
-                regKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(subKeyName);
-            }
+            lock (RegistryLock) {
+                var subKeyName = @"SOFTWARE\Zennotec\M365Connection";
+                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKeyName, true);
+                if (regKey == null) {
+                    regKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(subKeyName);
+                }
 
-            regKey.SetValue("TenantID", tenantId);
-            regKey.SetValue("ApplicationID", applicationId);
-            regKey.SetValue("ClientSecret", GetEncryptedValue(clientSecret));
-            regKey.Close();
+                regKey.SetValue("TenantID", tenantId);
+                regKey.SetValue("ApplicationID", applicationId);
+                regKey.SetValue("ClientSecret", GetEncryptedValue(clientSecret));
+                regKey.Close();
+            }
         }
 
         // get registry key for specific application and domain
@@ -335,15 +360,17 @@ namespace Zennotec.Common
         // get setting from specific application and domain
         private string GetRegistryValue(string name)
         {
-            var data = "";
-            var regKey = GetRegistryKey();
-            if (regKey != null) {
-                if (regKey.GetValue(name) != null) {
-                    data = regKey.GetValue(name).ToString();
+            lock (RegistryLock) {
+                var data = "";
+                var regKey = GetRegistryKey();
+                if (regKey != null) {
+                    if (regKey.GetValue(name) != null) {
+                        data = regKey.GetValue(name).ToString();
+                    }
+                    regKey.Close();
                 }
-                regKey.Close();
+                return data;
             }
-            return data;
         }
 
         // get setting from subkey

@@ -22,6 +22,8 @@ using System.Text.RegularExpressions;
 using Novell.Directory.Ldap;
 using Novell.Directory.Ldap.Controls;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Zennotec.Common")]
+
 namespace System.DirectoryServices
 {
     /// <summary>An ADsPath: LDAP://host[:port]/DN, LDAP://DN (serverless) or GC://host[/DN].</summary>
@@ -125,9 +127,10 @@ namespace System.DirectoryServices
         }
 
         /// <summary>
-        /// Disconnect aborts the connection's reader thread and closes the socket under it; when the
-        /// close wins, the reader dies of an ObjectDisposedException it doesn't catch, which ends the
-        /// whole process. Shutting the socket down first lets the reader end on end-of-stream.
+        /// Closes every LDAP connection the product opens (LdapPasswordModifier's too). Disconnect
+        /// aborts a live reader thread and closes the socket under it, and either can end the whole
+        /// process under Mono. Shutting the socket down first lets the reader end on end-of-stream
+        /// and close the connection itself; Disconnect runs only once it has ended.
         /// </summary>
         public static void Close(LdapConnection c)
         {
@@ -140,7 +143,7 @@ namespace System.DirectoryServices
                 var reader = conn?.GetType().GetField("reader", f)?.GetValue(conn) as System.Threading.Thread;
                 var sock = socket?.Client ?? conn?.GetType().GetField("sock", f)?.GetValue(conn) as System.Net.Sockets.Socket;  // sock: TLS
                 sock?.Shutdown(System.Net.Sockets.SocketShutdown.Both);
-                reader?.Join(2000);
+                reader?.Join();
             }
             catch { }
             try { c.Disconnect(); } catch { }

@@ -4,6 +4,7 @@
 // EnableLoadOnDemand is on, ItemsRequested is raised with that text and the items it binds are shown in
 // the select (no client-side callback). Picking an item selects it and sets Text to the item's text;
 // SelectedIndexChanged(Text, OldText, Value, OldValue) is raised when the selected item changes.
+// Without custom text or an EmptyMessage, a combo with nothing chosen shows and posts its first item.
 // Items (text, value, attributes, selection) are kept in view state.
 // RadListBox renders a <select size=..> (multiple when SelectionMode=Multiple); with AllowTransfer and
 // TransferToID it adds two submit buttons (Localization.ToRight / ToLeft) that move the selected items
@@ -218,6 +219,8 @@ namespace Telerik.Web.UI
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
+            // A read-only combo with nothing chosen shows (and so posts) its first item.
+            if (SelectedIndex < 0 && !HasTextInput && EmptyMessage.Length == 0 && _items.Count > 0) SelectedIndex = 0;
             if (Page != null)
             {
                 Page.RegisterRequiresPostBack(this);

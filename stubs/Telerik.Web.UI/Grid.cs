@@ -8,10 +8,12 @@
 // ItemCommand "ExpandCollapse" and then toggles Expanded. Rows post "RowClick" when
 // ClientSettings.EnablePostBackOnRowClick (and are selected when Selecting.AllowRowSelect; then
 // SelectedIndexChanged). Commands of buttons inside items bubble up as ItemCommand ("Select" selects).
+// Unless AllowMultiRowSelection, selecting a row (Selected = true) unselects the others.
 // ExportToCSV / ExportToExcel (an HTML table with the .xls content type; Cell.Format becomes
 // mso-number-format) / ExportToPdf (a plain text table, Helvetica) rebind (all rows when
 // ExportSettings.IgnorePaging), raise InfrastructureExporting with the table (1-based rows and cells, row 1
-// = headers) and write the file as the response, then end it. Columns exported: Visible and Display ones.
+// = headers) and write the file as the whole response (nothing of the page follows it). Columns exported:
+// Visible and Display ones.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -584,7 +586,10 @@ namespace Telerik.Web.UI
             resp.ContentType = type;
             resp.AddHeader("Content-Disposition", (ExportSettings.OpenInNewWindow ? "attachment" : "inline") + "; filename=\"" + ExportSettings.FileName + ext + "\"");
             resp.BinaryWrite(bytes);
-            resp.End();
+            // The file alone: Response.End's abort can be caught by the caller, which renders on.
+            resp.Flush();
+            resp.SuppressContent = true;
+            HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
     }
 

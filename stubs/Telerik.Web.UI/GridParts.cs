@@ -256,7 +256,18 @@ namespace Telerik.Web.UI
     {
         public GridTableView OwnerTableView { get; internal set; }
         public int ItemIndex { get; internal set; } = -1;
-        public virtual bool Selected { get; set; }
+        bool _selected;
+        public virtual bool Selected
+        {
+            get => _selected;
+            set
+            {
+                // Unless the grid allows multi-row selection, selecting a row unselects the others.
+                var grid = OwnerTableView?.OwnerGrid;
+                if (value && grid != null && !grid.AllowMultiRowSelection) foreach (var i in grid.DataItems) i._selected = false;
+                _selected = value;
+            }
+        }
 
         protected override bool OnBubbleEvent(object source, EventArgs args)
         {
