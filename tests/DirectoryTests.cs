@@ -120,7 +120,7 @@ namespace Zennotec.Tests
         }
 
         [Fact]
-        public void SetPassword_EnforcingHistoryTwentyTimes_ProcessSurvivesEachBinds()
+        public void SetPassword_EnforcingHistoryThirtyTimesUnderLoad_ProcessSurvivesEachBinds()
         {
             // other threads allocate meanwhile, as a web server's do, so that collections run while
             // a reset closes its connection
