@@ -1,6 +1,8 @@
 #!/usr/bin/env bash
 # Builds the solution and runs the xunit tests under Mono; prints "N passed, N failed".
-# The tests write the registry (Mono's machine store) into a folder of their own.
+# The tests write the registry (Mono's machine store) into a folder of their own. They run in the
+# runner's own AppDomain: Mono can hang unloading a test domain (a timer thread aborted by the unload
+# raises an unhandled exception, and the runner's Environment.Exit then waits on the unload).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/Zennotec.Tests.csproj -nologo -v quiet
@@ -11,7 +13,7 @@ export USERDNSDOMAIN=example.test DIRECTORY_USER='EXAMPLE\svc-directory' DIRECTO
 result="$(mktemp)"
 set +e
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-    tests/bin/Debug/net48/Zennotec.Tests.dll -noshadow -xml "$result" "$@"
+    tests/bin/Debug/net48/Zennotec.Tests.dll -noshadow -appdomains denied -xml "$result" "$@"
 status=$?
 set -e
 total=$(grep -o '<assembly [^>]*' "$result" | sed -n 's/.* passed="\([0-9]*\)".* failed="\([0-9]*\)".*/\1 passed, \2 failed/p')

@@ -120,7 +120,7 @@ namespace Zennotec.Tests
         }
 
         [Fact]
-        public void SetPassword_EnforcingHistoryThirtyTimesUnderLoad_ProcessSurvivesEachBinds()
+        public void SetPassword_EnforcingHistoryFiftyTimesUnderLoad_ProcessSurvivesEachBinds()
         {
             // other threads allocate meanwhile, as a web server's do, so that collections run while
             // a reset closes its connection
@@ -139,7 +139,7 @@ namespace Zennotec.Tests
             load.ForEach(t => t.Start());
             try
             {
-                for (int i = 0; i < 30; i++)
+                for (int i = 0; i < 50; i++)
                 {
                     user.SetPassword("Hist0ry-Passw0rd-" + i, true, false);
                     Assert.True(helper.IsAuthenticated("EXAMPLE\\dgreen", "Hist0ry-Passw0rd-" + i, out _));
@@ -156,7 +156,7 @@ namespace Zennotec.Tests
         [Fact]
         public void Person_PropertiesRoundTrip_WithPhotoAndManager()
         {
-            var photo = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "scripts", "seed.ldif")).Take(64).ToArray();
+            var photo = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Http).Assembly.Location), "..", "..", "..", "..", "scripts", "seed.ldif")).Take(64).ToArray();
             var fields = new List<Field> { NewField("title", "title"), NewField("photo", "thumbnailPhoto", "Photo"), NewField("manager", "manager", "LookupField") };
             fields[0].Value = "Lead";
             fields[1].Value = photo;
