@@ -354,7 +354,6 @@ namespace Telerik.Web.UI
 
         void Select(GridDataItem item)
         {
-            if (!AllowMultiRowSelection) foreach (var i in DataItems) i.Selected = false;
             item.Selected = true;
             SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
         }
