@@ -243,7 +243,7 @@ namespace Zennotec.Tests
                 var person = Person(dn);
                 Assert.Equal("Edited here", person.GetProperty("description"));
                 Assert.Equal("+1 555 0177", person.GetProperty("telephoneNumber"));
-                Assert.Matches("^\\d{14};EXAMPLE\\\\admin1;127\\.0\\.0\\.1$", person.GetProperty("msDS-cloudExtensionAttribute1"));
+                Assert.Matches("^\\d{14};EXAMPLE\\\\admin1;127\\.0\\.0\\.1$", person.GetProperty("comment"));
                 var sam = "EXAMPLE\\" + ("i" + lastName).ToLower();
                 Assert.Contains(sam + "\tDescription\t\tEdited here", LogFile());
                 Assert.Contains(sam + "\tPhone\t\t+1 555 0177", LogFile());
@@ -257,6 +257,26 @@ namespace Zennotec.Tests
             finally
             {
                 Delete(dn);
+            }
+        }
+
+        [Fact]
+        public void Update_SaveTheSeededContact_WritesTheDescriptionAndTheAuditStamp()
+        {
+            const string dn = "CN=Carl Contact,OU=People,DC=example,DC=test";
+            try
+            {
+                var http = OpenUpdateWindow("Carl Contact");
+                Event(http, Info + "btnSave", Info + "description$inputTextBox=Partner since 2020");
+                Assert.Contains("Your changes have been saved.", http.Html);
+                var contact = Person(dn);
+                Assert.Equal("Partner since 2020", contact.GetProperty("description"));
+                Assert.Matches("^\\d{14};EXAMPLE\\\\admin1;127\\.0\\.0\\.1$", contact.GetProperty("comment"));
+            }
+            finally
+            {
+                Person(dn).SetProperty("description", "");
+                Person(dn).SetProperty("comment", "");
             }
         }
 

@@ -107,7 +107,7 @@ namespace Zennotec.Tests
 
                 Assert.Equal(office, Person("cwhite", "physicalDeliveryOfficeName"));
                 Assert.StartsWith("CN=John Doe,", Person("cwhite", "manager"));
-                Assert.Matches("^" + DateTime.Now.ToString("yyyyMMdd") + "\\d{6};cwhite;127\\.0\\.0\\.1$", Person("cwhite", "msDS-cloudExtensionAttribute1"));
+                Assert.Matches("^" + DateTime.Now.ToString("yyyyMMdd") + "\\d{6};cwhite;127\\.0\\.0\\.1$", Person("cwhite", "comment"));
                 Assert.Contains("EXAMPLE\\cwhite\t127.0.0.1\t127.0.0.1\t\tOffice\tNew York 1.04\t" + office, Log());
                 Assert.Contains(NewMails(started, "cwhite@example.test"), m => m.Contains("<td>New York 1.04</td><td>" + office + "</td>"));
                 Assert.Contains("user\tCN=Carol White,OU=People,DC=example,DC=test", File.ReadAllText(Path.Combine(LogFolder, "UserUpdate.log")));
@@ -117,7 +117,7 @@ namespace Zennotec.Tests
             finally
             {
                 SetPerson("cwhite", "physicalDeliveryOfficeName", "New York 1.04");
-                SetPerson("cwhite", "msDS-cloudExtensionAttribute1", "");
+                SetPerson("cwhite", "comment", "");
             }
         }
 
@@ -201,7 +201,7 @@ namespace Zennotec.Tests
             finally
             {
                 new ADPerson(App, Domain, "cwhite", IdentityType.SamAccountName).SetProperty("thumbnailPhoto", "");
-                SetPerson("cwhite", "msDS-cloudExtensionAttribute1", "");
+                SetPerson("cwhite", "comment", "");
             }
         }
 
