@@ -354,7 +354,7 @@ namespace Zennotec.Tests
                 }
                 Assert.Contains("imgPhoto\" src=\"data:image/", http.Html);
                 // the Microsoft 365 copy, at the size the settings give it
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Http).Assembly.Location), "../../../../002_ZennotecDirectoryManager/src/Photos/M365/fblack.jpg")), File.ReadAllBytes(pushed));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Http.Root, "002_ZennotecDirectoryManager/src/Photos/M365/fblack.jpg")), File.ReadAllBytes(pushed));
 
                 Event(http, Info + "photo$btnRemove");
                 Assert.Contains("src=\"Images/noPhoto.jpg\"", http.Html);
@@ -374,7 +374,7 @@ namespace Zennotec.Tests
             var dn = CreateUser("Del", lastName);
             var movedDn = dn.Replace("OU=People", "OU=Disabled Users");
             var contactDn = "CN=Cy " + lastName + ",OU=People,DC=example,DC=test";
-            var settings = Path.Combine(Path.GetDirectoryName(typeof(Http).Assembly.Location), "../../../../002_ZennotecDirectoryManager/src/AdvancedMode/Settings/AdvancedModeSettings.xml");
+            var settings = Path.Combine(Http.Root, "002_ZennotecDirectoryManager/src/AdvancedMode/Settings/AdvancedModeSettings.xml");
             var original = File.ReadAllText(settings);
             try
             {

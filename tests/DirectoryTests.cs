@@ -156,7 +156,7 @@ namespace Zennotec.Tests
         [Fact]
         public void Person_PropertiesRoundTrip_WithPhotoAndManager()
         {
-            var photo = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Http).Assembly.Location), "..", "..", "..", "..", "scripts", "seed.ldif")).Take(64).ToArray();
+            var photo = File.ReadAllBytes(Path.Combine(Http.Root, "scripts", "seed.ldif")).Take(64).ToArray();
             var fields = new List<Field> { NewField("title", "title"), NewField("photo", "thumbnailPhoto", "Photo"), NewField("manager", "manager", "LookupField") };
             fields[0].Value = "Lead";
             fields[1].Value = photo;

@@ -19,6 +19,9 @@ namespace Zennotec.Tests
         public HttpResponseMessage Response { get; private set; }
         public string Url { get; private set; }
 
+        // The repository's folder, four levels above tests/bin/Debug/net48.
+        public static readonly string Root = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Http).Assembly.Location), "../../../..");
+
         public Http(int port)
         {
             _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true })

@@ -14,8 +14,7 @@ namespace Zennotec.Tests
     // stubs/M365/settings.json.
     public class M365Tests
     {
-        private static readonly string Settings = File.ReadAllText(Path.Combine(
-            Path.GetDirectoryName(typeof(M365Tests).Assembly.Location), "../../../../stubs/M365/settings.json"));
+        private static readonly string Settings = File.ReadAllText(Path.Combine(Http.Root, "stubs/M365/settings.json"));
 
         private static string Setting(string name) =>
             Regex.Match(Settings, "\"" + name + "\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
@@ -53,15 +52,13 @@ namespace Zennotec.Tests
             Assert.Contains("unable to locate a user account nobody@example.test", ex.Message);
         }
 
-        private static readonly string Root = Path.Combine(Path.GetDirectoryName(typeof(M365Tests).Assembly.Location), "../../../..");
-
         // The apps' registry (Mono's machine store that the start's configure step writes), not the
         // test's own: changed through Common's RegistryHelper in a csharp process.
         private static void AppRegistry(string code)
         {
             var script = Path.GetTempFileName() + ".csx";
             File.WriteAllText(script, code);
-            var start = new ProcessStartInfo("csharp", "-r:" + Path.Combine(Root, "001_ZennotecCommon/bin/Debug/net48/Zennotec.Common.dll") + " " + script) { UseShellExecute = false };
+            var start = new ProcessStartInfo("csharp", "-r:" + Path.Combine(Http.Root, "001_ZennotecCommon/bin/Debug/net48/Zennotec.Common.dll") + " " + script) { UseShellExecute = false };
             start.EnvironmentVariables.Remove("MONO_REGISTRY_PATH");
             using (var process = Process.Start(start))
             {
@@ -97,7 +94,7 @@ namespace Zennotec.Tests
             try
             {
                 SavePhoto("dgreen", 2);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "005_ZennotecDirectoryUpdate/src/Photos/M365/dgreen.jpg")), File.ReadAllBytes(pushed));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Http.Root, "005_ZennotecDirectoryUpdate/src/Photos/M365/dgreen.jpg")), File.ReadAllBytes(pushed));
 
                 Connect("not-the-secret");
                 Assert.Contains("The client secret is invalid.", SavePhoto("dgreen", 4).Html);
