@@ -82,6 +82,14 @@ namespace Zennotec.Tests
         }
 
         [Fact]
+        public void NetBiosList_AnApplicationWithAnInstallKey_ListsItsDomains()
+        {
+            Install(Utility.Application.ExchangeAdmin, "lists.test", Today);
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Zennotec\ExchangeAdmin\Install").SetValue("WebSitePath", "/var/www");
+            Assert.Contains("EXAMPLE", new RegistryHelper(Utility.Application.ExchangeAdmin).GetNetBiosList());
+        }
+
+        [Fact]
         public void AppSettings_AuthorizesByVisibleTabGroups()
         {
             var path = Path.GetTempFileName();

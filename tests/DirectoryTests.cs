@@ -47,6 +47,11 @@ namespace Zennotec.Tests
             Assert.NotNull(unlockTime);
             user.UnlockAccount();
             Assert.True(helper.IsAuthenticated("EXAMPLE\\locked1", "Passw0rd!", out error));
+
+            // a domain controller that can't be reached gives a logon error, not an exception
+            new RegistryHelper(Utility.Application.ExchangeAdmin, Domain).SetRegistryValues("nodc", "EXAMPLE", "EXAMPLE\\svc-directory", "Svc-Passw0rd!", false, "", "", "", "");
+            Assert.False(new ADHelper(Utility.Application.ExchangeAdmin, Domain).IsAuthenticated("EXAMPLE\\jdoe", "Passw0rd!", out error));
+            Assert.Equal(Utility.LogonError.InvalidCredentials, error);
         }
 
         [Fact]
@@ -58,9 +63,28 @@ namespace Zennotec.Tests
             var managed = new ADGroup(App, Domain).GetGroupsManagedByUser("CN=John Doe," + People, "");
             Assert.Equal("Sales Team", Assert.Single(managed).DisplayName);
 
+            Assert.Contains("Sales Team", new ADUser(App, Domain, "jdoe", IdentityType.SamAccountName).MemberOf);
+            Assert.Empty(helper.GetMemberOf("nobody", IdentityType.SamAccountName));
+            Assert.Null(helper.GetMemberOf("CN=Nobody," + People));
+
             var salesTeam = "CN=Sales Team,OU=Groups,DC=example,DC=test";
             var members = helper.GetGroupMembers(salesTeam);
             Assert.Equal(new[] { "Alice Smith", "Bob Jones", "John Doe" }, members.Select(m => m.DisplayName));
+            Assert.Empty(helper.GetGroupMembers("CN=No Such Group,OU=Groups,DC=example,DC=test"));
+
+            // a name with parentheses is looked up, added and listed as any other
+            var pat = "CN=Pat Lee (Sales)," + People;
+            var contact = helper.AddEntryToOu("OU=People,", "Pat Lee (Sales)", "contact");
+            try
+            {
+                Assert.Equal("Pat Lee (Sales)", new ADPerson(App, Domain, pat, IdentityType.DistinguishedName).GetProperty("cn"));
+                helper.UpdateGroupMembers(salesTeam, new List<GroupMember> { new GroupMember { DistinguishedName = pat, Action = Utility.GroupAction.Add } });
+                Assert.Contains(helper.GetGroupMembers(salesTeam), m => m.DisplayName == "Pat Lee (Sales)");
+            }
+            finally
+            {
+                contact.Parent.Children.Remove(contact);
+            }
 
             var carol = "CN=Carol White," + People;
             helper.UpdateGroupMembers(salesTeam, new List<GroupMember> { new GroupMember { DistinguishedName = carol, Action = Utility.GroupAction.Add } });

@@ -168,6 +168,7 @@ namespace Zennotec.Common
                     {
                         groups.Add(group.ToString(), groupPrincipal.Name);
                     }
+                    groupPrincipal.Dispose();
                 }
             }
 
@@ -196,6 +197,7 @@ namespace Zennotec.Common
 
                 groupList.Add(distinguishedName, cn);
             }
+            groups.Dispose();
 
             var orderedGroups = from entry in groupList orderby entry.Value ascending select entry;
             Dictionary<string, string> sortedGroups = orderedGroups.ToDictionary(group => group.Key, group => group.Value);
@@ -314,6 +316,7 @@ namespace Zennotec.Common
                         Description = GetProperty(group, "description"),
                     });
                 }
+                searchResults.Dispose();
             }
 
             List<ADGroup> sortedGroups = groups.OrderBy(g => g.DisplayName).ToList();
@@ -368,8 +371,8 @@ namespace Zennotec.Common
             {
                 if (_objectClass == "user")
                 {
-                    // The user membership test matches on Name.
-                    if (!groupPrincipal.Members.Contains(_context, IdentityType.Name, _object.Name))
+                    // The user membership test matches on the distinguished name.
+                    if (!groupPrincipal.Members.Contains(_context, IdentityType.DistinguishedName, _object.DistinguishedName))
                     {
                         groupPrincipal.Members.Add(_object);
                         groupPrincipal.Save();

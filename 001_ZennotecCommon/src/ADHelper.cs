@@ -180,7 +180,7 @@ namespace Zennotec.Common
                             directorySearcher.Filter = "(&(objectCategory=Person)(objectClass=user)(sAMAccountName=" + EscapeLdapFilterValue(userId) + "))";
                             break;
                         case IdentityType.DistinguishedName:
-                            directorySearcher.Filter = "(&(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))(distinguishedName=" + userId + "))";
+                            directorySearcher.Filter = "(&(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))(distinguishedName=" + EscapeLdapFilterValue(userId) + "))";
                             break;
                     }
                     directorySearcher.SizeLimit = 1;
@@ -209,7 +209,7 @@ namespace Zennotec.Common
             {
                 using (directorySearcher)
                 {
-                    directorySearcher.Filter = "(&(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))(distinguishedName=" + distinguishedName + "))";
+                    directorySearcher.Filter = "(&(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))(distinguishedName=" + EscapeLdapFilterValue(distinguishedName) + "))";
                     directorySearcher.SizeLimit = 1;
                     return directorySearcher.FindOne();
                 }
@@ -266,7 +266,7 @@ namespace Zennotec.Common
             catch (LdapException ex)
             {
                 string errorMessage = ex.ServerErrorMessage;
-                string errorCode = errorMessage.Split(',')[2].Split(' ')[2];
+                string errorCode = errorMessage?.Split(',')[2].Split(' ')[2];
 
                 switch (errorCode)
                 {
@@ -305,14 +305,14 @@ namespace Zennotec.Common
                             directorySearcher.Filter = "(&(objectCategory=Person)(objectClass=user)(sAMAccountName=" + EscapeLdapFilterValue(userId) + "))";
                             break;
                         case IdentityType.DistinguishedName:
-                            directorySearcher.Filter = "(&(objectCategory=Person)(objectClass=user)(distinguishedName=" + userId + "))";
+                            directorySearcher.Filter = "(&(objectCategory=Person)(objectClass=user)(distinguishedName=" + EscapeLdapFilterValue(userId) + "))";
                             break;
                     }
                     directorySearcher.SizeLimit = 1;
                     directorySearcher.PropertiesToLoad.Add("memberOf");
                     SearchResult result = directorySearcher.FindOne();
 
-                    if (result.Properties.Contains("memberOf"))
+                    if (result != null && result.Properties.Contains("memberOf"))
                     {
                         ResultPropertyValueCollection rp = result.Properties["memberOf"];
                         foreach (object o in rp)
@@ -338,12 +338,12 @@ namespace Zennotec.Common
             {
                 using (DirectorySearcher directorySearcher = new DirectorySearcher(dEntry))
                 {
-                    directorySearcher.Filter = "(&(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))(distinguishedName=" + objectId + "))";
+                    directorySearcher.Filter = "(&(|(&(objectCategory=Person)(objectClass=user))(&(objectCategory=Person)(objectClass=contact)))(distinguishedName=" + EscapeLdapFilterValue(objectId) + "))";
                     directorySearcher.SizeLimit = 1;
                     directorySearcher.PropertiesToLoad.Add("memberOf");
                     SearchResult result = directorySearcher.FindOne();
 
-                    if (result.Properties.Contains("memberOf"))
+                    if (result != null && result.Properties.Contains("memberOf"))
                     {
                         members = result.Properties["memberOf"];
                     }
@@ -356,9 +356,9 @@ namespace Zennotec.Common
         {
             StringBuilder ldapFilter = new StringBuilder();
             ldapFilter.Append("(&(objectClass=group)(|(managedBy:1.2.840.113556.1.4.1941:=");
-            ldapFilter.Append(distinguishedName);
+            ldapFilter.Append(EscapeLdapFilterValue(distinguishedName));
             ldapFilter.Append(")(msExchCoManagedByLink:1.2.840.113556.1.4.1941:=");
-            ldapFilter.Append(distinguishedName);
+            ldapFilter.Append(EscapeLdapFilterValue(distinguishedName));
             ldapFilter.Append("))");
 
             if (customLdapFilter.Length > 0)
@@ -383,7 +383,7 @@ namespace Zennotec.Common
 
         public List<GroupMember> GetGroupMembers(string groupId, bool showContact = true)
         {
-            List<GroupMember> memberList = null;
+            List<GroupMember> memberList = new List<GroupMember>();
             SearchResult resultGroup = GetGroup(groupId);
 
             if (resultGroup != null)
@@ -410,7 +410,7 @@ namespace Zennotec.Common
                     for (int i = 0; i < rpc.Count; i++)
                     {
                         distinguishedName = rpc[i].ToString();
-                        directorySearcher.Filter = memberFilter.ToString() + distinguishedName + "))";
+                        directorySearcher.Filter = memberFilter.ToString() + EscapeLdapFilterValue(distinguishedName) + "))";
                         directorySearcher.PropertiesToLoad.Add("displayName");
                         directorySearcher.PropertiesToLoad.Add("cn");
                         directorySearcher.SizeLimit = 1;
@@ -448,7 +448,7 @@ namespace Zennotec.Common
                     {
                         foreach (GroupMember groupMember in memberList)
                         {
-                            dsMembers.Filter = "(&(|(objectCategory=Person)(objectCategory=Group))(distinguishedName=" + groupMember.DistinguishedName + "))";
+                            dsMembers.Filter = "(&(|(objectCategory=Person)(objectCategory=Group))(distinguishedName=" + EscapeLdapFilterValue(groupMember.DistinguishedName) + "))";
                             SearchResult searchMember = dsMembers.FindOne();
                             if (searchMember != null)
                             {
@@ -479,7 +479,7 @@ namespace Zennotec.Common
             {
                 using (DirectorySearcher directorySearcher = new DirectorySearcher(dEntry))
                 {
-                    directorySearcher.Filter = "(&(&(objectCategory=Group)(objectClass=group))(distinguishedName=" + distinguishedName + "))";
+                    directorySearcher.Filter = "(&(&(objectCategory=Group)(objectClass=group))(distinguishedName=" + EscapeLdapFilterValue(distinguishedName) + "))";
                     directorySearcher.PropertiesToLoad.Add("member");
                     directorySearcher.SizeLimit = 1;
                     return directorySearcher.FindOne();
@@ -671,8 +671,10 @@ namespace Zennotec.Common
                     {
                         directorySearcher.Filter = "(&(objectCategory=Person)(" + propertyToFind + "=" + EscapeLdapFilterValue(fieldValue) + "))";
                         directorySearcher.SizeLimit = 1;
-                        SearchResultCollection src = directorySearcher.FindAll();
-                        fieldFound = src.Count > 0;
+                        using (SearchResultCollection src = directorySearcher.FindAll())
+                        {
+                            fieldFound = src.Count > 0;
+                        }
                     }
                 }
             }

@@ -247,7 +247,7 @@ namespace Zennotec.Common
 			{
 				ADHelper adHelper = new ADHelper(_application, _domainName);
 
-				List<string> memberOfList = adHelper.GetMemberOf(_userId, IdentityType.DistinguishedName);
+				List<string> memberOfList = adHelper.GetMemberOf(DistinguishedName, IdentityType.DistinguishedName);
 
 				StringBuilder sb = new StringBuilder();
 
@@ -321,7 +321,7 @@ namespace Zennotec.Common
 
 		public bool IsAuthenticated(string userName, string password)
 		{
-			return _context.ValidateCredentials(userName, password, ContextOptions.Negotiate);
+			return _context.ValidateCredentials(userName, password, _useSecureLdap ? ContextOptions.Negotiate | ContextOptions.SecureSocketLayer : ContextOptions.Negotiate);
 		}
 
 		public List<string> GetGroups(string userName)

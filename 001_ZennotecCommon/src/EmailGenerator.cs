@@ -151,6 +151,7 @@ namespace Zennotec.Common
                 if (mailMsg != null) mailMsg.Dispose();
                 if (_oldPhoto != null) _oldPhoto.Dispose();
                 if (_newPhoto != null) _newPhoto.Dispose();
+                _oldPhoto = _newPhoto = null;
             }
         }
 
@@ -395,7 +396,7 @@ namespace Zennotec.Common
                 if (table != null)
                 {
                     var table_entry = table.Find(x => x.Id == "manager");
-                    if (table_entry != null)
+                    if (table_entry != null && table_entry.Value != null)
                     {
                         // The manager field's value is a distinguished name, which is resolved
                         // here to find the new manager.

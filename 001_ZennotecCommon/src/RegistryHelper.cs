@@ -127,7 +127,9 @@ namespace Zennotec.Common
                 var keyNames = regKey.GetSubKeyNames();
                 var netBiosNames = new string[keyNames.Length];
                 for (int i = 0; i < keyNames.Length; i++) {
-                    netBiosNames[i] = regKey.OpenSubKey(keyNames[i]).GetValue("NetBIOSName").ToString();
+                    var subKey = regKey.OpenSubKey(keyNames[i]);
+                    netBiosNames[i] = subKey.GetValue("NetBIOSName", "").ToString();
+                    subKey.Close();
                 }
                 regKey.Close();
                 return netBiosNames;
@@ -144,7 +146,9 @@ namespace Zennotec.Common
             
                 var regKey = GetRegistryKey();
                 foreach (var keyName in regKey.GetSubKeyNames()) {
-                    var netBiosName = regKey.OpenSubKey(keyName).GetValue("NetBIOSName");
+                    var subKey = regKey.OpenSubKey(keyName);
+                    var netBiosName = subKey.GetValue("NetBIOSName");
+                    subKey.Close();
                     // Subkeys without a NetBIOS name, such as Install, are skipped.
                     if (netBiosName != null && netBiosName.ToString().Length > 0) {
                         domainCollection.Add(netBiosName.ToString(), keyName);
@@ -163,7 +167,8 @@ namespace Zennotec.Common
                 // The empty entry always sorts to the front of the list.
                 var apps = new List<string> { string.Empty };
                 apps.AddRange(regKey.GetSubKeyNames());
-                apps.Remove("External Credentials");
+                apps.Remove("ExternalCredentials");
+                apps.Remove("M365Connection");
                 apps.Sort();
                 regKey.Close();
                 return apps;
@@ -208,9 +213,11 @@ namespace Zennotec.Common
                 // Returns the first subkey carrying a DomainType value, in GetSubKeyNames order, or ""
                 // if none has one.
                 foreach (var dom in domains) {
-                    if (regKey.OpenSubKey(dom).GetValue("DomainType") != null) {
-                        domain = dom;
-                        break;
+                    using (var subKey = regKey.OpenSubKey(dom)) {
+                        if (subKey.GetValue("DomainType") != null) {
+                            domain = dom;
+                            break;
+                        }
                     }
                 }
                 regKey.Close();

@@ -28,7 +28,7 @@ namespace Zennotec.Common
 
             byte[] secretBytes = KeyGeneration.GenerateRandomKey(KEY_BYTE_LENGTH);
             // The issuer is appended as a query parameter after the generated URL.
-            barcodeUrl = KeyUrl.GetTotpUrl(secretBytes, userName, TOTP_PERIOD, OtpHashMode.Sha1, TOTP_DIGITS) + "&issuer=" + issuer;
+            barcodeUrl = KeyUrl.GetTotpUrl(secretBytes, userName, TOTP_PERIOD, OtpHashMode.Sha1, TOTP_DIGITS) + "&issuer=" + Uri.EscapeDataString(issuer);
 
             // The Base32 text returned here is the same form that IsAuthenticatorCodeValid
             // decodes.
@@ -66,7 +66,10 @@ namespace Zennotec.Common
             return codeIsValid;
         }
 
-        public void SendTwilioSms(string toPhoneNumber, string messageBody)
+        /// <summary>
+        /// Returns the code sent, for the caller to check the one the user enters.
+        /// </summary>
+        public string SendTwilioSms(string toPhoneNumber, string messageBody)
         {
             var accountSid = "YOUR_TWILIO_ACCOUNT_SID";
             var authToken = "YOUR_TWILIO_AUTH_TOKEN";
@@ -88,6 +91,8 @@ namespace Zennotec.Common
                 from: new PhoneNumber("+15555550100"),
                 to: new PhoneNumber(toPhoneNumber)
             );
+
+            return number.ToString();
 
         }
     }
