@@ -325,6 +325,7 @@ namespace Zennotec.DirectoryPassword
             }
             catch (Exception ex)
             {
+                args.IsValid = false;
                 ShowErrorMessage(ex, "");
             }
         }
@@ -386,6 +387,7 @@ namespace Zennotec.DirectoryPassword
             }
             catch (Exception ex)
             {
+                args.IsValid = false;
                 ShowErrorMessage(ex, "");
             }
         }
@@ -1018,7 +1020,10 @@ namespace Zennotec.DirectoryPassword
         protected void SessionTimer_Tick(object sender, EventArgs e)
         {
             ADUser user = (ADUser)Session["user"];
-            user.Dispose();
+            if (user != null)
+            {
+                user.Dispose();
+            }
             Session["user"] = null;
             ShowUserIdentityPanel();
         }

@@ -45,8 +45,8 @@ namespace Zennotec.DirectorySearch
 
         /// <summary>
         /// Checks a cookie for a security ticket to access pages secured
-        /// by Forms Authentication.  If a ticket is found the security 
-        /// identity and role are created and attached to the page.
+        /// by Forms Authentication.  If a ticket is found and has not expired,
+        /// the security identity and role are created and attached to the page.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -73,7 +73,7 @@ namespace Zennotec.DirectorySearch
                 return;
             }
 
-            if (authTicket == null)
+            if (authTicket == null || authTicket.Expired)
             {
                 return;
             }

@@ -28,7 +28,14 @@ namespace Zennotec.DirectorySearch
 
         #region Protected Variables
 
-        protected static string pageTitle = "";
+        /// <summary>
+        /// Kept in the page's view state, so a postback shows the title that its first request set.
+        /// </summary>
+        protected string pageTitle
+        {
+            get { return (string)ViewState["pageTitle"]; }
+            set { ViewState["pageTitle"] = value; }
+        }
 
         #endregion
 
@@ -166,6 +173,7 @@ namespace Zennotec.DirectorySearch
                     // the ticket name uses the account name rather than the principal name.
                     if (Utility.IsUPN(_userName))
                     {
+                        newUser.Dispose();
                         newUser = new ADUser(_application, domain, _userName, IdentityType.UserPrincipalName);
                         _userName = newUser.SamAccountName;
                     }

@@ -30,7 +30,7 @@ namespace Zennotec.DirectorySearch
             set
             {
                 ViewState["height"] = value;
-                imgPhoto.Height = _height;
+                imgPhoto.Height = value;
             }
 
             get { return (int)ViewState["height"]; }
@@ -42,9 +42,9 @@ namespace Zennotec.DirectorySearch
             set
             {
                 ViewState["width"] = value;
-                imgPhoto.Width = _width;
-                // 128 + 33 gives a 161-pixel panel.
-                photoFieldPanel.Width = _width + 33;  /// Increase the size by 33 for pic border and margin
+                imgPhoto.Width = value;
+                // A 128-pixel image gives a 161-pixel panel.
+                photoFieldPanel.Width = value + 33;  /// Increase the size by 33 for pic border and margin
             }
             get { return (int)ViewState["width"]; }
         }
@@ -58,15 +58,15 @@ namespace Zennotec.DirectorySearch
 
 
         /// <summary>
-        /// Every call sizes the image to 128 x 128, whatever the size of the data.
+        /// Every call sizes the image to the Height and Width set before, whatever the size of the data.
         /// </summary>
         public void SetPhoto(Byte[] photoData)
         {
             try
             {
                 imgPhoto.DataValue = photoData;
-                imgPhoto.Height = _height;
-                imgPhoto.Width = _width;
+                imgPhoto.Height = Height;
+                imgPhoto.Width = Width;
             }
             catch (Exception ex)
             {

@@ -237,7 +237,7 @@ namespace Zennotec.DirectorySearch
                     {
                         lblSender.NavigateUrl = line;
                     }
-                    lblSender.Target = "blank";
+                    lblSender.Target = "_blank";
                 }
             };
             cell.Controls.Add(link);
@@ -275,9 +275,7 @@ namespace Zennotec.DirectorySearch
                 var distinguishedName = Uri.EscapeDataString(labelValue[1]);
                 if (expandView)
                 {
-                    // This script has no "return false", so in the expanded view the click also
-                    // posts back after opening the window.
-                    sbtn.OnClientClick = "OpenUserInfoWindow('" + domainName + "','" + distinguishedName + "')";
+                    sbtn.OnClientClick = "OpenUserInfoWindow('" + domainName + "','" + distinguishedName + "'); return false;";
                 }
                 else
                 {
