@@ -79,6 +79,34 @@ namespace Zennotec.Tests
             http = SignIn("cwhite@example.test");
             Assert.Contains("/Default.aspx", http.Url);
             Assert.Contains("Welcome, Carol White", http.Html);
+
+            // With sign-in limited to OUs, only the user's OUs count, not a name with the letters OU.
+            var settings = Path.Combine(Http.Root, "005_ZennotecDirectoryUpdate/src/Settings/AppSettings.xml");
+            var original = File.ReadAllText(settings);
+            Samba("user create TOURS " + Password + " --use-username-as-cn");
+            try
+            {
+                File.WriteAllText(settings, original.Replace("<authorizedOrganizationalUnits enabled=\"false\">",
+                    "<authorizedOrganizationalUnits enabled=\"true\"><organizationalUnit name=\"tours\" />"));
+                Assert.Contains("Welcome, Carol White", SignIn("cwhite").Html);
+                http = SignIn("TOURS");
+                Assert.Contains("Login.aspx", http.Url);
+                Assert.Contains("You are not authorized to use Directory Update.", http.Html);
+            }
+            finally
+            {
+                File.WriteAllText(settings, original);
+                Samba("user delete TOURS");
+            }
+        }
+
+        private static void Samba(string arguments)
+        {
+            var folder = Environment.GetEnvironmentVariable("DIRECTORY_DIR") ?? "/var/lib/zennotec-dc";
+            using (var process = Process.Start(new ProcessStartInfo("samba-tool", arguments + " -s " + folder + "/etc/smb.conf") { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
         }
 
         [Fact]
@@ -92,6 +120,17 @@ namespace Zennotec.Tests
             http = SignIn("jdoe");
             Assert.Matches("directreports_inputTextBox\"[^>]*>\\s*Alice Smith\r?\nBob Jones\r?\nCarol White", http.Html);
             Assert.Matches("id=\"[^\"]*photo_imgPhoto\" src=\"data:image/jpeg;base64,", http.Html);
+
+            // A read-only field shows the stored value as text.
+            SetPerson("cwhite", "company", "Tom & Jerry");
+            try
+            {
+                Assert.Contains("company_inputLabel\">Tom &amp; Jerry</span>", SignIn("cwhite").Html);
+            }
+            finally
+            {
+                SetPerson("cwhite", "company", "Example Corp");
+            }
         }
 
         [Fact]
@@ -187,8 +226,22 @@ namespace Zennotec.Tests
                 Assert.Contains("ClosePhotoUploadModal();", browser.Html);
                 Assert.Matches("photo_imgPhoto\" src=\"Photos/cwhite_\\d+\\.jpg\"", browser.Html);
 
-                browser.Post("__EVENTTARGET=" + UserInfo + "btnUpdate");
+                // The Microsoft 365 copy is only read on save, so a copy the app may not write works too.
+                var m365Copy = Path.Combine(Http.Root, "005_ZennotecDirectoryUpdate/src/Photos/M365/cwhite.jpg");
+                var m365Folder = Regex.Match(File.ReadAllText(Path.Combine(Http.Root, "stubs/M365/settings.json")), "\"photoFolder\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+                var pushed = Path.Combine(m365Folder, "cwhite@example.test.jpg");
+                File.Delete(pushed);
+                Process.Start("chattr", "+i " + m365Copy).WaitForExit();
+                try
+                {
+                    browser.Post("__EVENTTARGET=" + UserInfo + "btnUpdate");
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i " + m365Copy).WaitForExit();
+                }
                 Assert.Contains("Your information has been updated.", browser.Html);
+                Assert.Equal(File.ReadAllBytes(m365Copy), File.ReadAllBytes(pushed));
                 var stored = (byte[])new ADPerson(App, Domain, "cwhite", IdentityType.SamAccountName).GetPropertyObj("thumbnailPhoto");
                 Assert.NotNull(stored);
                 Assert.Contains("photo_imgPhoto\" src=\"data:image/jpeg;base64," + Convert.ToBase64String(stored) + "\"", browser.Html);
@@ -203,6 +256,17 @@ namespace Zennotec.Tests
                 new ADPerson(App, Domain, "cwhite", IdentityType.SamAccountName).SetProperty("thumbnailPhoto", "");
                 SetPerson("cwhite", "comment", "");
             }
+
+            // A file that is not a picture is refused and not left in the web-served photo folder.
+            var photos = Path.Combine(Http.Root, "005_ZennotecDirectoryUpdate/src/Photos");
+            var files = Directory.GetFiles(photos).Length;
+            browser = SignIn("cwhite");
+            browser.Upload(UserInfo + "photoUpload", "notes.txt", Encoding.ASCII.GetBytes("plain notes"), UserInfo + "btnSetPhoto=Set photo");
+            Assert.Contains("photoUploadErrorPanel", browser.Html);
+            Assert.DoesNotContain("ClosePhotoUploadModal();", browser.Html);
+            Assert.Equal(files, Directory.GetFiles(photos).Length);
+            browser.Get("Photos/notes.txt");
+            Assert.Equal(HttpStatusCode.NotFound, browser.Response.StatusCode);
         }
 
         [Fact]
@@ -383,6 +447,14 @@ namespace Zennotec.Tests
                 Assert.Contains(new ADHelper(App, Domain).GetGroupMembers(group), m => m.DistinguishedName == carol);
                 Assert.Contains("EXAMPLE\\jdoe\t127.0.0.1\t127.0.0.1\t\tSales Team\tAdded\tCarol White", Log());
                 Assert.Contains(NewMails(started, "jdoe@example.test"), m => m.Contains("<td>Added</td><td>Carol White</td>"));
+
+                // With no group selected any more, Update and Cancel change nothing.
+                foreach (var button in new[] { "btnUpdate", "btnCancel" })
+                {
+                    http.Post("__EVENTTARGET=" + Groups + button);
+                    Assert.Equal(HttpStatusCode.OK, http.Response.StatusCode);
+                    Assert.DoesNotContain("groupManagement_errorPanel", http.Html);
+                }
 
                 http.Post("__EVENTTARGET=" + Groups + "groupListGrid", "__EVENTARGUMENT=RowClick:0");
                 http.Post(Groups + "memberListBox=" + carol, "__EVENTTARGET=" + Groups + "memberListBox");

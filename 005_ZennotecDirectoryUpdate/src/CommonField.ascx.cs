@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Web;
 
 using Zennotec.Common;
 using Telerik.Web.UI;
@@ -271,8 +272,8 @@ namespace Zennotec.DirectoryUpdate
                         break;
 
                     case Field.Type.LABEL:
-                        // This reverses the setter's conversion of line breaks to <br />.
-                        val = inputLabel.Text.Replace("<br />", "\r\n");
+                        // This reverses the setter's encoding and conversion of line breaks to <br />.
+                        val = HttpUtility.HtmlDecode(inputLabel.Text.Replace("<br />", "\r\n"));
                         break;
 
                     case Field.Type.COMBO_BOX_EX:
@@ -321,7 +322,7 @@ namespace Zennotec.DirectoryUpdate
                         break;
 
                     case Field.Type.LABEL:
-                        inputLabel.Text = val.Replace("\r", "").Replace("\n", "<br />");
+                        inputLabel.Text = HttpUtility.HtmlEncode(val).Replace("\r", "").Replace("\n", "<br />");
                         break;
 
                     case Field.Type.COMBO_BOX:

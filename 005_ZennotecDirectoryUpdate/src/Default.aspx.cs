@@ -60,8 +60,9 @@ namespace Zennotec.DirectoryUpdate
                     var regProvider = new RegistryHelper(this._application);
                     this._domainName = regProvider.GetDomainName(this._netBiosName);
                     this.ValidateLicenseKey();
-                    this.InitializePage();
+                    //InitializePage reads the session user that InitializeUser stores
                     this.InitializeUser();
+                    this.InitializePage();
                     //Load Page
 
                     this.InitializePhotoUpload();
@@ -1467,11 +1468,12 @@ namespace Zennotec.DirectoryUpdate
 
         protected void SetPhotoButton_Click(object sender, EventArgs e)
         {
+            //The upload is stored under a name of the server's choosing and removed whatever happens
+            var fileName = Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 if (this.photoUpload.HasFile)
                 {
-                    var fileName = Path.GetFileName(this.photoUpload.FileName);
                     var filePath = this.GetPhotoFilePath(fileName);
                     this.photoUpload.SaveAs(filePath);
 
@@ -1504,6 +1506,11 @@ namespace Zennotec.DirectoryUpdate
                 {
                     this.ShowPhotoUploadErrorMessage(ex);
                 }
+            }
+            finally
+            {
+                Utility.DeleteFile(this.GetPhotoFilePath(fileName));
+                Utility.DeleteFile(this.GetPhotoFilePath("Cropped_" + fileName));
             }
         }
 

@@ -209,6 +209,7 @@ namespace Zennotec.DirectoryUpdate
                 }
                 catch (Exception ex)
                 {
+                    args.IsValid = false;
                     ShowErrorMessage(ex, "");
                 }
             }
@@ -433,7 +434,7 @@ namespace Zennotec.DirectoryUpdate
             List<GroupMember> currentMemberList = (List<GroupMember>)Session["memberList"];
             List<GroupMember> newMemberList = (List<GroupMember>)Session["newMemberList"];
 
-            if (currentMemberList != null)
+            if (currentMemberList != null && newMemberList != null)
             {
                 // Compare the current list (i.e Session["memberList"]) and the new list (i.e Session["newMemberList"])
                 // to determine if any member(s) in the current list have been removed from the group
@@ -488,7 +489,7 @@ namespace Zennotec.DirectoryUpdate
             // Clearing the edited list and the grid selection means a group must be selected again
             // before any further edits.
             Session["newMemberList"] = null;
-            groupListGrid.SelectedItems[0].Selected = false;
+            if (groupListGrid.SelectedItems.Count > 0) groupListGrid.SelectedItems[0].Selected = false;
         }
 
         private void WriteToLogFile(string groupName, List<GroupMember> updatedMembers)

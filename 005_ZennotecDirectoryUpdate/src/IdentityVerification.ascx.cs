@@ -558,7 +558,7 @@ namespace Zennotec.DirectoryUpdate
                 {
                     string question = "";
                     string answer = "";
-                    string currentAnswer = "";
+                    List<string> currentAnswers = new List<string>();
                     string errMessage = "";
                     SecurityQuestionField field;
                     int numQuestionsToSetUp = (int)ViewState["numQuestionsToSetUp"];
@@ -581,9 +581,9 @@ namespace Zennotec.DirectoryUpdate
                             break;
                         }
 
-                        if (!Utility.IsEqual(answer, currentAnswer))
+                        if (!currentAnswers.Contains(answer))
                         {
-                            currentAnswer = answer;
+                            currentAnswers.Add(answer);
                             e.IsValid = true;
                         }
                         else
@@ -657,15 +657,16 @@ namespace Zennotec.DirectoryUpdate
                         user.SetProperty(sqProperty, sqValue);
                         string lockoutDurationAttribute = _passwordSettings.IdentityVerification.Attribute("lockoutDurationAttribute").Value;
                         user.SetProperty(lockoutDurationAttribute, "");
+
+                        lblSecurityQuestionEnabledStatus.Visible = true;
+                        lblSecurityQuestionNotEnabledStatus.Visible = false;
+                        linkEditSecurityQuestions.Visible = true;
+                        linkSetUpSecurityQuestions.Visible = false;
+                        string verificationOption = _securityQuestions.Attribute("label").Value;
+                        WriteToLogFile(verificationOption);
+                        SendEmailNotification(verificationOption);
                     }
 
-                    lblSecurityQuestionEnabledStatus.Visible = true;
-                    lblSecurityQuestionNotEnabledStatus.Visible = false;
-                    linkEditSecurityQuestions.Visible = true;
-                    linkSetUpSecurityQuestions.Visible = false;
-                    string verificationOption = _securityQuestions.Attribute("label").Value;
-                    WriteToLogFile(verificationOption);
-                    SendEmailNotification(verificationOption);
                     Thread.Sleep(500);
                     ShowVerificationOptions();
                 }

@@ -15,7 +15,8 @@ namespace Zennotec.DirectoryUpdate
         private AppSettings _appSettings;
         private string _userName;
 
-        protected static string pageTitle = "";
+        // Kept per page in view state, so postbacks keep it and requests don't share it.
+        protected string pageTitle { get { return (string)ViewState["pageTitle"] ?? ""; } set { ViewState["pageTitle"] = value; } }
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -136,6 +137,7 @@ namespace Zennotec.DirectoryUpdate
                 {
                     bool isAuthorized = true;
 
+                    user.Dispose();
                     user = GetADUser();
 
                     // The department check runs only when it is enabled. Otherwise any account
@@ -205,7 +207,7 @@ namespace Zennotec.DirectoryUpdate
             List<string> userOuList = new List<string>();
 
             foreach (string item in items)
-                if (item.Contains("OU")) userOuList.Add(item.Split('=')[1].ToLower());
+                if (item.StartsWith("OU=")) userOuList.Add(item.Split('=')[1].ToLower());
 
             foreach (string ou in userOuList)
             {

@@ -1,5 +1,6 @@
 using Zennotec.Common;
 using System;
+using System.Web;
 using System.Web.UI;
 
 namespace Zennotec.DirectoryUpdate
@@ -117,13 +118,13 @@ namespace Zennotec.DirectoryUpdate
                 }
                 else
                 {
-                    return this.inputLabel.Text;
+                    return HttpUtility.HtmlDecode(this.inputLabel.Text);
                 }
             }
             set
             {
                 this.inputComboBox.Text = value;
-                this.inputLabel.Text = value;
+                this.inputLabel.Text = HttpUtility.HtmlEncode(value);
             }
         }
 

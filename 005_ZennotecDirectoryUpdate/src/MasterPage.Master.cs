@@ -220,11 +220,12 @@ namespace Zennotec.DirectoryUpdate
 
                 string url = _appSettings.LogOff.Attribute("url").Value;
 
-                // An empty configured URL sends the user back to the referring page.
+                // An empty configured URL sends the user back to the referring page, or to this
+                // page when the browser sent no referrer.
                 if (url.Length > 0)
                     Response.Redirect(url, true);
                 else
-                    Response.Redirect(Request.UrlReferrer.ToString(), true);
+                    Response.Redirect((Request.UrlReferrer ?? Request.Url).ToString(), true);
             }
             catch (Exception ex)
             {

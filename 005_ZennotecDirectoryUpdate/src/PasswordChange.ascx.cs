@@ -126,6 +126,8 @@ namespace Zennotec.DirectoryUpdate
             }
             catch (Exception ex)
             {
+                e.IsValid = false;
+
                 // This directory error is detected by its message text, so the comparison depends
                 // on the wording and language of the exception message.
                 if (ex.Message.Contains("The server cannot handle directory requests"))

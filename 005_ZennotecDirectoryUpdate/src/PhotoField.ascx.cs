@@ -125,12 +125,14 @@ namespace Zennotec.DirectoryUpdate
 
             if (File.Exists(photoPath))
             {
-                FileStream fs = new FileStream(photoPath, FileMode.Open);
-                int fileSize = (int)fs.Length;
+                using (FileStream fs = new FileStream(photoPath, FileMode.Open, FileAccess.Read))
+                {
+                    int fileSize = (int)fs.Length;
 
-                photoData = new byte[fileSize];
-                fs.Read(photoData, 0, photoData.Length);
-                fs.Close();
+                    photoData = new byte[fileSize];
+                    fs.Read(photoData, 0, photoData.Length);
+                    fs.Close();
+                }
             }
           
             return photoData;
