@@ -171,6 +171,21 @@ namespace Zennotec.Tests
             Assert.Matches("lblDisplayName[^\"]*\" style=\"font-weight:bold;\">John Doe</span>", http.Html);
             Assert.Contains("Sales Manager", http.Html);
             Assert.Null(Error(http.Html));
+
+            // a value holding markup shows as text
+            Http.Configure(Utility.Application.DirectoryManager);
+            var doe = new ADPerson(Utility.Application.DirectoryManager, "example.test", "CN=John Doe,OU=People,DC=example,DC=test", IdentityType.DistinguishedName);
+            try
+            {
+                doe.SetProperty("physicalDeliveryOfficeName", "a <b> c");
+                Event(http, Grid, "RowClick:0");    // closes
+                Event(http, Grid, "RowClick:0");
+                Assert.Matches("lblphysicaldeliveryofficename[^\"]*\">a &lt;b&gt; c</span>", http.Html);
+            }
+            finally
+            {
+                doe.SetProperty("physicalDeliveryOfficeName", "New York 1.01");
+            }
         }
 
         [Fact]

@@ -56,16 +56,28 @@ namespace Zennotec.Tests
         }
 
         // Finds the person in the manager's grid, selects the row and opens the update window
-        // with what the page hands OpenUpdateWindow.
-        private static Http OpenUpdateWindow(string displayName)
+        // with what the page hands OpenUpdateWindow; given a browser already signed in, in it.
+        private static Http OpenUpdateWindow(string displayName, Http http = null)
         {
-            var http = LogIn();
+            if (http == null) http = LogIn(); else http.Get("Default.aspx");
             http.Search("displayname|TEXT_BOX", displayName);
             Event(http, "ctl00$contentPlaceHolder$userGrid", "__EVENTARGUMENT=RowClick:0");
             http.Post("__EVENTTARGET=" + Ajax, "__EVENTARGUMENT=edit");
             http.Get("SingleUpdate.aspx?" + Window(http, "OpenUpdateWindow"));
             Assert.Matches("<title>\\s*" + displayName + "\\s*</title>", http.Html);
             return http;
+        }
+
+        // Puts back a page the browser showed before (another window of the same session), to post it.
+        private static void Show(Http http, (string Html, string Url) page)
+        {
+            typeof(Http).GetProperty("Html").SetValue(http, page.Html);
+            typeof(Http).GetProperty("Url").SetValue(http, page.Url);
+        }
+
+        private static void Chattr(string flag, string path)
+        {
+            System.Diagnostics.Process.Start("chattr", flag + " " + path).WaitForExit();
         }
 
         private static Http OpenCreationWindow(int template)
@@ -222,11 +234,23 @@ namespace Zennotec.Tests
         {
             var lastName = NewLastName();
             var dn = CreateUser("Ivy", lastName);
+            var otherDn = CreateUser("Ida", lastName);
+            var settings = Path.Combine(Http.Root, "002_ZennotecDirectoryManager/src/Settings/DirectorySettings.xml");
+            var original = File.ReadAllText(settings);
             try
             {
+                // a read-only field shows the directory's value as text
+                File.WriteAllText(settings, original.Replace("label=\"Office\" type=\"Text\" editable=\"true\"", "label=\"Office\" type=\"Text\" editable=\"false\""));
+                Person(dn).SetProperty("physicalDeliveryOfficeName", "a <b> c");
                 var http = OpenUpdateWindow("Ivy " + lastName);
+                Assert.Contains(">a &lt;b&gt; c</span>", http.Html);
                 Assert.Equal("Ivy", Value(http.Html, "givenname_inputTextBox"));
                 Assert.Equal("John Doe", Value(http.Html, "manager_inputComboBox_Input"));
+
+                // another person's window opened in the same session: this window still edits Ivy
+                var ivy = (http.Html, http.Url);
+                OpenUpdateWindow("Ida " + lastName, http);
+                Show(http, ivy);
 
                 // a required field left empty is refused
                 Event(http, Info + "btnSave", Info + "givenname$inputTextBox=", Info + "description$inputTextBox=Not saved");
@@ -253,10 +277,13 @@ namespace Zennotec.Tests
                 Event(http, Info + "btnSaveAndClose", Info + "description$inputTextBox=Closed");
                 Assert.Contains("RebindAndClose('update');", http.Html);
                 Assert.Equal("Closed", Person(dn).GetProperty("description"));
+                Assert.Equal(("", "Ida"), (Person(otherDn).GetProperty("description"), Person(otherDn).GetProperty("givenName")));
             }
             finally
             {
+                File.WriteAllText(settings, original);
                 Delete(dn);
+                Delete(otherDn);
             }
         }
 
@@ -345,6 +372,7 @@ namespace Zennotec.Tests
                 http.Upload(Info + "photoUpload", "photo.png", Picture(), Info + "btnSetPhoto=Set photo", Info + "X=20", Info + "Y=10", Info + "W=100", Info + "H=100");
                 Assert.Contains("ClosePhotoUploadModal();", http.Html);
                 Assert.Matches("imgPhoto\" src=\"Photos/fblack_\\d+\\.jpg\"", http.Html);
+                Chattr("+i", Path.Combine(Http.Root, "002_ZennotecDirectoryManager/src/Photos/M365/fblack.jpg"));  // read-only to the app
                 Event(http, Info + "btnSave");
                 Assert.Contains("Your changes have been saved.", http.Html);
                 var photo = (byte[])Person(dn).GetPropertyObj("thumbnailPhoto");
@@ -363,6 +391,7 @@ namespace Zennotec.Tests
             }
             finally
             {
+                Chattr("-i", Path.Combine(Http.Root, "002_ZennotecDirectoryManager/src/Photos/M365/fblack.jpg"));
                 Person(dn).SetProperty("thumbnailPhoto", "");
             }
         }
@@ -486,6 +515,15 @@ namespace Zennotec.Tests
                 Assert.Equal("", Person(dn).GetProperty("msDS-cloudExtensionAttribute14"));
                 Assert.Contains("\tRemove security questions", LogFile());
                 Assert.Contains("Enter the caller's verification code", http.Html);  // the authenticator is still set up
+
+                // after three wrong codes even the right one is refused for the lockout duration
+                for (int i = 0; i < 3; i++)
+                {
+                    Event(http, Verification + "btnVerifyCode", Verification + "txtVerificationCode=000000");
+                }
+                Event(http, Verification + "btnVerifyCode", Verification + "txtVerificationCode=" + new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp());
+                Assert.Contains("The maximum number of attempts has been reached. Try again later.", Summary(http.Html, "authenticatorValidation"));
+                Assert.DoesNotContain("The code is valid", http.Html);
             }
             finally
             {
@@ -561,6 +599,12 @@ namespace Zennotec.Tests
                 Assert.Contains("All Staff News", MailTo(("gus." + lastName + "@example.test").ToLower()));
                 Event(http, Groups + "confirmationTimer");
                 Assert.DoesNotContain("The group membership has been saved.", http.Html);
+
+                // a second save in the same window starts from what the first one saved
+                http.Post(Groups + "rlbCurrentGroups=0", Groups + "rlbAvailableGroups$ToLeft=< Remove");
+                Event(http, Groups + "btnSave");
+                Assert.DoesNotContain("All Staff News", new ADUser(App, Domain, dn, IdentityType.DistinguishedName).MemberOf);
+                Assert.DoesNotContain("Sales Team", MailTo(("gus." + lastName + "@example.test").ToLower()));
 
                 Event(http, Groups + "btnSaveAndClose");
                 Assert.Contains("CloseRadWindow();", http.Html);

@@ -324,9 +324,9 @@ namespace Zennotec.DirectoryManager
 						fieldValue = this.inputTextBox.Text.Trim().Replace("\r", "").Replace("\n", "\r\n");
 						break;
 					case Zennotec.Common.Field.Type.Label:
-						// Undoes the "<br />" conversion made by the setter so that read-only
-						// values round-trip.
-						fieldValue = this.inputLabel.Text.Replace("<br />", "\r\n");
+						// Undoes the "<br />" conversion and the encoding made by the setter so that
+						// read-only values round-trip.
+						fieldValue = HttpUtility.HtmlDecode(this.inputLabel.Text.Replace("<br />", "\r\n"));
 						break;
 					case Zennotec.Common.Field.Type.Choice:
 					case Zennotec.Common.Field.Type.WriteInChoice:
@@ -359,13 +359,14 @@ namespace Zennotec.DirectoryManager
 			set
 			{
 				// Throws on null. The raw value is stored before the default is applied, so
-				// SubsetValue returns what the caller passed, even when it was blank.
+				// SubsetValue returns what the caller passed, even when it was blank. A blank value
+				// with no default set becomes empty.
 				string fieldValue = value.ToString();
 
 				this.ViewState["value"] = fieldValue;
 
 				if (fieldValue.Trim().Length == 0)
-					fieldValue = (string)this.ViewState["defaultValue"];
+					fieldValue = (string)this.ViewState["defaultValue"] ?? "";
 
 				switch ((Zennotec.Common.Field.Type)this.ViewState["type"])
 				{
@@ -373,7 +374,7 @@ namespace Zennotec.DirectoryManager
 						this.inputTextBox.Text = fieldValue;
 						break;
 					case Zennotec.Common.Field.Type.Label:
-						this.inputLabel.Text = fieldValue.Replace("\r", "").Replace("\n", "<br />");
+						this.inputLabel.Text = HttpUtility.HtmlEncode(fieldValue).Replace("\r", "").Replace("\n", "<br />");
 						break;
 					case Zennotec.Common.Field.Type.Choice:
 						// Clears any earlier text so that a value with no matching item leaves the

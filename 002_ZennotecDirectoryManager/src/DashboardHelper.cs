@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
@@ -20,14 +21,16 @@ namespace Zennotec.DirectoryManager
 
         public void InstantiateIn(Control container)
         {
-            // The table fills the container, and its only row carries the ID "itemPlaceholder",
-            // which the list view replaces with the rendered items.
+            // The table fills the container, and the cell of its only row holds the placeholder
+            // "itemPlaceholder", which the list view replaces with the rendered items.
             Table table = new Table();
             table.Width = Unit.Percentage(100);
 
             TableRow row = TableHelper.AddRow(table);
-            row.ID = "itemPlaceholder";
             row.Width = Unit.Percentage(100);
+            TableCell cell = new TableCell();
+            row.Cells.Add(cell);
+            cell.Controls.Add(new PlaceHolder { ID = "itemPlaceholder" });
 
             container.Controls.Add(table);
         }
@@ -152,8 +155,9 @@ namespace Zennotec.DirectoryManager
                 RadListViewDataItem dataItem = (RadListViewDataItem)target.NamingContainer;
 
                 // A null value from the bound item makes ToString throw. DBNull, however, turns
-                // into an empty string.
-                string display = DataBinder.Eval(dataItem.DataItem, fieldName).ToString();
+                // into an empty string. The value is shown as text; only the line breaks the user
+                // creation review puts into a street address stay breaks.
+                string display = HttpUtility.HtmlEncode(DataBinder.Eval(dataItem.DataItem, fieldName).ToString()).Replace("&lt;br /&gt;", "<br />");
 
                 // Display the direct reports on one line, separated by commas
                 if (fieldName != "directreports")
@@ -180,7 +184,7 @@ namespace Zennotec.DirectoryManager
                 RadListViewDataItem dataItem = (RadListViewDataItem)target.NamingContainer;
 
                 string value = DataBinder.Eval(dataItem.DataItem, fieldName).ToString();
-                target.Text = value;
+                target.Text = HttpUtility.HtmlEncode(value);
 
                 // With a format such as "tel", a value of "555 0100" becomes "tel:5550100",
                 // because spaces are removed from the URL but kept in the displayed text. With no
@@ -192,7 +196,7 @@ namespace Zennotec.DirectoryManager
                 else
                 {
                     target.NavigateUrl = value;
-                    target.Target = "blank";
+                    target.Target = "_blank";
                 }
             });
             cell.Controls.Add(link);

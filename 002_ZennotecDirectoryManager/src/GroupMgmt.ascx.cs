@@ -89,7 +89,7 @@ namespace Zennotec.DirectoryManager
             XElement exclusions = _groupMgmt.Element("exclusions");
             Dictionary<string, string> groups = adGroup.GetUserGroups((bool)exclusions.Attribute("excludeSecurityGroups"));
             // Stored so a later postback can compare the saved list with what the user had when
-            // the page opened; removals are worked out against this snapshot.
+            // the page opened, or at the last save; removals are worked out against this snapshot.
             Session["originalGroups"] = groups;
             PopulateListBox(rlbCurrentGroups, groups);
 
@@ -230,6 +230,18 @@ namespace Zennotec.DirectoryManager
                 WriteToLogFile();
                 SendEmailNotification(currentGroups);
 
+                // The saved groups are the snapshot the next save in this window works from; the
+                // groups taken away are on offer again.
+                Dictionary<string, string> availableGroups = (Dictionary<string, string>)Session["availableGroups"];
+                foreach (KeyValuePair<string, string> group in (Dictionary<string, string>)Session["originalGroups"])
+                {
+                    if (!currentGroups.ContainsKey(group.Key))
+                    {
+                        availableGroups[group.Key] = group.Value;
+                    }
+                }
+                Session["originalGroups"] = currentGroups;
+
                 if (item == "btnSave")
                 {
                     rlbAvailableGroups.Sort = RadListBoxSort.Ascending;
@@ -291,8 +303,8 @@ namespace Zennotec.DirectoryManager
             }
 
             adGroup.AddGroups(currentGroups);
-            // Removal compares the opening snapshot with the kept set, so only groups the user had
-            // and that are no longer listed are taken away.
+            // Removal compares the snapshot with the kept set, so only groups the user had and that
+            // are no longer listed are taken away.
             adGroup.RemoveGroups(originalGroups, currentGroups);
         }
 

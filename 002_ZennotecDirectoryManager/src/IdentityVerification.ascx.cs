@@ -327,6 +327,9 @@ namespace Zennotec.DirectoryManager
                 // A value that is not an integer throws here, and the result is shown through the
                 // catch block.
                 double lockoutDuration = Convert.ToInt32(identityVerification.Attribute("lockoutDuration").Value);
+                int maxInvalidAttempts = Convert.ToInt32(identityVerification.Attribute("invalidResetAttempts").Value);
+                string startInvalidDateTime;
+                int invalidAttempts = GetInvalidAttempts(lockoutAttribute, lockoutDuration, out startInvalidDateTime);
 
                 verificationCodeValidator.ErrorMessage = Utility.GetErrorIcon();
 
@@ -334,11 +337,19 @@ namespace Zennotec.DirectoryManager
                 string storedKey = ((ADUser)Session["user"]).GetProperty(attribute);
 
                 TwoFactorAuthentication twoFactorAuthentication = new TwoFactorAuthentication();
-                if (twoFactorAuthentication.IsAuthenticatorCodeValid(storedKey, txtVerificationCode.Text.Trim()))
+                if (invalidAttempts >= maxInvalidAttempts)
+                {
+                    // locked out: the code is not checked until the lockout duration has passed
+                    args.IsValid = false;
+                    verificationCodeValidator.ErrorMessage = Utility.GetErrorIcon() + _appSettings.IdentityVerificationTab.Attribute("maxInvalidAttemptErrorMessage").Value;
+                    authenticatorValidation.CssClass = "alert alert-danger";
+                }
+                else if (twoFactorAuthentication.IsAuthenticatorCodeValid(storedKey, txtVerificationCode.Text.Trim()))
                 {
                     args.IsValid = false;
                     verificationCodeValidator.ErrorMessage = Utility.GetSuccessIcon() + _appSettings.AuthenticatorApp.Attribute("validCodeMessage").Value;
                     authenticatorValidation.CssClass = "alert alert-success";
+                    SetInvalidAttempts(lockoutAttribute, 0, "");
                 }
                 else
                 {
@@ -346,6 +357,7 @@ namespace Zennotec.DirectoryManager
                     verificationCodeValidator.ErrorMessage = Utility.GetErrorIcon() + _appSettings.AuthenticatorApp.Attribute("invalidCodeErrorMessage").Value;
                     authenticatorValidation.CssClass = "alert alert-danger";
                     txtVerificationCode.Focus();
+                    SetInvalidAttempts(lockoutAttribute, invalidAttempts + 1, startInvalidDateTime);
                 }
             }
             catch (Exception ex)
@@ -353,6 +365,33 @@ namespace Zennotec.DirectoryManager
                 args.IsValid = false;
                 ShowErrorMessage(ex, "");
             }
+        }
+
+        /// <summary>
+        /// Failed verifications are kept in the lockout attribute as "count|UTC start", as
+        /// Directory Password keeps them. The count holds for lockoutDuration minutes from the
+        /// first failure; after that, or when the value is unreadable, a new count starts now.
+        /// </summary>
+        private int GetInvalidAttempts(string lockoutAttribute, double lockoutDuration, out string startInvalidDateTime)
+        {
+            string[] attempts = ((ADUser)Session["user"]).GetProperty(lockoutAttribute).Split('|');
+            int invalidAttempts;
+            DateTime start;
+
+            startInvalidDateTime = DateTime.UtcNow.ToString("s");
+            if (attempts.Length == 2 && int.TryParse(attempts[0], out invalidAttempts) && DateTime.TryParse(attempts[1], out start)
+                && DateTime.UtcNow <= start.AddMinutes(lockoutDuration))
+            {
+                startInvalidDateTime = attempts[1];
+                return invalidAttempts;
+            }
+
+            return 0;
+        }
+
+        private void SetInvalidAttempts(string lockoutAttribute, int invalidAttempts, string startInvalidDateTime)
+        {
+            ((ADUser)Session["user"]).SetProperty(lockoutAttribute, invalidAttempts == 0 ? "" : invalidAttempts + "|" + startInvalidDateTime);
         }
         
         private void InitializeSecurityQuestions()
@@ -455,6 +494,13 @@ namespace Zennotec.DirectoryManager
         {
             try
             {
+                XElement identityVerification = _passwordSettings.IdentityVerification;
+                string lockoutAttribute = identityVerification.Attribute("lockoutDurationAttribute").Value;
+                double lockoutDuration = Convert.ToInt32(identityVerification.Attribute("lockoutDuration").Value);
+                int maxInvalidAttempts = Convert.ToInt32(identityVerification.Attribute("invalidResetAttempts").Value);
+                string startInvalidDateTime;
+                int invalidAttempts = GetInvalidAttempts(lockoutAttribute, lockoutDuration, out startInvalidDateTime);
+
                 bool correctAnswers = true;
                 List<string> storedAnswers = (List<string>)Session["answerList"];
 
@@ -473,7 +519,15 @@ namespace Zennotec.DirectoryManager
                     }
                 }
 
-                if (correctAnswers)
+                if (invalidAttempts >= maxInvalidAttempts)
+                {
+                    // locked out: the answers are not checked until the lockout duration has passed
+                    args.IsValid = false;
+
+                    securityQuestionsValidator.ErrorMessage = Utility.GetErrorIcon() + _appSettings.IdentityVerificationTab.Attribute("maxInvalidAttemptErrorMessage").Value;
+                    securityQuestionsValidation.CssClass = "alert alert-danger";
+                }
+                else if (correctAnswers)
                 {
                     // As with the code check, a correct outcome is reported through the validator
                     // message and IsValid stays false.
@@ -481,6 +535,7 @@ namespace Zennotec.DirectoryManager
 
                     securityQuestionsValidator.ErrorMessage = Utility.GetSuccessIcon() + _appSettings.SecurityQuestions.Attribute("correctAnswerMessage").Value;
                     securityQuestionsValidation.CssClass = "alert alert-success";
+                    SetInvalidAttempts(lockoutAttribute, 0, "");
                 }
                 else
                 {
@@ -489,6 +544,7 @@ namespace Zennotec.DirectoryManager
                     securityQuestionsValidator.ErrorMessage = Utility.GetErrorIcon() + _appSettings.SecurityQuestions.Attribute("incorrectAnswerErrorMessage").Value;
                     securityQuestionsValidation.CssClass = "alert alert-danger";
                     securityQuestion1.SetFocus();
+                    SetInvalidAttempts(lockoutAttribute, invalidAttempts + 1, startInvalidDateTime);
                 }
 
                 System.Threading.Thread.Sleep(500);

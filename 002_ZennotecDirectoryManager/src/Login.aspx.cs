@@ -16,7 +16,11 @@ namespace Zennotec.DirectoryManager
     {
         private AppSettings _appSettings = null;
         private readonly Utility.Application _application = Utility.Application.DirectoryManager;
-        protected static string pageTitle = "";
+        protected string pageTitle
+        {
+            get { return (string)ViewState["pageTitle"] ?? ""; }
+            set { ViewState["pageTitle"] = value; }
+        }
         private string _userName = null;
 
         /// <summary>
@@ -124,6 +128,7 @@ namespace Zennotec.DirectoryManager
 
                 if (user.IsAuthenticated(_userName, password))
                 {
+                    user.Dispose();
                     if (Utility.IsUPN(_userName))
                     {
                         user = new ADUser(_application, server, _userName, IdentityType.UserPrincipalName);

@@ -45,7 +45,7 @@ namespace Zennotec.DirectoryManager
 		{
 			get
 			{
-				return this.txtPassword.Text.Trim();
+				return this.txtPassword.Text;
 			}
 		}
 

@@ -132,7 +132,7 @@ namespace Zennotec.DirectoryManager
 			
 			if (File.Exists(photoPath))
 			{
-				FileStream fileStream = new System.IO.FileStream(photoPath, System.IO.FileMode.Open);
+				FileStream fileStream = new System.IO.FileStream(photoPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 				// Files of 2 GB or more overflow this int cast. A single Read call may return
 				// fewer bytes than asked for.
 				int photoLength = (int)fileStream.Length;

@@ -179,7 +179,7 @@ namespace Zennotec.DirectoryManager
                         if (search_value == "disabled")
                             searchValue.Append("(userAccountControl:1.2.840.113556.1.4.803:=2)");
                         else
-                            searchValue.Append("(!userAccountControl:1.2.840.113556.1.4.803:=2)");
+                            searchValue.Append("(!(userAccountControl:1.2.840.113556.1.4.803:=2))");
                     }
                     else if (attribute == "objecttype")
                     {
@@ -233,12 +233,13 @@ namespace Zennotec.DirectoryManager
                         // Create OR search filter for various available fields
                         searchValue.Append("(|");
                         string selected_field;
-                        // The loop also includes the "all|all" row itself and any lookup rows such
-                        // as objecttype, so the OR gets clauses like (all=...) too.
+                        // The "all|all" row itself and the rows that are no directory attribute
+                        // (objecttype, accountstatus, searchByOu) are left out.
                         foreach (ListItem item in ddlSearchField.Items)
                         {
                             selected_field = (item.Value.Split('|')[0]);
-                            searchValue.Append(GenerateSearchString(selected_field, search_value));
+                            if (selected_field != "all" && selected_field != "objecttype" && selected_field != "accountstatus" && selected_field != "searchByOu")
+                                searchValue.Append(GenerateSearchString(selected_field, search_value));
                         }
                         searchValue.Append(")");
                     }
@@ -259,9 +260,10 @@ namespace Zennotec.DirectoryManager
         {
             // Clear value textboxes
             txtSearchValue.Text = "";
-            // The combo's selected value is not cleared here, and GetSearchValue reads the
-            // selected value before the text.
+            // The combo's selected value is cleared too, as GetSearchValue reads the selected
+            // value before the text.
             cbSearchValue.Text = "";
+            cbSearchValue.ClearSelection();
 
             // Reset select field list to "-- Select a Value --"
             if (ddlSearchValue.Visible)
@@ -307,9 +309,8 @@ namespace Zennotec.DirectoryManager
                 }
             }
 
-            // Counts every registry domain, including ones skipped above, so the panel can show
-            // when only one domain was actually listed.
-            if (domain_coll.Count > 1)
+            // Counts the domains actually listed above.
+            if (ddlDomain.Items.Count > 1)
             {
                 // Show domain listing if multiple domains support this version
                 domainPanel.Visible = true;

@@ -28,7 +28,11 @@ namespace Zennotec.DirectoryManager
         private XElement _userCreation;
         private string _defaultManager = "";
 
-        protected static string pageTitle = "";
+        protected string pageTitle
+        {
+            get { return (string)this.ViewState["pageTitle"] ?? ""; }
+            set { this.ViewState["pageTitle"] = value; }
+        }
 
         private const string _logFileFolder = "~/Logs/";
         private const string _templatesFolder = "~/AdvancedMode/UserCreationTemplates/";
@@ -388,8 +392,8 @@ namespace Zennotec.DirectoryManager
                 {
                     managerField.Value = user.DistinguishedName;
                     managerField.Text = user.DisplayName;
-                    user.Dispose();
                 }
+                user.Dispose();
             }
         }
 
@@ -635,7 +639,7 @@ namespace Zennotec.DirectoryManager
                         // as badly formatted.
                         if (userHomeDirectory.Length > 0)
                         {
-                            string rootHomeDirectory = homeDirectory.Replace(userHomeDirectory, string.Empty);
+                            string rootHomeDirectory = homeDirectory.Substring(0, homeDirectory.Length - userHomeDirectory.Length);
                             if (Directory.Exists(rootHomeDirectory))
                             {
                                 if (Directory.Exists(homeDirectory))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
@@ -52,6 +53,7 @@ namespace Zennotec.DirectoryManager
 				}
 				else
 				{
+					SwitchRecord((string)ViewState["userId"]);
 					InitializeFields(out fieldList);
 					InitializeSubset();
 					InitializeAddressSet();
@@ -139,6 +141,13 @@ namespace Zennotec.DirectoryManager
 		{
 			string domainName = (string)Session["domainName"];
 			string userId = (string)ViewState["userId"];
+
+			// keep the session's objects of a record opened in another window; release those of an
+			// earlier opening of this record
+			SwitchRecord(userId);
+			((ADUser)Session["user"])?.Dispose();
+			((ADGroup)Session["adGroup"])?.Dispose();
+
 			ADPerson user = new ADPerson(_application, domainName, userId, identitytype.DistinguishedName);
 			ADUser aduser = new ADUser(_application, domainName, userId, identitytype.DistinguishedName);
 			ADGroup adGroup = new ADGroup(_application, domainName, userId, identitytype.DistinguishedName, (string)ViewState["objectType"]);
@@ -890,6 +899,39 @@ namespace Zennotec.DirectoryManager
 			Session["user"] = null;
 			Session["adGroup"] = null;
 			Session["targetAccount"] = null;
+			Session["recordId"] = null;
+		}
+
+		/// <summary>
+		/// The session holds the objects of one opened record at a time (the tabs read them by
+		/// these names); those of the record whose window posts back now are put back in place,
+		/// and those of the record they replace are kept for its own window.
+		/// </summary>
+		private void SwitchRecord(string userId)
+		{
+			string recordId = (string)Session["recordId"];
+			if (recordId == userId)
+			{
+				return;
+			}
+
+			if (recordId != null)
+			{
+				Hashtable record = new Hashtable();
+				foreach (string key in _recordKeys)
+				{
+					record[key] = Session[key];
+				}
+				Session["record:" + recordId] = record;
+			}
+
+			Hashtable saved = (Hashtable)Session["record:" + userId] ?? new Hashtable();
+			foreach (string key in _recordKeys)
+			{
+				Session[key] = saved[key];
+			}
+			Session.Remove("record:" + userId);
+			Session["recordId"] = userId;
 		}
 
 		protected void ConfirmationTimer_Tick(object sender, EventArgs e)
@@ -1663,6 +1705,9 @@ namespace Zennotec.DirectoryManager
 						// execute power shell command
 						CallPowerShellScript(userDeletion.Element("powerShell"), _userDeletionScript);
 
+						// release the session's directory objects, as Close does
+						DeleteSessionVariables();
+
 						// close modal
 						ScriptManager.RegisterStartupScript(this, GetType(), "saveAndClose", "RebindAndClose('delete');", true);
 					}
@@ -1722,6 +1767,8 @@ namespace Zennotec.DirectoryManager
         private const string _logFileFolder = "~/Logs/";
         private const string _userUpdateScript = "~/Scripts/PowerShell/UserUpdate.ps1";
         private const string _userDeletionScript = "~/AdvancedMode/PowerShell/UserDeletion.ps1";
+        private static readonly string[] _recordKeys = { "person", "user", "adGroup", "targetAccount", "editableFields", "photoPath",
+                                                         "originalGroups", "availableGroups", "securityQuestions", "answerList" };
 
         private string _requiredErrorMessage;
 
