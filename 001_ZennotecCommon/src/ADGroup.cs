@@ -175,9 +175,7 @@ namespace Zennotec.Common
             var sortedDict = from entry in groups orderby entry.Value ascending select entry;
             // The order relies on a Dictionary that has only had additions enumerating in
             // insertion order.
-            Dictionary<string, string> sortedGroups = sortedDict.ToDictionary(group => group.Key, group => group.Value);
-
-            return sortedGroups;
+            return sortedDict.ToDictionary(group => group.Key, group => group.Value);
         }
 
         /// <summary>
@@ -200,9 +198,7 @@ namespace Zennotec.Common
             groups.Dispose();
 
             var orderedGroups = from entry in groupList orderby entry.Value ascending select entry;
-            Dictionary<string, string> sortedGroups = orderedGroups.ToDictionary(group => group.Key, group => group.Value);
-
-            return sortedGroups;
+            return orderedGroups.ToDictionary(group => group.Key, group => group.Value);
         }
 
         /// <summary>
@@ -211,7 +207,7 @@ namespace Zennotec.Common
         /// and the domain-local bit 0x4 is clear, each test applied only if requested. For example,
         /// groupType -2147483644 has 0x4 set, so that group is dropped.
         /// </summary>
-        public List<Principal> GetAllGroups2(bool excludeCriticalSystemObject, bool excludeDomainLocal, bool excludeSecurityGroups)
+        public List<Principal> GetAllGroupPrincipals(bool excludeCriticalSystemObject, bool excludeDomainLocal, bool excludeSecurityGroups)
         {
             GroupPrincipal groupPrincipal = new GroupPrincipal(_context);
             if (excludeSecurityGroups)
@@ -226,15 +222,15 @@ namespace Zennotec.Common
             {
                 if (excludeCriticalSystemObject || excludeDomainLocal)
                 {
-                    DirectoryEntry d = (DirectoryEntry) p.GetUnderlyingObject();
+                    DirectoryEntry groupEntry = (DirectoryEntry) p.GetUnderlyingObject();
 
                     if (excludeCriticalSystemObject)
                     {
-                        if (d.Properties["isCriticalSystemObject"].Value == null)
+                        if (groupEntry.Properties["isCriticalSystemObject"].Value == null)
                         {
                             if (excludeDomainLocal)
                             {
-                                int groupTypeFlags = (int)d.Properties["groupType"].Value;
+                                int groupTypeFlags = (int)groupEntry.Properties["groupType"].Value;
                                 if (!Convert.ToBoolean(groupTypeFlags & Constants.ADS_GROUP_TYPE_DOMAIN_LOCAL_GROUP))
                                 {
                                     groups.Add(p);
@@ -250,7 +246,7 @@ namespace Zennotec.Common
                     {
                         if (excludeDomainLocal)
                         {
-                            int groupTypeFlags = (int)d.Properties["groupType"].Value;
+                            int groupTypeFlags = (int)groupEntry.Properties["groupType"].Value;
                             if (!Convert.ToBoolean(groupTypeFlags & Constants.ADS_GROUP_TYPE_DOMAIN_LOCAL_GROUP))
                             {
                                 groups.Add(p);
@@ -271,9 +267,7 @@ namespace Zennotec.Common
             groupPrincipal.Dispose();
             search.Dispose();
 
-            List<Principal> sortedGroups = groups.OrderBy(g => g.Name).ToList();
-
-            return sortedGroups;
+            return groups.OrderBy(g => g.Name).ToList();
         }
 
         /// <summary>
@@ -319,9 +313,7 @@ namespace Zennotec.Common
                 searchResults.Dispose();
             }
 
-            List<ADGroup> sortedGroups = groups.OrderBy(g => g.DisplayName).ToList();
-
-            return sortedGroups;
+            return groups.OrderBy(g => g.DisplayName).ToList();
         }
 
         /// <summary>
@@ -475,14 +467,14 @@ namespace Zennotec.Common
         /// </summary>
         private string GetProperty(SearchResult group, string propertyName)
         {
-            string s = "";
+            string propertyValue = "";
 
             if (group.Properties.Contains(propertyName))
             {
-                s = group.Properties[propertyName][0].ToString();
+                propertyValue = group.Properties[propertyName][0].ToString();
             }
 
-            return s;
+            return propertyValue;
         }
 
         /// <summary>
