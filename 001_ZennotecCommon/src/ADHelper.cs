@@ -320,7 +320,7 @@ namespace Zennotec.Common
                             string objectText = (string)o;
                             string[] splitGroup = objectText.Split(',');
                             string[] splitCN = splitGroup[0].Split('=');
-                            string groupName = splitCN[1].ToString();
+                            string groupName = splitCN[1];
                             groups.Add(groupName);
                         }
                     }
@@ -432,8 +432,7 @@ namespace Zennotec.Common
                 }
             }
 
-            List<GroupMember> sortedGroupMembers = memberList.OrderBy(m => m.DisplayName).ToList();
-            return sortedGroupMembers;
+            return memberList.OrderBy(m => m.DisplayName).ToList();
         }
 
         public void UpdateGroupMembers(string groupId, List<GroupMember> memberList)

@@ -464,9 +464,7 @@ namespace Zennotec.Common
 
 		public ADPerson GetManager(string managerId)
 		{
-			ADPerson manager = new ADPerson(_application, _domainName, managerId, _useGlobalCatalog);
-
-			return manager;
+			return new ADPerson(_application, _domainName, managerId, _useGlobalCatalog);
 		}
 
 		/// <summary>

@@ -183,12 +183,12 @@ namespace Zennotec.Common
 			set {
 				if (value != null)
                 {
-					_user.AccountExpirationDate = ((DateTime?)TimeZone.CurrentTimeZone.ToUniversalTime((DateTime)value));
+					_user.AccountExpirationDate = TimeZone.CurrentTimeZone.ToUniversalTime((DateTime)value);
                 }
 
 				else
                 {
-					_user.AccountExpirationDate = (value);
+					_user.AccountExpirationDate = value;
                 }
 
                 _user.Save();
@@ -328,9 +328,7 @@ namespace Zennotec.Common
 		{
 			ADHelper adHelper = new ADHelper(_application, _domainName);
 
-			List<string> memberOfList = adHelper.GetMemberOf(userName, IdentityType.SamAccountName);
-
-			return memberOfList;
+			return adHelper.GetMemberOf(userName, IdentityType.SamAccountName);
 		}
 
 		public string GetProperty(string propertyName)
@@ -432,9 +430,9 @@ namespace Zennotec.Common
 		{
 			if (enforceHistory)
 			{
-				using (LdapPasswordModifier ladPasswordModifier = new LdapPasswordModifier(_server, _adUser, _adPassword, _useSecureLdap))
+				using (LdapPasswordModifier ldapPasswordModifier = new LdapPasswordModifier(_server, _adUser, _adPassword, _useSecureLdap))
                 {
-					ladPasswordModifier.SetPassword(_user.DistinguishedName, password, enforceHistory);
+					ldapPasswordModifier.SetPassword(_user.DistinguishedName, password, enforceHistory);
 				}
 			}
 			else
@@ -532,7 +530,7 @@ namespace Zennotec.Common
                 {
 					// The unlock time is taken in the same time base as AccountLockoutTime and is
 					// not converted to local time.
-					unlockTime = (_user.AccountLockoutTime).Value.Add(lockoutDuration);
+					unlockTime = _user.AccountLockoutTime.Value.Add(lockoutDuration);
 				}
 			}
 			return isAccountLockedOut;
