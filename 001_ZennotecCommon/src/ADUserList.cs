@@ -85,10 +85,10 @@ namespace Zennotec.Common
                 {
                     foreach (SearchResult result in searchResults)
                     {
-                        ADPerson adUser = new ADPerson(_application, _domainName, result);
+                        ADPerson adPerson = new ADPerson(_application, _domainName, result);
                         DataRow dr = dt.NewRow();
-                        dr["distinguishedname"] = adUser.DistinguishedName;
-                        dr["primaryField"] = adUser.DisplayName;
+                        dr["distinguishedname"] = adPerson.DistinguishedName;
+                        dr["primaryField"] = adPerson.DisplayName;
                         dt.Rows.Add(dr);
                     }
                 }
@@ -96,9 +96,7 @@ namespace Zennotec.Common
                 dt.DefaultView.Sort = "primaryField ASC";
                 // ToTable(true, ...) keeps the sort and drops only rows where both name and DN
                 // repeat. Two people named "Jane Doe" with different DNs both stay.
-                DataTable dtView = dt.DefaultView.ToTable(true, "primaryField", "distinguishedname");
-
-                return dtView;
+                return dt.DefaultView.ToTable(true, "primaryField", "distinguishedname");
             }
         }
 
@@ -118,17 +116,15 @@ namespace Zennotec.Common
                 {
                     foreach (SearchResult result in searchResults)
                     {
-                        ADPerson adUser = new ADPerson(_application, _domainName, result);
+                        ADPerson adPerson = new ADPerson(_application, _domainName, result);
                         DataRow dr = dt.NewRow();
-                        dr["primaryField"] = adUser.GetProperty(field);
+                        dr["primaryField"] = adPerson.GetProperty(field);
                         dt.Rows.Add(dr);
                     }
                 }
 
                 dt.DefaultView.Sort = "primaryField ASC";
-                DataTable dtView = dt.DefaultView.ToTable(true, "primaryField");
-
-                return dtView;
+                return dt.DefaultView.ToTable(true, "primaryField");
             }
         }
 
@@ -169,12 +165,12 @@ namespace Zennotec.Common
                 {
                     foreach (SearchResult result in searchResults)
                     {
-                        ADPerson adUser = new ADPerson(_application, _domainName, result);
+                        ADPerson adPerson = new ADPerson(_application, _domainName, result);
 
                         DataRow dataRow = dt.NewRow();
                         // Objects with a sAMAccountName count as users and the rest as contacts.
                         // SamAccountName is taken as non-null here.
-                        if (adUser.SamAccountName.Length > 0)
+                        if (adPerson.SamAccountName.Length > 0)
                         {
                             dataRow["objectType"] = "user";
                             dataRow["objectTypeImage"] = "Images/user.png";
@@ -187,7 +183,7 @@ namespace Zennotec.Common
 
                         // Contacts have no userAccountControl, so accountStatus stays empty for
                         // them.
-                        object uac = adUser.GetPropertyObj("userAccountControl");
+                        object uac = adPerson.GetPropertyObj("userAccountControl");
 
                         if (uac != null)
                         {
@@ -204,14 +200,14 @@ namespace Zennotec.Common
                             }
                         }
 
-                        dataRow["userId"] = adUser.DistinguishedName;
+                        dataRow["userId"] = adPerson.DistinguishedName;
                         dataRow["photo"] = DBNull.Value;
 
 
                         if (photoField != null)
                         {
                             // The cast expects the photo attribute to be a single binary value.
-                            var photo = (byte[])adUser.GetPropertyObj(photoField.Attribute);
+                            var photo = (byte[])adPerson.GetPropertyObj(photoField.Attribute);
                             if (photo != null)
                             {
                                 dataRow["photo"] = photo;
@@ -223,9 +219,9 @@ namespace Zennotec.Common
                         {
                             if (field.InternalType == Field.Type.LookupField)
                             {
-                                tempDn = adUser.GetProperty(field.Attribute);
+                                tempDn = adPerson.GetProperty(field.Attribute);
                                 // Shows the referenced object's displayName instead of its raw DN.
-                                dataRow[field.Attribute] = adUser.GetLookupFieldProperty(tempDn, lookupFieldUseGlobalCatalog, "displayName");
+                                dataRow[field.Attribute] = adPerson.GetLookupFieldProperty(tempDn, lookupFieldUseGlobalCatalog, "displayName");
                                 // The DN is escaped so it can travel in a URL. For example,
                                 // "CN=Doe\, Jane,OU=Staff" becomes
                                 // "CN%3DDoe%5C%2C%20Jane%2COU%3DStaff".
@@ -233,7 +229,7 @@ namespace Zennotec.Common
                             }
                             else
                             {
-                                dataRow[field.Attribute] = adUser.GetProperty(field.Attribute);
+                                dataRow[field.Attribute] = adPerson.GetProperty(field.Attribute);
                             }
                         }
 
@@ -285,11 +281,11 @@ namespace Zennotec.Common
                 {
                     foreach (SearchResult result in searchResults)
                     {
-                        ADPerson adUser = new ADPerson(_application, _domainName, result);
+                        ADPerson adPerson = new ADPerson(_application, _domainName, result);
 
                         DataRow dataRow = dt.NewRow();
 
-                        if (adUser.SamAccountName.Length > 0)
+                        if (adPerson.SamAccountName.Length > 0)
                         {
                             dataRow["objectType"] = "user";
                             dataRow["objectTypeImage"] = "Images/user.png";
@@ -300,7 +296,7 @@ namespace Zennotec.Common
                             dataRow["objectTypeImage"] = "Images/contact.gif";
                         }
 
-                        object uac = adUser.GetPropertyObj("userAccountControl");
+                        object uac = adPerson.GetPropertyObj("userAccountControl");
 
                         if (uac != null)
                         {
@@ -315,12 +311,12 @@ namespace Zennotec.Common
                             }
                         }
 
-                        dataRow["userId"] = adUser.DistinguishedName;
+                        dataRow["userId"] = adPerson.DistinguishedName;
                         dataRow["photo"] = DBNull.Value;
 
                         if (photoField != null)
                         {
-                            var photo = (byte[])adUser.GetPropertyObj(photoField.Attribute);
+                            var photo = (byte[])adPerson.GetPropertyObj(photoField.Attribute);
                             if (photo != null)
                             {
                                 dataRow["photo"] = photo;
@@ -333,13 +329,13 @@ namespace Zennotec.Common
                         {
                             if (field.InternalType == Field.Type.LookupField)
                             {
-                                tempDn = adUser.GetProperty(field.Attribute);
-                                dataRow[field.Attribute] = adUser.GetLookupFieldProperty(tempDn, _useGlobalCatalog, "displayName");
+                                tempDn = adPerson.GetProperty(field.Attribute);
+                                dataRow[field.Attribute] = adPerson.GetLookupFieldProperty(tempDn, _useGlobalCatalog, "displayName");
                                 dataRow[field.Attribute + "_distinguishedName"] = Uri.EscapeDataString(tempDn);
                             }
                             else if (field.InternalType == Field.Type.Hyperlink)
                             {
-                                tempValue = adUser.GetProperty(field.Attribute);
+                                tempValue = adPerson.GetProperty(field.Attribute);
                                 dataRow[field.Attribute] = tempValue;
                                 // Spaces are stripped only from the link target; the shown value
                                 // keeps them. For example, "+47 22 33 44 55" becomes
@@ -348,7 +344,7 @@ namespace Zennotec.Common
                             }
                             else
                             {
-                                dataRow[field.Attribute] = adUser.GetProperty(field.Attribute);
+                                dataRow[field.Attribute] = adPerson.GetProperty(field.Attribute);
                             }
                         }
 
