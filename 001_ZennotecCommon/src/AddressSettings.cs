@@ -48,11 +48,11 @@ namespace Zennotec.Common
         {
             var dt = new DataTable();
 
-            // Add the default value for the parent field.
             dt.Columns.Add(new DataColumn("text", typeof (string)));
-            // The leading empty row gives the parent field a blank default choice.
             dt.Columns.Add(new DataColumn("value", typeof (string)));
 
+            // Add the default value for the parent field.
+            // The leading empty row gives the parent field a blank default choice.
             var dr = dt.NewRow();
             dr["text"] = "";
             dr["value"] = "";

@@ -323,10 +323,9 @@ namespace Zennotec.Common
             {
                 // Only fields whose visible attribute is true are returned; the query runs lazily
                 // on each enumeration.
-                IEnumerable<XElement> list = this.OrgChartTab.Element("fields")
+                return this.OrgChartTab.Element("fields")
                     .Elements("field")
                     .Where(field => Utility.IsTrue(field.Attribute("visible").Value));
-                return list;
             }
         }
         
@@ -349,10 +348,10 @@ namespace Zennotec.Common
         public bool IsValidVersion(string version)
         {
             bool isValid = false;
-            var capturedNode = _document.FirstNode;
-            if (capturedNode is XComment)
+            var firstNode = _document.FirstNode;
+            if (firstNode is XComment)
             {
-                isValid = ((XComment) capturedNode).Value.Contains(version);
+                isValid = ((XComment) firstNode).Value.Contains(version);
             }
 
             return isValid;
@@ -504,14 +503,14 @@ namespace Zennotec.Common
             // attribute, or this throws a NullReferenceException.
             if (Utility.IsTrue(this._appSettings.Element(tabName).Attribute("visible").Value))
             {
-                var fields = this.AuthorizedUserGroups.Elements("group").Where(groupElement => groupElement.Attribute(tabName) != null && Utility.IsTrue(groupElement.Attribute(tabName).Value));
-                foreach (XElement field in fields)
+                var groups = this.AuthorizedUserGroups.Elements("group").Where(groupElement => groupElement.Attribute(tabName) != null && Utility.IsTrue(groupElement.Attribute(tabName).Value));
+                foreach (XElement group in groups)
                 {
-                    string groupField = field.Attribute("name").Value.Trim().ToUpper();
+                    string groupName = group.Attribute("name").Value.Trim().ToUpper();
             
-                    if (!authorizedGroups.Contains(groupField))
+                    if (!authorizedGroups.Contains(groupName))
                     {
-                        authorizedGroups.Add(groupField);
+                        authorizedGroups.Add(groupName);
                     }
                 }                
             }
@@ -577,11 +576,11 @@ namespace Zennotec.Common
         public Dictionary<string, string> GetAccountInfoFields()
         {
             var dictionary = new Dictionary<string, string>();
-            var bar = from element in this._appSettings.Element("accountManagementTab").Elements("accountInformation").Elements()
+            var accountInfoFields = from element in this._appSettings.Element("accountManagementTab").Elements("accountInformation").Elements()
                 where Utility.IsTrue(element.Attribute("visible").Value)
                 select element;
             
-            foreach (XElement element in bar)
+            foreach (XElement element in accountInfoFields)
             {
                 // Keys are element names, so each field under accountInformation must be unique or
                 // Add throws.
@@ -672,12 +671,10 @@ namespace Zennotec.Common
         {
             // The field name is compared to the direct children of the default page, and all
             // matching parents contribute their children.
-            var list = from parent in this.DefaultPage.Elements()
-                       where Utility.IsEqual(parent.Name.LocalName, field)
-                       from value in parent.Elements()
-                       select value;
-
-            return list;
+            return from parent in this.DefaultPage.Elements()
+                   where Utility.IsEqual(parent.Name.LocalName, field)
+                   from value in parent.Elements()
+                   select value;
         }
     }
 }
