@@ -45,13 +45,13 @@ namespace Zennotec.Common
         /// </summary>
         public string GetProperty(string propertyName)
         {
-            string s = "";
-            object[] prop = ExtensionGet(propertyName);
-            if (prop.Length > 0)
+            string propertyValue = "";
+            object[] values = ExtensionGet(propertyName);
+            if (values.Length > 0)
             {
-                s = prop[0].ToString();
+                propertyValue = values[0].ToString();
             }
-            return s;
+            return propertyValue;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Zennotec.Common
         private readonly ADPerson _user;
         private readonly XElement _emailSmtp;
         private readonly XElement _emailNotification;
-        private readonly XElement _tempEmailNotification;
+        private readonly XElement _templateEmailNotification;
         private readonly string _emailTemplateFolder;
         private readonly string _loggedInUser;
         private Attachment _oldPhoto;
@@ -37,7 +37,7 @@ namespace Zennotec.Common
             _emailNotification = emailNotification;
             _emailTemplateFolder = emailTemplateFolder;
             _loggedInUser = loggedInUser;
-            _tempEmailNotification = templateEmailNotification;
+            _templateEmailNotification = templateEmailNotification;
 
         }
 
@@ -382,8 +382,8 @@ namespace Zennotec.Common
                 addresses.Append(",");
             }
 
-            var attrName = _emailNotification.Element(recipientType).Attribute("manager");
-            if (attrName != null && Utility.IsTrue(attrName.Value))
+            var managerAttribute = _emailNotification.Element(recipientType).Attribute("manager");
+            if (managerAttribute != null && Utility.IsTrue(managerAttribute.Value))
             {
                 var managerEmail = _user.ManagerEmail;
                 if (managerEmail.Length > 0)
@@ -395,12 +395,12 @@ namespace Zennotec.Common
                 var newManagerEmail = "";
                 if (table != null)
                 {
-                    var table_entry = table.Find(x => x.Id == "manager");
-                    if (table_entry != null && table_entry.Value != null)
+                    var managerField = table.Find(x => x.Id == "manager");
+                    if (managerField != null && managerField.Value != null)
                     {
                         // The manager field's value is a distinguished name, which is resolved
                         // here to find the new manager.
-                        var managerDn = table_entry.Value.ToString();
+                        var managerDn = managerField.Value.ToString();
 
                         ADPerson manager = _user.GetManager(managerDn);
                         if (manager != null) newManagerEmail = manager.EmailAddress;
@@ -424,13 +424,13 @@ namespace Zennotec.Common
                 addresses.Append(",");
             }
 
-            if (recipientType == "recipientTo" && _tempEmailNotification != null)
+            if (recipientType == "recipientTo" && _templateEmailNotification != null)
             {
-                string tempAddr = _tempEmailNotification.Attribute("addresses").Value;
-                if (tempAddr.Length > 0)
+                string templateAddresses = _templateEmailNotification.Attribute("addresses").Value;
+                if (templateAddresses.Length > 0)
                 {
-                    tempAddr = tempAddr.Replace(';', ',').Trim();
-                    addresses.Append(tempAddr);
+                    templateAddresses = templateAddresses.Replace(';', ',').Trim();
+                    addresses.Append(templateAddresses);
                 }
             }
 
