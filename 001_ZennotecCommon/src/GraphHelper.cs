@@ -46,7 +46,7 @@ namespace Zennotec.Common
                     GraphServiceClient graphClient = GetAuthenticatedClient(tenantId, clientId, clientSecret, scopes);
                     using (var stream = new MemoryStream(photoData))
                     {
-                        var response = await graphClient.Users[userId].Photo.Content.PutAsync(stream);
+                        await graphClient.Users[userId].Photo.Content.PutAsync(stream);
                     }
                 }
             }
@@ -76,12 +76,12 @@ namespace Zennotec.Common
 
             try
             {
-                var clientAppBuilder = ConfidentialClientApplicationBuilder.Create(clientId)
+                var clientApp = ConfidentialClientApplicationBuilder.Create(clientId)
                     .WithAuthority(string.Format(_authorityFormat, tenantId), true)
                     .WithClientSecret(clientSecret)
                     .Build();
 
-                var authResult = await clientAppBuilder.AcquireTokenForClient(scopes).ExecuteAsync();
+                var authResult = await clientApp.AcquireTokenForClient(scopes).ExecuteAsync();
 
                 var request = new HttpRequestMessage(HttpMethod.Get, _graphQuery);
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -141,8 +141,7 @@ namespace Zennotec.Common
             };
             var clientCredential = new ClientSecretCredential(tenantId, clientId, clientSecret, options);
 
-            var graphClient = new GraphServiceClient(clientCredential, scopes);
-            return graphClient;
+            return new GraphServiceClient(clientCredential, scopes);
         }
     }
 }

@@ -256,8 +256,7 @@ namespace Zennotec.Common
             regexValidation = regexBuilder.ToString();
 
             // Return an unordered list of items.
-            string policies = Utility.GetHtmlList(passwordPolicyList);
-            return policies;
+            return Utility.GetHtmlList(passwordPolicyList);
         }
 
         /// <summary>

@@ -37,9 +37,7 @@ namespace Zennotec.Common
         public string DomainController
         {
             get {
-                string val = _getAllValues ? _domainController : GetRegistryValue("DomainController");
-
-                return val;
+                return _getAllValues ? _domainController : GetRegistryValue("DomainController");
             }
         }
         /// <summary>

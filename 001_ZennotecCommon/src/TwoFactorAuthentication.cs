@@ -61,9 +61,7 @@ namespace Zennotec.Common
             var totp = new Totp(secretBytes, TOTP_PERIOD, OtpHashMode.Sha1, TOTP_DIGITS, null);
             // A window of 2 steps back and 2 forward accepts codes from five 30-second steps,
             // about 60 seconds on either side of now.
-            var codeIsValid = totp.VerifyTotp(code, out matchedWindowStep, new VerificationWindow(2, 2));
-
-            return codeIsValid;
+            return totp.VerifyTotp(code, out matchedWindowStep, new VerificationWindow(2, 2));
         }
 
         /// <summary>
@@ -86,7 +84,7 @@ namespace Zennotec.Common
                 number = 100000 + (int)(BitConverter.ToUInt32(randomBytes, 0) % 899999);
             }
 
-            var message = MessageResource.Create(
+            MessageResource.Create(
                 body: messageBody + number.ToString(),
                 from: new PhoneNumber("+15555550100"),
                 to: new PhoneNumber(toPhoneNumber)

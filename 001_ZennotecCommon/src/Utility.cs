@@ -85,10 +85,10 @@ namespace Zennotec.Common
             return (ou.Contains("=") ? ou : "OU=" + ou) + ",";
         }
 
-        public static string GetVersion(Assembly assembly, bool b)
+        public static string GetVersion(Assembly assembly, bool fullVersion)
         {
             var version = assembly.GetName().Version;
-            return b ? version.ToString() : version.ToString(2);
+            return fullVersion ? version.ToString() : version.ToString(2);
         }
 
         public static bool IsOddNumber(int number)
