@@ -54,11 +54,6 @@ namespace Zennotec.Common
             return sections;
         }
 
-        public List<Section> GetSectionList2()
-        {
-            return GetSectionList();
-        }
-
         public Field GetField(string id)
         {
             var element = FindField(id);
@@ -88,11 +83,6 @@ namespace Zennotec.Common
                 SetPhoneValidation = Flag(element, "setPhoneValidation"),
                 HyperlinkType = hyperlinkType.Length > 0 ? hyperlinkType : null
             };
-        }
-
-        public Field GetField2(string id)
-        {
-            return GetField(id);
         }
 
         public Photo GetPhotoField()

@@ -74,7 +74,7 @@ namespace Zennotec.Common
             return "The LDAP server is unavailable. The password could not be changed.";
         }
 
-        public string GetInvalidPhotoAttributeErrorMessage1()
+        public string GetInvalidPhotoAttributeErrorMessage()
         {
             return "The configured photo attribute is not valid. Use thumbnailPhoto or jpegPhoto.";
         }

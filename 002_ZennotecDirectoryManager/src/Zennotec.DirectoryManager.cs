@@ -446,7 +446,7 @@ namespace Zennotec.DirectoryManager
 			else
 			{
 				ErrorMessages errorMessages = new ErrorMessages(_application);
-				throw new Exception(errorMessages.GetInvalidPhotoAttributeErrorMessage1());
+				throw new Exception(errorMessages.GetInvalidPhotoAttributeErrorMessage());
 			}
 		}
 

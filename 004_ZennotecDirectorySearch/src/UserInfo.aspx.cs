@@ -89,7 +89,7 @@ namespace Zennotec.DirectorySearch
             {
                 tilte.Text = user.GetDisplayName();
 
-                var sectionList = _dirSettings.GetSectionList2();
+                var sectionList = _dirSettings.GetSectionList();
                 Panel panel;
                 RadListView view;
                 DataTable properties;
@@ -192,7 +192,7 @@ namespace Zennotec.DirectorySearch
             else
             {
                 ErrorMessages message = new ErrorMessages(application);
-                throw new Exception(message.GetInvalidPhotoAttributeErrorMessage1());
+                throw new Exception(message.GetInvalidPhotoAttributeErrorMessage());
             }
         }
 

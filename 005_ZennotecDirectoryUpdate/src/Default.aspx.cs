@@ -545,7 +545,7 @@ namespace Zennotec.DirectoryUpdate
             else
             {
                 var errMsg = new ErrorMessages(this._application);
-                throw new Exception(errMsg.GetInvalidPhotoAttributeErrorMessage1());
+                throw new Exception(errMsg.GetInvalidPhotoAttributeErrorMessage());
             }
         }
 
