@@ -549,10 +549,10 @@ namespace Zennotec.DirectoryPassword
             try
             {
                 XElement identityVerificationSettings = _pwdSettings.IdentityVerification;
-                string logoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
+                string lockoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
                 double lockoutDuration = Convert.ToInt32(identityVerificationSettings.Attribute("lockoutDuration").Value);
                 string startInvalidDateTime;
-                int invalidResets = GetInvalidAttemps(logoutDurationAttribute, out startInvalidDateTime);
+                int invalidResets = GetInvalidAttemps(lockoutDurationAttribute, out startInvalidDateTime);
                 bool outsideAttempWindow = IsOutsideAttemptWindow(startInvalidDateTime, lockoutDuration);
                 int maxInvalidResets = Convert.ToInt32(identityVerificationSettings.Attribute("invalidResetAttempts").Value);
                 XElement identityVerification = _appSettings.IdentityVerification;
@@ -570,8 +570,8 @@ namespace Zennotec.DirectoryPassword
                     {
                         args.IsValid = true;
 
-                        // Reset the logout duration.
-                        SetLogoutDurationAttribute(logoutDurationAttribute, 0, "");
+                        // Reset the lockout duration.
+                        SetLockoutDurationAttribute(lockoutDurationAttribute, 0, "");
                     }
                     else
                     {
@@ -580,12 +580,12 @@ namespace Zennotec.DirectoryPassword
 
                         if (outsideAttempWindow)
                         {
-                            SetLogoutDurationAttribute(logoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
                         }
                         else
                         {
                             invalidResets += 1;
-                            SetLogoutDurationAttribute(logoutDurationAttribute, invalidResets, startInvalidDateTime);
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, invalidResets, startInvalidDateTime);
 
                             if (invalidResets >= maxInvalidResets)
                             {
@@ -697,10 +697,10 @@ namespace Zennotec.DirectoryPassword
             try
             {
                 XElement identityVerificationSettings = _pwdSettings.IdentityVerification;
-                string logoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
+                string lockoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
                 double lockoutDuration = Convert.ToInt32(identityVerificationSettings.Attribute("lockoutDuration").Value);
                 string startInvalidDateTime;
-                int invalidResets = GetInvalidAttemps(logoutDurationAttribute, out startInvalidDateTime);
+                int invalidResets = GetInvalidAttemps(lockoutDurationAttribute, out startInvalidDateTime);
                 bool outsideAttempWindow = IsOutsideAttemptWindow(startInvalidDateTime, lockoutDuration);
                 int maxInvalidResets = Convert.ToInt32(identityVerificationSettings.Attribute("invalidResetAttempts").Value);
                 XElement identityVerification = _appSettings.IdentityVerification;
@@ -712,7 +712,7 @@ namespace Zennotec.DirectoryPassword
                     // Validate security questions.
                     if (AreAnswersCorrect())
                     {
-                        SetLogoutDurationAttribute(logoutDurationAttribute, 0, "");
+                        SetLockoutDurationAttribute(lockoutDurationAttribute, 0, "");
                         args.IsValid = true;
                     }
                     else
@@ -723,12 +723,12 @@ namespace Zennotec.DirectoryPassword
 
                         if (outsideAttempWindow)
                         {
-                            SetLogoutDurationAttribute(logoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
                         }
                         else
                         {
                             invalidResets += 1;
-                            SetLogoutDurationAttribute(logoutDurationAttribute, invalidResets, startInvalidDateTime);
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, invalidResets, startInvalidDateTime);
 
                             if (invalidResets >= maxInvalidResets)
                             {
@@ -1055,16 +1055,16 @@ namespace Zennotec.DirectoryPassword
             }
         }
 
-        private int GetInvalidAttemps(string logoutDurationAttribute, out string startInvalidDateTime)
+        private int GetInvalidAttemps(string lockoutDurationAttribute, out string startInvalidDateTime)
         {
             ADUser user = (ADUser)Session["user"];
-            string logoutDuration = user.GetProperty(logoutDurationAttribute);
+            string lockoutValue = user.GetProperty(lockoutDurationAttribute);
             int invalidResetAttempts = 0;
             startInvalidDateTime = "";
 
-            if (logoutDuration.Length > 0)
+            if (lockoutValue.Length > 0)
             {
-                string[] split = logoutDuration.Split('|');
+                string[] split = lockoutValue.Split('|');
 
                 try
                 {
@@ -1100,13 +1100,13 @@ namespace Zennotec.DirectoryPassword
             return outsideAttempWindow;
         }
 
-        private void SetLogoutDurationAttribute(string logoutDurationAttribute, int invalidAttemps, string startInvalidDateTime)
+        private void SetLockoutDurationAttribute(string lockoutDurationAttribute, int invalidAttemps, string startInvalidDateTime)
         {
             ADUser user = (ADUser)Session["user"];
 
             if (invalidAttemps == 0)
             {
-                user.SetProperty(logoutDurationAttribute, "");
+                user.SetProperty(lockoutDurationAttribute, "");
             }
             else
             {
@@ -1114,7 +1114,7 @@ namespace Zennotec.DirectoryPassword
                 sb.Append(invalidAttemps.ToString());
                 sb.Append("|");
                 sb.Append(startInvalidDateTime);
-                user.SetProperty(logoutDurationAttribute, sb.ToString());
+                user.SetProperty(lockoutDurationAttribute, sb.ToString());
             }
         }
 
