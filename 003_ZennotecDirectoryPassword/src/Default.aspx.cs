@@ -330,7 +330,7 @@ namespace Zennotec.DirectoryPassword
             }
         }
 
-        protected void ValidateAccountStatus2(object source, ServerValidateEventArgs args)
+        protected void ValidatePasswordChangeAndAccountStatus(object source, ServerValidateEventArgs args)
         {
             try
             {
