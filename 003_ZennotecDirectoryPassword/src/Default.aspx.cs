@@ -137,21 +137,21 @@ namespace Zennotec.DirectoryPassword
 
         private void InitializePage()
         {
-            XElement xelement = _appSettings.DefaultPage;
-            string continueButtonText = xelement.Attribute("continueButtonText").Value + Utility.GetContinueIcon();
+            XElement defaultPage = _appSettings.DefaultPage;
+            string continueButtonText = defaultPage.Attribute("continueButtonText").Value + Utility.GetContinueIcon();
             btnUserIdentity.Text = continueButtonText;
             btnIdentityVerification.Text = continueButtonText;
             btnSecurityQuestions.Text = continueButtonText;
             btnAuthenticator.Text = continueButtonText;
             btnAccountUnlock.Text = continueButtonText;
-            string cancelButtonText = xelement.Attribute("cancelButtonText").Value;
+            string cancelButtonText = defaultPage.Attribute("cancelButtonText").Value;
             btnCancelVerification.Text = cancelButtonText;
             btnCancelSecurityQuestions.Text = cancelButtonText;
             btnCancelAuthenticator.Text = cancelButtonText;
             btnCancelAccountUnlock.Text = cancelButtonText;
             btnCancelPasswordReset.Text = cancelButtonText;
-            btnPasswordReset.Text = xelement.Attribute("submitButtonText").Value;
-            btnFinish.Text = xelement.Attribute("finishButtonText").Value;
+            btnPasswordReset.Text = defaultPage.Attribute("submitButtonText").Value;
+            btnFinish.Text = defaultPage.Attribute("finishButtonText").Value;
 
             // Set the session timeout.
             sessionTimer.Interval = Utility.GetTimeout(_appSettings.DefaultPage.Attribute("sessionTimeout").Value);
