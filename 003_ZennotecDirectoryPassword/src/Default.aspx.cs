@@ -91,8 +91,7 @@ namespace Zennotec.DirectoryPassword
             XmlDocument document = new XmlDocument();
             document.Load(file);
             string[] split = document.SelectSingleNode("comment()").Value.TrimStart().TrimEnd().Split(' ');
-            string version = split[split.Length - 1];
-            return version;
+            return split[split.Length - 1];
         }
 
         private void ValidateLicenseKey()
