@@ -1068,7 +1068,7 @@ namespace Zennotec.DirectoryPassword
                 try
                 {
                     invalidResetAttempts = Convert.ToInt32(split[0]);
-                    DateTime tempDateTime = DateTime.Parse(split[1]);
+                    DateTime.Parse(split[1]);
                     startInvalidDateTime = split[1];
                 }
                 catch
