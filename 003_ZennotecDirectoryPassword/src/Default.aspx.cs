@@ -91,8 +91,7 @@ namespace Zennotec.DirectoryPassword
             XmlDocument document = new XmlDocument();
             document.Load(file);
             string[] split = document.SelectSingleNode("comment()").Value.TrimStart().TrimEnd().Split(' ');
-            string version = split[split.Length - 1];
-            return version;
+            return split[split.Length - 1];
         }
 
         private void ValidateLicenseKey()
@@ -137,21 +136,21 @@ namespace Zennotec.DirectoryPassword
 
         private void InitializePage()
         {
-            XElement xelement = _appSettings.DefaultPage;
-            string continueButtonText = xelement.Attribute("continueButtonText").Value + Utility.GetContinueIcon();
+            XElement defaultPage = _appSettings.DefaultPage;
+            string continueButtonText = defaultPage.Attribute("continueButtonText").Value + Utility.GetContinueIcon();
             btnUserIdentity.Text = continueButtonText;
             btnIdentityVerification.Text = continueButtonText;
             btnSecurityQuestions.Text = continueButtonText;
             btnAuthenticator.Text = continueButtonText;
             btnAccountUnlock.Text = continueButtonText;
-            string cancelButtonText = xelement.Attribute("cancelButtonText").Value;
+            string cancelButtonText = defaultPage.Attribute("cancelButtonText").Value;
             btnCancelVerification.Text = cancelButtonText;
             btnCancelSecurityQuestions.Text = cancelButtonText;
             btnCancelAuthenticator.Text = cancelButtonText;
             btnCancelAccountUnlock.Text = cancelButtonText;
             btnCancelPasswordReset.Text = cancelButtonText;
-            btnPasswordReset.Text = xelement.Attribute("submitButtonText").Value;
-            btnFinish.Text = xelement.Attribute("finishButtonText").Value;
+            btnPasswordReset.Text = defaultPage.Attribute("submitButtonText").Value;
+            btnFinish.Text = defaultPage.Attribute("finishButtonText").Value;
 
             // Set the session timeout.
             sessionTimer.Interval = Utility.GetTimeout(_appSettings.DefaultPage.Attribute("sessionTimeout").Value);
@@ -330,7 +329,7 @@ namespace Zennotec.DirectoryPassword
             }
         }
 
-        protected void ValidateAccountStatus2(object source, ServerValidateEventArgs args)
+        protected void ValidatePasswordChangeAndAccountStatus(object source, ServerValidateEventArgs args)
         {
             try
             {
@@ -549,10 +548,10 @@ namespace Zennotec.DirectoryPassword
             try
             {
                 XElement identityVerificationSettings = _pwdSettings.IdentityVerification;
-                string logoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
+                string lockoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
                 double lockoutDuration = Convert.ToInt32(identityVerificationSettings.Attribute("lockoutDuration").Value);
                 string startInvalidDateTime;
-                int invalidResets = GetInvalidAttemps(logoutDurationAttribute, out startInvalidDateTime);
+                int invalidResets = GetInvalidAttemps(lockoutDurationAttribute, out startInvalidDateTime);
                 bool outsideAttempWindow = IsOutsideAttemptWindow(startInvalidDateTime, lockoutDuration);
                 int maxInvalidResets = Convert.ToInt32(identityVerificationSettings.Attribute("invalidResetAttempts").Value);
                 XElement identityVerification = _appSettings.IdentityVerification;
@@ -570,8 +569,8 @@ namespace Zennotec.DirectoryPassword
                     {
                         args.IsValid = true;
 
-                        // Reset the logout duration.
-                        SetLogoutDurationAttribute(logoutDurationAttribute, 0, "");
+                        // Reset the lockout duration.
+                        SetLockoutDurationAttribute(lockoutDurationAttribute, 0, "");
                     }
                     else
                     {
@@ -580,12 +579,12 @@ namespace Zennotec.DirectoryPassword
 
                         if (outsideAttempWindow)
                         {
-                            SetLogoutDurationAttribute(logoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
                         }
                         else
                         {
                             invalidResets += 1;
-                            SetLogoutDurationAttribute(logoutDurationAttribute, invalidResets, startInvalidDateTime);
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, invalidResets, startInvalidDateTime);
 
                             if (invalidResets >= maxInvalidResets)
                             {
@@ -697,10 +696,10 @@ namespace Zennotec.DirectoryPassword
             try
             {
                 XElement identityVerificationSettings = _pwdSettings.IdentityVerification;
-                string logoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
+                string lockoutDurationAttribute = identityVerificationSettings.Attribute("lockoutDurationAttribute").Value;
                 double lockoutDuration = Convert.ToInt32(identityVerificationSettings.Attribute("lockoutDuration").Value);
                 string startInvalidDateTime;
-                int invalidResets = GetInvalidAttemps(logoutDurationAttribute, out startInvalidDateTime);
+                int invalidResets = GetInvalidAttemps(lockoutDurationAttribute, out startInvalidDateTime);
                 bool outsideAttempWindow = IsOutsideAttemptWindow(startInvalidDateTime, lockoutDuration);
                 int maxInvalidResets = Convert.ToInt32(identityVerificationSettings.Attribute("invalidResetAttempts").Value);
                 XElement identityVerification = _appSettings.IdentityVerification;
@@ -712,7 +711,7 @@ namespace Zennotec.DirectoryPassword
                     // Validate security questions.
                     if (AreAnswersCorrect())
                     {
-                        SetLogoutDurationAttribute(logoutDurationAttribute, 0, "");
+                        SetLockoutDurationAttribute(lockoutDurationAttribute, 0, "");
                         args.IsValid = true;
                     }
                     else
@@ -723,12 +722,12 @@ namespace Zennotec.DirectoryPassword
 
                         if (outsideAttempWindow)
                         {
-                            SetLogoutDurationAttribute(logoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, 1, DateTime.UtcNow.ToString("s"));
                         }
                         else
                         {
                             invalidResets += 1;
-                            SetLogoutDurationAttribute(logoutDurationAttribute, invalidResets, startInvalidDateTime);
+                            SetLockoutDurationAttribute(lockoutDurationAttribute, invalidResets, startInvalidDateTime);
 
                             if (invalidResets >= maxInvalidResets)
                             {
@@ -1055,21 +1054,21 @@ namespace Zennotec.DirectoryPassword
             }
         }
 
-        private int GetInvalidAttemps(string logoutDurationAttribute, out string startInvalidDateTime)
+        private int GetInvalidAttemps(string lockoutDurationAttribute, out string startInvalidDateTime)
         {
             ADUser user = (ADUser)Session["user"];
-            string logoutDuration = user.GetProperty(logoutDurationAttribute);
+            string lockoutValue = user.GetProperty(lockoutDurationAttribute);
             int invalidResetAttempts = 0;
             startInvalidDateTime = "";
 
-            if (logoutDuration.Length > 0)
+            if (lockoutValue.Length > 0)
             {
-                string[] split = logoutDuration.Split('|');
+                string[] split = lockoutValue.Split('|');
 
                 try
                 {
                     invalidResetAttempts = Convert.ToInt32(split[0]);
-                    DateTime tempDateTime = DateTime.Parse(split[1]);
+                    DateTime.Parse(split[1]);
                     startInvalidDateTime = split[1];
                 }
                 catch
@@ -1100,13 +1099,13 @@ namespace Zennotec.DirectoryPassword
             return outsideAttempWindow;
         }
 
-        private void SetLogoutDurationAttribute(string logoutDurationAttribute, int invalidAttemps, string startInvalidDateTime)
+        private void SetLockoutDurationAttribute(string lockoutDurationAttribute, int invalidAttemps, string startInvalidDateTime)
         {
             ADUser user = (ADUser)Session["user"];
 
             if (invalidAttemps == 0)
             {
-                user.SetProperty(logoutDurationAttribute, "");
+                user.SetProperty(lockoutDurationAttribute, "");
             }
             else
             {
@@ -1114,7 +1113,7 @@ namespace Zennotec.DirectoryPassword
                 sb.Append(invalidAttemps.ToString());
                 sb.Append("|");
                 sb.Append(startInvalidDateTime);
-                user.SetProperty(logoutDurationAttribute, sb.ToString());
+                user.SetProperty(lockoutDurationAttribute, sb.ToString());
             }
         }
 
