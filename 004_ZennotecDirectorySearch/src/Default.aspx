@@ -69,7 +69,7 @@
         </telerik:RadToolBar>
         <telerik:RadGrid ID="userGrid" runat="server" AutoGenerateColumns="false" AllowPaging="true" AllowSorting="true"
             OnInit="UserGrid_Init" OnNeedDataSource="UserGrid_NeedDataSource" OnItemCommand="UserGrid_ItemCommand"
-            OnPreRender="UserGrid_PreRender" OnInfrastructureExporting="ExportGrid_InfrastructureExporting">
+            OnPreRender="UserGrid_PreRender" OnInfrastructureExporting="UserGrid_InfrastructureExporting">
             <ExportSettings IgnorePaging="true" />
             <ClientSettings EnablePostBackOnRowClick="true">
                 <Selecting AllowRowSelect="true" />

@@ -1127,7 +1127,7 @@ namespace Zennotec.DirectorySearch
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>
-    protected void ExportGrid_InfrastructureExporting(object sender, GridInfrastructureExportingEventArgs e)
+    protected void UserGrid_InfrastructureExporting(object sender, GridInfrastructureExportingEventArgs e)
     {
       List<string> fieldList = _appSettings.GetExportFieldList();
       int columnCount = fieldList.Count;
