@@ -1296,7 +1296,7 @@ namespace Zennotec.DirectorySearch
       
       foreach (string fieldName in fieldNames)
       {
-        field = _dirSettings.GetField2(fieldName);
+        field = _dirSettings.GetField(fieldName);
         // Configured names that have no matching directory field definition are skipped.
         if (field != null)
         {

@@ -89,7 +89,7 @@ namespace Zennotec.DirectorySearch
             {
                 tilte.Text = user.GetDisplayName();
 
-                var sectionList = _dirSettings.GetSectionList2();
+                var sectionList = _dirSettings.GetSectionList();
                 Panel panel;
                 RadListView view;
                 DataTable properties;
