@@ -25,9 +25,9 @@ namespace Zennotec.DirectorySearch
         /// fieldList holds property names read from the person. Each name also becomes a label ID,
         /// so entries must be unique.
         /// </summary>
-        public OrgChartTemplate(ADPerson peron, string domainName, List<string> fieldList, string viewDetailText, bool photoVisible, bool primaryNode = false)
+        public OrgChartTemplate(ADPerson person, string domainName, List<string> fieldList, string viewDetailText, bool photoVisible, bool primaryNode = false)
         {
-            _person = peron;
+            _person = person;
             _domainName = domainName;
             _fieldList = fieldList;
             _viewDetailText = viewDetailText;
