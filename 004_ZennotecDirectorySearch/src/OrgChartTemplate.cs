@@ -134,7 +134,7 @@ namespace Zennotec.DirectorySearch
 
             foreach (string column in _fieldList)
             {
-                var displayName = new Label
+                var fieldLabel = new Label
                 {
                     ID = column
                 };
@@ -142,13 +142,13 @@ namespace Zennotec.DirectorySearch
                 // The comparison is case-sensitive, so only the exact entry "displayname" is shown
                 // in bold.
                 if (column == "displayname")
-                    displayName.CssClass = "font-weight-bold";
+                    fieldLabel.CssClass = "font-weight-bold";
 
                 // Directory values are HTML-encoded before they are written as label text.
-                displayName.Text = HttpUtility.HtmlEncode(_person.GetProperty(column));
+                fieldLabel.Text = HttpUtility.HtmlEncode(_person.GetProperty(column));
 
                 Panel panel = new Panel();
-                panel.Controls.Add(displayName);
+                panel.Controls.Add(fieldLabel);
 
                 cell.Controls.Add(panel);
             }
