@@ -551,7 +551,7 @@ namespace Zennotec.DirectorySearch
             if (e.Text.Length > 0)
             {
                 string field = ddlSearchField.SelectedValue.Split('|')[0];
-                var ouList = new ADUserList(_application, (string)ViewState["domainName"], cbSearchValue.ItemsPerRequest);
+                var users = new ADUserList(_application, (string)ViewState["domainName"], cbSearchValue.ItemsPerRequest);
 
                 string searchString;
 
@@ -564,7 +564,7 @@ namespace Zennotec.DirectorySearch
                         // name as the item value, which GetSearchValue then matches exactly.
                         searchString = (string)ViewState["lookupFieldFilter"];
                         searchString += "(displayname=" + EscapeFilterValue(e.Text) + "*)";
-                        cbSearchValue.DataSource = ouList.GetSearchBoxDataSource(searchString, (bool)ViewState["useGlobalCatalog"]);
+                        cbSearchValue.DataSource = users.GetSearchBoxDataSource(searchString, (bool)ViewState["useGlobalCatalog"]);
                         cbSearchValue.DataTextField = "primaryField";
                         cbSearchValue.DataValueField = "distinguishedname";
                         break;
@@ -575,7 +575,7 @@ namespace Zennotec.DirectorySearch
                         // into the filter.
                         searchString = (string)ViewState["initialFilter"];
                         searchString += "(" + field + "=" + EscapeFilterValue(e.Text) + "*)";
-                        cbSearchValue.DataSource = ouList.GetSearchBoxDataSource(searchString, field, (string)ViewState["baseOu"]);
+                        cbSearchValue.DataSource = users.GetSearchBoxDataSource(searchString, field, (string)ViewState["baseOu"]);
                         cbSearchValue.DataTextField = "primaryField";
                         cbSearchValue.DataValueField = "primaryField";
                         break;
