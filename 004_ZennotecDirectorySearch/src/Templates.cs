@@ -219,25 +219,25 @@ namespace Zennotec.DirectorySearch
 
             link.DataBinding += (sender, args) =>
             {
-                var lblSender = (HyperLink)sender;
-                var t = (RadListViewDataItem)lblSender.NamingContainer;
+                var linkSender = (HyperLink)sender;
+                var t = (RadListViewDataItem)linkSender.NamingContainer;
 
                 var line = DataBinder.Eval(t.DataItem, fieldName).ToString();
-                lblSender.Text = HttpUtility.HtmlEncode(line);
+                linkSender.Text = HttpUtility.HtmlEncode(line);
 
                 if (format.Length > 0)
                 {
                     // Spaces are removed from the address, so "+1 555 0100" with format "tel"
                     // gives "tel:+15550100".
-                    lblSender.NavigateUrl = format + ":" + line.Replace(" ", "");
+                    linkSender.NavigateUrl = format + ":" + line.Replace(" ", "");
                 }
                 else
                 {
                     if (IsWebAddress(line))
                     {
-                        lblSender.NavigateUrl = line;
+                        linkSender.NavigateUrl = line;
                     }
-                    lblSender.Target = "_blank";
+                    linkSender.Target = "_blank";
                 }
             };
             cell.Controls.Add(link);
