@@ -193,8 +193,8 @@ namespace Zennotec.DirectorySearch
             {
                 var lblSender = (System.Web.UI.WebControls.Label)sender;
                 // The control must sit directly inside a RadListViewDataItem, or this cast throws.
-                var t = (RadListViewDataItem)lblSender.NamingContainer;
-                var line = DataBinder.Eval(t.DataItem, fieldName).ToString();
+                var listViewItem = (RadListViewDataItem)lblSender.NamingContainer;
+                var line = DataBinder.Eval(listViewItem.DataItem, fieldName).ToString();
                 if ((fieldName != "directreports"))
                 {
                     lblSender.Text = HttpUtility.HtmlEncode(line);
@@ -220,9 +220,9 @@ namespace Zennotec.DirectorySearch
             link.DataBinding += (sender, args) =>
             {
                 var linkSender = (HyperLink)sender;
-                var t = (RadListViewDataItem)linkSender.NamingContainer;
+                var listViewItem = (RadListViewDataItem)linkSender.NamingContainer;
 
-                var line = DataBinder.Eval(t.DataItem, fieldName).ToString();
+                var line = DataBinder.Eval(listViewItem.DataItem, fieldName).ToString();
                 linkSender.Text = HttpUtility.HtmlEncode(line);
 
                 if (format.Length > 0)
@@ -265,9 +265,9 @@ namespace Zennotec.DirectorySearch
             btn.DataBinding += (sender, args) =>
             {
                 var sbtn = (LinkButton)sender;
-                var t = (RadListViewDataItem)sbtn.NamingContainer;
+                var listViewItem = (RadListViewDataItem)sbtn.NamingContainer;
 
-                var line = DataBinder.Eval(t.DataItem, fieldName).ToString();
+                var line = DataBinder.Eval(listViewItem.DataItem, fieldName).ToString();
                 // The value must have the form "label|distinguishedName". Without a bar,
                 // labelValue[1] throws IndexOutOfRangeException.
                 var labelValue = line.Split('|');
@@ -295,12 +295,12 @@ namespace Zennotec.DirectorySearch
             photo.DataBinding += (sender, args) =>
             {
                 var sPhoto = (Telerik.Web.UI.RadBinaryImage)sender;
-                var t = (RadListViewDataItem)sPhoto.NamingContainer;
+                var listViewItem = (RadListViewDataItem)sPhoto.NamingContainer;
 
                 // DBNull means there is no photo, so DataValue is left unset.
-                if (!System.DBNull.Value.Equals(System.Web.UI.DataBinder.Eval(t.DataItem, fieldName)))
+                if (!System.DBNull.Value.Equals(System.Web.UI.DataBinder.Eval(listViewItem.DataItem, fieldName)))
                 {
-                    sPhoto.DataValue = (Byte[])System.Web.UI.DataBinder.Eval(t.DataItem, fieldName);
+                    sPhoto.DataValue = (Byte[])System.Web.UI.DataBinder.Eval(listViewItem.DataItem, fieldName);
                 }
             };
             cell.Controls.Add(photo);
@@ -316,8 +316,8 @@ namespace Zennotec.DirectorySearch
             textBox.DataBinding += (sender, args) =>
             {
                 var ctlSender = (System.Web.UI.WebControls.TextBox)sender;
-                var t = (RadListViewDataItem)ctlSender.NamingContainer;
-                ctlSender.Text = DataBinder.Eval(t.DataItem, fieldName).ToString();
+                var listViewItem = (RadListViewDataItem)ctlSender.NamingContainer;
+                ctlSender.Text = DataBinder.Eval(listViewItem.DataItem, fieldName).ToString();
             };
             cell.Controls.Add(textBox);
         }
