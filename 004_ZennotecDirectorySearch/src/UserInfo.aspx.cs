@@ -57,20 +57,20 @@ namespace Zennotec.DirectorySearch
         private void InitializePage(ADPerson user)
         {
             // Get the tab settings from the settings file.
-            XElement _userInfoTab = _appSettings.UserInfoTab;
-            XElement _orgChartTab = _appSettings.OrgChartTab;
+            XElement userInfoSettings = _appSettings.UserInfoTab;
+            XElement orgChartSettings = _appSettings.OrgChartTab;
 
             // Change the labels of the controls based on the settings in the xml file.
-            btnPrint.InnerHtml += _userInfoTab.Attribute("printButtonText").Value;
-            btnClose.InnerHtml += _userInfoTab.Attribute("closeButtonText").Value;
-            userInfoTab.InnerHtml += _userInfoTab.Attribute("title").Value;
-            orgChartTab.InnerHtml += _orgChartTab.Attribute("title").Value;
+            btnPrint.InnerHtml += userInfoSettings.Attribute("printButtonText").Value;
+            btnClose.InnerHtml += userInfoSettings.Attribute("closeButtonText").Value;
+            userInfoTab.InnerHtml += userInfoSettings.Attribute("title").Value;
+            orgChartTab.InnerHtml += orgChartSettings.Attribute("title").Value;
 
             int tabCount = 1;
             // The org chart tab appears only when the settings enable it and the user was found
             // and has a manager or direct reports. tabCount counts that tab on top of the
             // always-present details tab.
-            if (IsTrue(_orgChartTab.Attribute("visible").Value) && user.ValidUser)
+            if (IsTrue(orgChartSettings.Attribute("visible").Value) && user.ValidUser)
             {
                 if (user.HasManager || user.HasDirectReports)
                 {
