@@ -321,12 +321,10 @@ namespace Zennotec.DirectorySearch
 
         private OrgChartRenderedField GetRenderedField(string headerText)
         {
-            OrgChartRenderedField renderedField = new OrgChartRenderedField
+            return new OrgChartRenderedField
             {
                 Text = headerText
             };
-
-            return renderedField;
         }
 
         private void ShowErrorMessage(Exception ex, string message)
