@@ -228,11 +228,11 @@ namespace Zennotec.DirectorySearch
 
         private void InitializeSearchField()
         {
-            var searchBox = _appSettings.SearchBox;
+            var searchBoxSettings = _appSettings.SearchBox;
 
             // The XAttribute-to-bool cast throws if the attribute is missing or is not a valid
             // boolean.
-            ddlSearchField.Visible = (bool)searchBox.Attribute("showFieldList");
+            ddlSearchField.Visible = (bool)searchBoxSettings.Attribute("showFieldList");
             ddlSearchField.DataTextField = "text";
             ddlSearchField.DataValueField = "value";
             ddlSearchField.DataSource = GetSearchFieldDataSource();
@@ -309,12 +309,12 @@ namespace Zennotec.DirectorySearch
 
             DataRow newRow;
 
-            var searchBox = _appSettings.SearchBox;
+            var searchBoxSettings = _appSettings.SearchBox;
 
-            if ((bool)searchBox.Attribute("includeAllOption"))
+            if ((bool)searchBoxSettings.Attribute("includeAllOption"))
             {
                 newRow = dt.NewRow();
-                newRow["text"] = searchBox.Attribute("allOptionText").Value;
+                newRow["text"] = searchBoxSettings.Attribute("allOptionText").Value;
                 newRow["value"] = "all|all";
                 dt.Rows.Add(newRow);
             }
