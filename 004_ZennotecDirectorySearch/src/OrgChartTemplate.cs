@@ -25,9 +25,9 @@ namespace Zennotec.DirectorySearch
         /// fieldList holds property names read from the person. Each name also becomes a label ID,
         /// so entries must be unique.
         /// </summary>
-        public OrgChartTemplate(ADPerson peron, string domainName, List<string> fieldList, string viewDetailText, bool photoVisible, bool primaryNode = false)
+        public OrgChartTemplate(ADPerson person, string domainName, List<string> fieldList, string viewDetailText, bool photoVisible, bool primaryNode = false)
         {
-            _person = peron;
+            _person = person;
             _domainName = domainName;
             _fieldList = fieldList;
             _viewDetailText = viewDetailText;
@@ -134,7 +134,7 @@ namespace Zennotec.DirectorySearch
 
             foreach (string column in _fieldList)
             {
-                var displayName = new Label
+                var fieldLabel = new Label
                 {
                     ID = column
                 };
@@ -142,13 +142,13 @@ namespace Zennotec.DirectorySearch
                 // The comparison is case-sensitive, so only the exact entry "displayname" is shown
                 // in bold.
                 if (column == "displayname")
-                    displayName.CssClass = "font-weight-bold";
+                    fieldLabel.CssClass = "font-weight-bold";
 
                 // Directory values are HTML-encoded before they are written as label text.
-                displayName.Text = HttpUtility.HtmlEncode(_person.GetProperty(column));
+                fieldLabel.Text = HttpUtility.HtmlEncode(_person.GetProperty(column));
 
                 Panel panel = new Panel();
-                panel.Controls.Add(displayName);
+                panel.Controls.Add(fieldLabel);
 
                 cell.Controls.Add(panel);
             }

@@ -228,11 +228,11 @@ namespace Zennotec.DirectorySearch
 
         private void InitializeSearchField()
         {
-            var searchBox = _appSettings.SearchBox;
+            var searchBoxSettings = _appSettings.SearchBox;
 
             // The XAttribute-to-bool cast throws if the attribute is missing or is not a valid
             // boolean.
-            ddlSearchField.Visible = (bool)searchBox.Attribute("showFieldList");
+            ddlSearchField.Visible = (bool)searchBoxSettings.Attribute("showFieldList");
             ddlSearchField.DataTextField = "text";
             ddlSearchField.DataValueField = "value";
             ddlSearchField.DataSource = GetSearchFieldDataSource();
@@ -309,12 +309,12 @@ namespace Zennotec.DirectorySearch
 
             DataRow newRow;
 
-            var searchBox = _appSettings.SearchBox;
+            var searchBoxSettings = _appSettings.SearchBox;
 
-            if ((bool)searchBox.Attribute("includeAllOption"))
+            if ((bool)searchBoxSettings.Attribute("includeAllOption"))
             {
                 newRow = dt.NewRow();
-                newRow["text"] = searchBox.Attribute("allOptionText").Value;
+                newRow["text"] = searchBoxSettings.Attribute("allOptionText").Value;
                 newRow["value"] = "all|all";
                 dt.Rows.Add(newRow);
             }
@@ -551,7 +551,7 @@ namespace Zennotec.DirectorySearch
             if (e.Text.Length > 0)
             {
                 string field = ddlSearchField.SelectedValue.Split('|')[0];
-                var ouList = new ADUserList(_application, (string)ViewState["domainName"], cbSearchValue.ItemsPerRequest);
+                var users = new ADUserList(_application, (string)ViewState["domainName"], cbSearchValue.ItemsPerRequest);
 
                 string searchString;
 
@@ -564,7 +564,7 @@ namespace Zennotec.DirectorySearch
                         // name as the item value, which GetSearchValue then matches exactly.
                         searchString = (string)ViewState["lookupFieldFilter"];
                         searchString += "(displayname=" + EscapeFilterValue(e.Text) + "*)";
-                        cbSearchValue.DataSource = ouList.GetSearchBoxDataSource(searchString, (bool)ViewState["useGlobalCatalog"]);
+                        cbSearchValue.DataSource = users.GetSearchBoxDataSource(searchString, (bool)ViewState["useGlobalCatalog"]);
                         cbSearchValue.DataTextField = "primaryField";
                         cbSearchValue.DataValueField = "distinguishedname";
                         break;
@@ -575,7 +575,7 @@ namespace Zennotec.DirectorySearch
                         // into the filter.
                         searchString = (string)ViewState["initialFilter"];
                         searchString += "(" + field + "=" + EscapeFilterValue(e.Text) + "*)";
-                        cbSearchValue.DataSource = ouList.GetSearchBoxDataSource(searchString, field, (string)ViewState["baseOu"]);
+                        cbSearchValue.DataSource = users.GetSearchBoxDataSource(searchString, field, (string)ViewState["baseOu"]);
                         cbSearchValue.DataTextField = "primaryField";
                         cbSearchValue.DataValueField = "primaryField";
                         break;
