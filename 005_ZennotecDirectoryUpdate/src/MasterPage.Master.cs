@@ -115,20 +115,20 @@ namespace Zennotec.DirectoryUpdate
 
             // tabs
 
-            bool visible1 = Utility.IsTrue(_appSettings.UserInfoTab.Attribute("visible").Value);
+            bool userInfoVisible = Utility.IsTrue(_appSettings.UserInfoTab.Attribute("visible").Value);
 
             // Session["user"] must hold the signed-in ADUser here.
             ADUser user = (ADUser)Session["user"];
             // The password tab stays hidden for accounts that cannot change their password, even
             // when the tab is configured visible.
-            bool visible2 = Utility.IsTrue(_appSettings.PasswordChangeTab.Attribute("visible").Value) && !user.CannotChangePassword;
+            bool passwordChangeVisible = Utility.IsTrue(_appSettings.PasswordChangeTab.Attribute("visible").Value) && !user.CannotChangePassword;
 
-            bool visible3 = Utility.IsTrue(_appSettings.IdentityVerificationTab.Attribute("visible").Value);
-            bool visible4 = Utility.IsTrue(_appSettings.GroupManagementTab.Attribute("visible").Value);
+            bool identityVerificationVisible = Utility.IsTrue(_appSettings.IdentityVerificationTab.Attribute("visible").Value);
+            bool groupManagementVisible = Utility.IsTrue(_appSettings.GroupManagementTab.Attribute("visible").Value);
 
             int visibleCount = 0;
 
-            if (visible1)
+            if (userInfoVisible)
             {
                 userInfoTab.InnerHtml += _appSettings.UserInfoTab.Attribute("title").Value;
 
@@ -136,7 +136,7 @@ namespace Zennotec.DirectoryUpdate
                 visibleCount++;
             }
 
-            if (visible2)
+            if (passwordChangeVisible)
             {
                 passwordChangeTab.InnerHtml += _appSettings.PasswordChangeTab.Attribute("title").Value;
 
@@ -145,29 +145,29 @@ namespace Zennotec.DirectoryUpdate
 
                 // The conditions allow only the first visible tab in this order to register
                 // SelectTab. When the user info tab is visible, no script is registered.
-                if (!visible1)
+                if (!userInfoVisible)
                     ScriptManager.RegisterStartupScript(this, this.GetType(), "SelectTab", "SelectTab('passwordChange');", true);
             }
 
-            if (visible3)
+            if (identityVerificationVisible)
             {
                 identityVerificationTab.InnerHtml += _appSettings.IdentityVerificationTab.Attribute("title").Value;
 
                 identityVerificationTab.Visible = true;
                 visibleCount++;
 
-                if (!visible1 && !visible2)
+                if (!userInfoVisible && !passwordChangeVisible)
                     ScriptManager.RegisterStartupScript(this, this.GetType(), "SelectTab", "SelectTab('identityVerification');", true);
             }
 
-            if (visible4)
+            if (groupManagementVisible)
             {
                 groupManagementTab.InnerHtml += _appSettings.GroupManagementTab.Attribute("title").Value;
 
                 groupManagementTab.Visible = true;
                 visibleCount++;
 
-                if (!visible1 && !visible2 & !visible3)
+                if (!userInfoVisible && !passwordChangeVisible & !identityVerificationVisible)
                     ScriptManager.RegisterStartupScript(this, this.GetType(), "SelectTab", "SelectTab('groupManagement');", true);
             }
 
