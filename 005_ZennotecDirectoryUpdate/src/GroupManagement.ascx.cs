@@ -330,8 +330,8 @@ namespace Zennotec.DirectoryUpdate
                 customLdapFilter = groupLdapFilter.Attribute("value").Value;
             }
 
-            ADGroup adUser = new ADGroup(_application, (string)Session["domainName"]);
-            List<ADGroup> groupList = adUser.GetGroupsManagedByUser(((ADUser)Session["user"]).DistinguishedName, customLdapFilter);
+            ADGroup adGroup = new ADGroup(_application, (string)Session["domainName"]);
+            List<ADGroup> groupList = adGroup.GetGroupsManagedByUser(((ADUser)Session["user"]).DistinguishedName, customLdapFilter);
             groupListGrid.DataSource = groupList;
             groupListGrid.DataBind();
         }
