@@ -496,8 +496,8 @@ namespace Zennotec.DirectoryUpdate
         {
             if (IsTrue(_appSettings.AuditingLogFile.Attribute("enabled").Value))
             {
-                string remoteUserAddress = Session["netBioName"] + @"\" + Session["userName"];
-                LogFileGenerator logFile = new LogFileGenerator(_application, (string)Session["logFileFolder"], (string)Session["groupMgmtlogFileHeader"], remoteUserAddress, Request.ServerVariables["REMOTE_HOST"], Request.ServerVariables["REMOTE_ADDR"], "");
+                string userName = Session["netBioName"] + @"\" + Session["userName"];
+                LogFileGenerator logFile = new LogFileGenerator(_application, (string)Session["logFileFolder"], (string)Session["groupMgmtlogFileHeader"], userName, Request.ServerVariables["REMOTE_HOST"], Request.ServerVariables["REMOTE_ADDR"], "");
                 logFile.CreateLogFile(groupName, updatedMembers);
             }
         }
