@@ -73,8 +73,8 @@ namespace Zennotec.DirectoryUpdate
             ViewState["maxResults"] = int.Parse(lookupField.Attribute("maxResults").Value);
             ViewState["useGlobalCatalog"] = IsTrue(lookupField.Attribute("useGlobalCatalog").Value);
             // A showContacts attribute on GroupMembers, when present, takes precedence over the
-            // one on LookupFields. Member loading at line 126 uses the same precedence, but
-            // defaults to true.
+            // one on LookupFields. Member loading in GroupListGrid_SelectedIndexChanged uses the
+            // same precedence, but defaults to true.
             bool showContacts = _appSettings.GroupMembers.Attribute("showContacts") != null ? (bool)_appSettings.GroupMembers.Attribute("showContacts") : IsTrue(lookupField.Attribute("showContacts").Value);
             ViewState["lookupFiledFilter"] = GetLookupFieldFilter(showContacts,
                                                                 IsTrue(lookupField.Attribute("showDisabledUsers").Value),
