@@ -291,9 +291,8 @@ namespace Zennotec.DirectoryUpdate
                 var user = (string)Session["netBioName"] + "\\" + (string)Session["userName"];
                 var host = Request.ServerVariables["REMOTE_HOST"];
                 var ipAddress = Request.ServerVariables["REMOTE_ADDR"];
-                var application = _application;
                 var action = _pwdChangeTab.Attribute("title").Value;
-                var logFileGenerator = new LogFileGenerator(application, logFilePath, logFileHeader, user, host, ipAddress, "");
+                var logFileGenerator = new LogFileGenerator(_application, logFilePath, logFileHeader, user, host, ipAddress, "");
 
                 logFileGenerator.CreateLogFile(action);
             }
