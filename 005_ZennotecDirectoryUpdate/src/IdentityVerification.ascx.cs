@@ -203,10 +203,10 @@ namespace Zennotec.DirectoryUpdate
         {
             authenticatorOptionPanel.Visible = true;
             ADUser user = (ADUser)Session["user"];
-            string enabled = user.GetProperty((string)_pwdAuthenticator.Attribute("attribute").Value);
+            string authenticatorKey = user.GetProperty((string)_pwdAuthenticator.Attribute("attribute").Value);
             TwoFactorAuthentication twoFactorAuthentication = new TwoFactorAuthentication();
 
-            if (enabled.Length > 0 && twoFactorAuthentication.IsAuthenticatorKeyValid(enabled))
+            if (authenticatorKey.Length > 0 && twoFactorAuthentication.IsAuthenticatorKeyValid(authenticatorKey))
             {
                 lblAuthenticatorEnabledStatus.Visible = true;
                 linkDisableAuthenticator.Visible = true;
