@@ -646,7 +646,7 @@ namespace Zennotec.DirectoryUpdate
                     {
                         this.lastUpdatePanel.Visible = true;
                         var arrDate = auditingValue.Split(';');
-                        this.lblLastUpdate.Text = auditingNode.Attribute("text").Value + " " + Utility.GetFullDateTime(arrDate[0].ToString());
+                        this.lblLastUpdate.Text = auditingNode.Attribute("text").Value + " " + Utility.GetFullDateTime(arrDate[0]);
                     }
                 }
             }

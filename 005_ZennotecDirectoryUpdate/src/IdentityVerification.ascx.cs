@@ -203,7 +203,7 @@ namespace Zennotec.DirectoryUpdate
         {
             authenticatorOptionPanel.Visible = true;
             ADUser user = (ADUser)Session["user"];
-            string authenticatorKey = user.GetProperty((string)_pwdAuthenticator.Attribute("attribute").Value);
+            string authenticatorKey = user.GetProperty(_pwdAuthenticator.Attribute("attribute").Value);
             TwoFactorAuthentication twoFactorAuthentication = new TwoFactorAuthentication();
 
             if (authenticatorKey.Length > 0 && twoFactorAuthentication.IsAuthenticatorKeyValid(authenticatorKey))
@@ -225,7 +225,7 @@ namespace Zennotec.DirectoryUpdate
         {
             securityQuestionOptionPanel.Visible = true;
             ADUser user = (ADUser)Session["user"];
-            string sqProperty = (string)_pwdSecurityQuestions.Attribute("attribute").Value;
+            string sqProperty = _pwdSecurityQuestions.Attribute("attribute").Value;
             string sqValue = Utility.GetDecryptedString(user.GetProperty(sqProperty), _sqKey);
 
             if (sqValue.Length > 0)
@@ -415,7 +415,7 @@ namespace Zennotec.DirectoryUpdate
                 if (Page.IsValid)
                 {
                     ADUser user = (ADUser)Session["user"];
-                    user.SetProperty((string)_pwdAuthenticator.Attribute("attribute").Value, (string)ViewState["userSecretKey"]);
+                    user.SetProperty(_pwdAuthenticator.Attribute("attribute").Value, (string)ViewState["userSecretKey"]);
                     string lockoutDurationAttribute = _passwordSettings.IdentityVerification.Attribute("lockoutDurationAttribute").Value;
                     user.SetProperty(lockoutDurationAttribute, "");
                     lblAuthenticatorEnabledStatus.Visible = true;
@@ -438,7 +438,7 @@ namespace Zennotec.DirectoryUpdate
         protected void DisableAuthenticatorButton_Click(object sender, EventArgs e)
         {
             ADUser user = (ADUser)Session["user"];
-            user.SetProperty((string)_pwdAuthenticator.Attribute("attribute").Value, "");
+            user.SetProperty(_pwdAuthenticator.Attribute("attribute").Value, "");
             lblAuthenticatorNotEnabledStatus.Visible = true;
             lblAuthenticatorEnabledStatus.Visible = false;
             linkSetUpAuthenticator.Visible = true;
@@ -653,7 +653,7 @@ namespace Zennotec.DirectoryUpdate
                         }
 
                         string sqValue = Utility.GetEncryptedString(sb.ToString().TrimEnd(';'), _sqKey);
-                        string sqProperty = (string)_pwdSecurityQuestions.Attribute("attribute").Value;
+                        string sqProperty = _pwdSecurityQuestions.Attribute("attribute").Value;
                         user.SetProperty(sqProperty, sqValue);
                         string lockoutDurationAttribute = _passwordSettings.IdentityVerification.Attribute("lockoutDurationAttribute").Value;
                         user.SetProperty(lockoutDurationAttribute, "");
