@@ -1401,13 +1401,13 @@ namespace Zennotec.DirectoryUpdate
             }
 
             //Add AjaxSetting for countryFieldObj
-            CommonField countryFieldObj2 = (CommonField)this.sectionsPanel.FindControl("country");
-            if (countryFieldObj2 != null)
+            CommonField countryField = (CommonField)this.sectionsPanel.FindControl("country");
+            if (countryField != null)
             {
                 //Refresh phones if phone validation is enabled
-                if (countryFieldObj2.SetPhoneValidation)
+                if (countryField.SetPhoneValidation)
                 {
-                    var countryInputComboBox = (RadComboBox)countryFieldObj2.FindControl("inputComboBox");
+                    var countryInputComboBox = (RadComboBox)countryField.FindControl("inputComboBox");
                     var telephonesSection = (Panel)this.sectionsPanel.FindControl("telephonesPanel");
                     this.AjaxManagerProxy.AjaxSettings.AddAjaxSetting(countryInputComboBox, telephonesSection);
                 }
