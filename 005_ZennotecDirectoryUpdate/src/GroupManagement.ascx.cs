@@ -73,8 +73,8 @@ namespace Zennotec.DirectoryUpdate
             ViewState["maxResults"] = int.Parse(lookupField.Attribute("maxResults").Value);
             ViewState["useGlobalCatalog"] = IsTrue(lookupField.Attribute("useGlobalCatalog").Value);
             // A showContacts attribute on GroupMembers, when present, takes precedence over the
-            // one on LookupFields. Member loading at line 126 uses the same precedence, but
-            // defaults to true.
+            // one on LookupFields. Member loading in GroupListGrid_SelectedIndexChanged uses the
+            // same precedence, but defaults to true.
             bool showContacts = _appSettings.GroupMembers.Attribute("showContacts") != null ? (bool)_appSettings.GroupMembers.Attribute("showContacts") : IsTrue(lookupField.Attribute("showContacts").Value);
             ViewState["lookupFiledFilter"] = GetLookupFieldFilter(showContacts,
                                                                 IsTrue(lookupField.Attribute("showDisabledUsers").Value),
@@ -330,8 +330,8 @@ namespace Zennotec.DirectoryUpdate
                 customLdapFilter = groupLdapFilter.Attribute("value").Value;
             }
 
-            ADGroup adUser = new ADGroup(_application, (string)Session["domainName"]);
-            List<ADGroup> groupList = adUser.GetGroupsManagedByUser(((ADUser)Session["user"]).DistinguishedName, customLdapFilter);
+            ADGroup adGroup = new ADGroup(_application, (string)Session["domainName"]);
+            List<ADGroup> groupList = adGroup.GetGroupsManagedByUser(((ADUser)Session["user"]).DistinguishedName, customLdapFilter);
             groupListGrid.DataSource = groupList;
             groupListGrid.DataBind();
         }
@@ -496,8 +496,8 @@ namespace Zennotec.DirectoryUpdate
         {
             if (IsTrue(_appSettings.AuditingLogFile.Attribute("enabled").Value))
             {
-                string remoteUserAddress = Session["netBioName"] + @"\" + Session["userName"];
-                LogFileGenerator logFile = new LogFileGenerator(_application, (string)Session["logFileFolder"], (string)Session["groupMgmtlogFileHeader"], remoteUserAddress, Request.ServerVariables["REMOTE_HOST"], Request.ServerVariables["REMOTE_ADDR"], "");
+                string userName = Session["netBioName"] + @"\" + Session["userName"];
+                LogFileGenerator logFile = new LogFileGenerator(_application, (string)Session["logFileFolder"], (string)Session["groupMgmtlogFileHeader"], userName, Request.ServerVariables["REMOTE_HOST"], Request.ServerVariables["REMOTE_ADDR"], "");
                 logFile.CreateLogFile(groupName, updatedMembers);
             }
         }
