@@ -1,4 +1,4 @@
-<%@ Page Language="C#" MasterPageFile="~/DetailPage.Master" AutoEventWireup="true" Async="true" CodeBehind="Zennotec.DirectoryManager.cs" Inherits="Zennotec.DirectoryManager.SingleUpdate" %>
+<%@ Page Language="C#" MasterPageFile="~/DetailPage.Master" AutoEventWireup="true" Async="true" CodeBehind="SingleUpdate.aspx.cs" Inherits="Zennotec.DirectoryManager.SingleUpdate" %>
 <%@ Register Assembly="Telerik.Web.UI" Namespace="Telerik.Web.UI" TagPrefix="telerik" %>
 <%@ Register Src="~/UserControls/PasswordMgmt.ascx" TagName="PasswordMgmt" TagPrefix="uc" %>
 <%@ Register Src="~/UserControls/IdentityVerification.ascx" TagName="IdentityVerification" TagPrefix="uc" %>
