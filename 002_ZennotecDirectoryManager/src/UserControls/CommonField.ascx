@@ -1,4 +1,4 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../CommonField.aspx.cs" Inherits="Zennotec.DirectoryManager.CommonField" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../CommonField.ascx.cs" Inherits="Zennotec.DirectoryManager.CommonField" %>
 <%@ Register Assembly="Telerik.Web.UI" Namespace="Telerik.Web.UI" TagPrefix="telerik" %>
 <%-- The input controls sit exactly five parents below the user control (inputPanel, inputColumn,
      formPanel, controlPanel): UserCreation walks up from the combo box to find the field. --%>

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../LookupField.aspx.cs" Inherits="Zennotec.DirectoryManager.LookupField" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../LookupField.ascx.cs" Inherits="Zennotec.DirectoryManager.LookupField" %>
 <%@ Register Assembly="Telerik.Web.UI" Namespace="Telerik.Web.UI" TagPrefix="telerik" %>
 <%-- A person picked by name: typing posts the text back and the matching people are offered
      (value = distinguished name, text = display name). --%>

@@ -1,2 +1,2 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../NoteField.aspx.cs" Inherits="Zennotec.DirectoryManager.NoteField" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../NoteField.ascx.cs" Inherits="Zennotec.DirectoryManager.NoteField" %>
 <asp:Panel ID="noteBox" runat="server" CssClass="note" Visible="false"><asp:Label ID="lblNote" runat="server" /></asp:Panel>

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../PasswordField.aspx.cs" Inherits="Zennotec.DirectoryManager.PasswordField" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../PasswordField.ascx.cs" Inherits="Zennotec.DirectoryManager.PasswordField" %>
 <%@ Register Assembly="Telerik.Web.UI" Namespace="Telerik.Web.UI" TagPrefix="telerik" %>
 <%-- All validators in the group "passwordField": the buttons that set a password validate it. --%>
 <asp:Panel ID="passwordFieldPanel" runat="server">

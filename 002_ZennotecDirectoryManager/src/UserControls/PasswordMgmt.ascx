@@ -1,4 +1,4 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../PasswordMgmt.aspx.cs" Inherits="Zennotec.DirectoryManager.PasswordMgmt" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../PasswordMgmt.ascx.cs" Inherits="Zennotec.DirectoryManager.PasswordMgmt" %>
 <%@ Register Assembly="Telerik.Web.UI" Namespace="Telerik.Web.UI" TagPrefix="telerik" %>
 <%@ Register Src="~/UserControls/PasswordField.ascx" TagName="PasswordField" TagPrefix="uc" %>
 <telerik:RadAjaxManagerProxy ID="passwordMgmtAjaxManager" runat="server" />

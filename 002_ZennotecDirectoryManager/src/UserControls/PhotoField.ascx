@@ -1,4 +1,4 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../PhotoField.aspx.cs" Inherits="Zennotec.DirectoryManager.PhotoField" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="../PhotoField.ascx.cs" Inherits="Zennotec.DirectoryManager.PhotoField" %>
 <%@ Register Assembly="Telerik.Web.UI" Namespace="Telerik.Web.UI" TagPrefix="telerik" %>
 <asp:Panel ID="photoFieldPanel" runat="server" CssClass="photo">
     <asp:HyperLink ID="hlAddPhoto" runat="server">
