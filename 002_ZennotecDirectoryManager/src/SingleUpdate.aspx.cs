@@ -1532,13 +1532,13 @@ namespace Zennotec.DirectoryManager
 			string croppedPhotoPath = Server.MapPath(_photoFolder + "Cropped_" + fileName);
 
 			// cast strings to decimals first and then to integers
-			int widht = (int)Convert.ToDecimal(W.Value);
+			int width = (int)Convert.ToDecimal(W.Value);
 			int height = (int)Convert.ToDecimal(H.Value);
 			int x = (int)Convert.ToDecimal(X.Value);
 			int y = (int)Convert.ToDecimal(Y.Value);
 
 			// create crop photo
-			PhotoGenerator inputPhoto = new PhotoGenerator(inputFile, croppedPhotoPath, widht, height);
+			PhotoGenerator inputPhoto = new PhotoGenerator(inputFile, croppedPhotoPath, width, height);
 			inputPhoto.CropPhoto(x, y);
 
 			return croppedPhotoPath;
