@@ -1229,12 +1229,12 @@ namespace Zennotec.DirectoryManager
 
 		private void SetCountryPhoneValidation()
 		{
-			// get css, example, and message from directory settings
+			// get regex, example, and message from directory settings
 			CommonField countryField = (CommonField)sectionsPanel.FindControl("country");
 			if (countryField != null && countryField.SetPhoneValidation)
 			{
 				string message;
-				var css = _dirSettings.GetRegexValidation((string)countryField.Value, out message);
+				var regexValidation = _dirSettings.GetRegexValidation((string)countryField.Value, out message);
 
 				// update note field
 				NoteField telephoneNoteField = (NoteField)sectionsPanel.FindControl("telephonesNote");
@@ -1247,9 +1247,9 @@ namespace Zennotec.DirectoryManager
 					CommonField control = (CommonField)sectionsPanel.FindControl(phoneField);
 					if (control != null)
 					{
-						if (css.Length > 0)
+						if (regexValidation.Length > 0)
 						{
-							control.RegexValidation = css;
+							control.RegexValidation = regexValidation;
 							control.RegexErrorMessage = control.Label + _appSettings.RegularExpressionErrorMessage + message;
 						}
 						else
