@@ -15,7 +15,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Telerik.Web.UI;
-using identitytype = System.DirectoryServices.AccountManagement.IdentityType;
 
 namespace Zennotec.DirectoryManager
 {
@@ -148,9 +147,9 @@ namespace Zennotec.DirectoryManager
 			((ADUser)Session["user"])?.Dispose();
 			((ADGroup)Session["adGroup"])?.Dispose();
 
-			ADPerson user = new ADPerson(_application, domainName, userId, identitytype.DistinguishedName);
-			ADUser aduser = new ADUser(_application, domainName, userId, identitytype.DistinguishedName);
-			ADGroup adGroup = new ADGroup(_application, domainName, userId, identitytype.DistinguishedName, (string)ViewState["objectType"]);
+			ADPerson user = new ADPerson(_application, domainName, userId, IdentityType.DistinguishedName);
+			ADUser aduser = new ADUser(_application, domainName, userId, IdentityType.DistinguishedName);
+			ADGroup adGroup = new ADGroup(_application, domainName, userId, IdentityType.DistinguishedName, (string)ViewState["objectType"]);
 			Session["person"] = user;
 			Session["user"] = aduser;
 			Session["adGroup"] = adGroup;
