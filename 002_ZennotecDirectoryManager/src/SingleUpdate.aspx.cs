@@ -1680,8 +1680,8 @@ namespace Zennotec.DirectoryManager
 							{
 								// check if specified OU exists
 								string formattedOu = Utility.GetFormattedOu(ouName);
-								ADHelper aDHelper = new ADHelper(_application, (string)Session["domainName"]);
-								if (aDHelper.DoesOuExist(formattedOu))
+								ADHelper adHelper = new ADHelper(_application, (string)Session["domainName"]);
+								if (adHelper.DoesOuExist(formattedOu))
 								{
 									user.MoveOu(formattedOu);
 								}
