@@ -341,10 +341,10 @@ namespace Zennotec.DirectoryManager
 
         private void CreateUserGridColumns(bool showFilterMenu)
         {
-            var imageButtonCol = new GridBoundColumn();
-            userGrid.MasterTableView.Columns.Add(imageButtonCol);
-            imageButtonCol.DataField = "userId";
-            imageButtonCol.Display = false;
+            var userIdColumn = new GridBoundColumn();
+            userGrid.MasterTableView.Columns.Add(userIdColumn);
+            userIdColumn.DataField = "userId";
+            userIdColumn.Display = false;
             //Create user detail columns
             var fieldList = GetFieldList(Utility.FieldType.UserList);
             Session["fieldList"] = fieldList;
