@@ -800,11 +800,11 @@ namespace Zennotec.DirectoryManager
             var exportFields = _appSettings.GetExportFieldList();
 
             var count = exportFields.Count;
-            var tables = e.ExportStructure.Tables[0].Rows;
+            var rows = e.ExportStructure.Tables[0].Rows;
 
-            for (var i = 1; i <= tables.Count; i++)
+            for (var i = 1; i <= rows.Count; i++)
                 for (var j = 1; j <= count; j++)
-                    tables[i].Cells[j, i].Format = "@";
+                    rows[i].Cells[j, i].Format = "@";
         }
 
         protected void GridToolbar_OnClick(object sender, RadToolBarEventArgs e)
