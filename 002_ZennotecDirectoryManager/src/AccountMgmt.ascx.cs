@@ -429,18 +429,18 @@ namespace Zennotec.DirectoryManager
                 // SelectedDate is read even when "never expires" is checked. It is filled on first
                 // load, with today plus 30 days when no expiry exists, so it holds a value when
                 // the form is saved.
-                DateTime x = expirationDatePicker.SelectedDate.Value;
+                DateTime displayDate = expirationDatePicker.SelectedDate.Value;
                 // The picker holds the displayed date, so one day is added before writing it back
                 // to the user. For example, picking the 10th stores the 11th, which
                 // GetAccountExpires shows again as the 10th.
-                DateTime selectedDate = x.AddDays(1.0);
+                DateTime selectedDate = displayDate.AddDays(1.0);
                 if (!accountExpirationDate.HasValue)
                 {
                     if (rbExpirationDate.Checked)
                     {
                         user.AccountExpirationDate = selectedDate;
                         field.OldText = lblNeverExpires.Text;
-                        field.Text = x.ToShortDateString();
+                        field.Text = displayDate.ToShortDateString();
                         updatedFields.Add(field);
                     }
                 }
@@ -461,11 +461,11 @@ namespace Zennotec.DirectoryManager
                     {
                         // A write happens only when the displayed date differs from the picked
                         // one, so saving an unchanged form adds no field to the log or email.
-                        if (!x.Equals(accountExpirationDate))
+                        if (!displayDate.Equals(accountExpirationDate))
                         {
                             user.AccountExpirationDate = selectedDate;
                             field.OldText = accountExpirationDate.Value.ToShortDateString();
-                            field.Text = x.ToShortDateString();
+                            field.Text = displayDate.ToShortDateString();
                             updatedFields.Add(field);
                         }
                     }
