@@ -436,19 +436,19 @@ namespace Zennotec.DirectoryManager
             }
 
             // Add list items
-            Field fword;
+            Field field;
             List<string> fieldList = _appSettings.GetFieldList(Utility.FieldType.SearchFields);
             foreach (string name in fieldList)
             {
-                fword = _dirSettings.GetField(name);
+                field = _dirSettings.GetField(name);
                 // Names in the app settings that have no matching directory field are skipped
                 // silently.
-                if (fword != null)
+                if (field != null)
                 {
                     // Add search fields
                     new_field = search_field_ds.NewRow();
-                    new_field["text"] = fword.Label;
-                    new_field["value"] = fword.Attribute + "|" + fword.InternalType.ToString();
+                    new_field["text"] = field.Label;
+                    new_field["value"] = field.Attribute + "|" + field.InternalType.ToString();
                     search_field_ds.Rows.Add(new_field);
                 }
             }
