@@ -940,23 +940,23 @@ namespace Zennotec.DirectoryManager
                 foreach (string key in keys)
                 {
                     string keyValue = string.Empty;
-                    string[] array = key.Split('(', ')');
+                    string[] groupParts = key.Split('(', ')');
                     // A key with no parentheses splits into a single element. Splitting it again
                     // on braces gives one element when there is no length limit, or three elements
                     // (name, limit, empty) when there is one.
-                    if (array.Count() == 1)
+                    if (groupParts.Count() == 1)
                     {
-                        string[] array1 = key.Split('{', '}');
-                        if (array1.Count() == 1)
+                        string[] limitParts = key.Split('{', '}');
+                        if (limitParts.Count() == 1)
                         {
                             keyValue = GetFieldValue(key);
                         }
                         else
                         {
-                            keyValue = GetFieldValue(array1[0]);
+                            keyValue = GetFieldValue(limitParts[0]);
                             // Each retry widens the cut by one character. The counter is added to
                             // the configured length, so "{1}" with counter 2 keeps 3 characters.
-                            length = Convert.ToInt32(array1[1]) + Convert.ToInt32(counter);
+                            length = Convert.ToInt32(limitParts[1]) + Convert.ToInt32(counter);
                             if (keyValue.Length > length)
                             {
                                 keyValue = keyValue.Remove(length);
@@ -976,7 +976,7 @@ namespace Zennotec.DirectoryManager
                         // contributes that field's value (cut if "{n}" is given), and any other
                         // piece is appended as literal text. When a named field is empty the loop
                         // stops early, so an optional part such as initials can drop out.
-                        foreach (string item in array)
+                        foreach (string item in groupParts)
                         {
                             if (item.Length > 0)
                             {
