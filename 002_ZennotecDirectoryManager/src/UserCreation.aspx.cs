@@ -956,7 +956,7 @@ namespace Zennotec.DirectoryManager
                             keyValue = GetFieldValue(limitParts[0]);
                             // Each retry widens the cut by one character. The counter is added to
                             // the configured length, so "{1}" with counter 2 keeps 3 characters.
-                            length = Convert.ToInt32(limitParts[1]) + Convert.ToInt32(counter);
+                            length = Convert.ToInt32(limitParts[1]) + counter;
                             if (keyValue.Length > length)
                             {
                                 keyValue = keyValue.Remove(length);
@@ -993,7 +993,7 @@ namespace Zennotec.DirectoryManager
                                     {
                                         if (itemArray.Count() > 1)
                                         {
-                                            length = Convert.ToInt32(itemArray[1]) + Convert.ToInt32(counter);
+                                            length = Convert.ToInt32(itemArray[1]) + counter;
                                             if (keyValue.Length > length)
                                             {
                                                 keyValue = keyValue.Remove(length);
