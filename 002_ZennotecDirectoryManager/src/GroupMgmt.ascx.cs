@@ -179,9 +179,7 @@ namespace Zennotec.DirectoryManager
             // binds the items.
             var sortedDictionary = from entry in groupList orderby entry.Value select entry;
 
-            Dictionary<string, string> availableGroups = sortedDictionary.ToDictionary(group => group.Key, group => group.Value);
-
-            return availableGroups;
+            return sortedDictionary.ToDictionary(group => group.Key, group => group.Value);
         }
 
         private void ExcludeGroups(Dictionary<string, string> availableGroups, Dictionary<string, string> exclusionGroups)

@@ -1070,9 +1070,7 @@ namespace Zennotec.DirectoryManager
             ADHelper adHelper = new ADHelper(_application, (string)this.Session["domainName"]);
             // Uniqueness is checked within the stored OU, against the field id and the candidate
             // value.
-            bool fieldExists = adHelper.DoesFieldExist((string)this.ViewState["ou"], fieldId, fieldValue);
-
-            return fieldExists;
+            return adHelper.DoesFieldExist((string)this.ViewState["ou"], fieldId, fieldValue);
         }
 
         private void ShowReviewTables()
