@@ -1334,8 +1334,8 @@ namespace Zennotec.DirectoryManager
                 InheritanceFlags iFlags = InheritanceFlags.None;
 
                 iFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                FileSystemAccessRule rule1 = new FileSystemAccessRule(userName, FileSystemRights.FullControl, iFlags, PropagationFlags.InheritOnly, AccessControlType.Allow);
-                dSecurity.ModifyAccessRule(AccessControlModification.Add, rule1, out result);
+                FileSystemAccessRule inheritedRule = new FileSystemAccessRule(userName, FileSystemRights.FullControl, iFlags, PropagationFlags.InheritOnly, AccessControlType.Allow);
+                dSecurity.ModifyAccessRule(AccessControlModification.Add, inheritedRule, out result);
 
                 dInfo.SetAccessControl(dSecurity);
             }
