@@ -24,12 +24,12 @@ namespace Zennotec.DirectoryManager
     /// </summary>
     public class IdentityVerification : UserControl
     {
+        private readonly Utility.Application _application = Utility.Application.DirectoryManager;
+
         /// <summary>
         /// Defaults to false, so nothing is initialised until the host page sets Enabled before
         /// this control's load.
         /// </summary>
-        private readonly Utility.Application _application = Utility.Application.DirectoryManager;
-
         private bool _identityVerificationEnabled = false;
 
         private AppSettings _appSettings;
