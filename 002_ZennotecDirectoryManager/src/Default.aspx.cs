@@ -341,10 +341,10 @@ namespace Zennotec.DirectoryManager
 
         private void CreateUserGridColumns(bool showFilterMenu)
         {
-            var imageButtonCol = new GridBoundColumn();
-            userGrid.MasterTableView.Columns.Add(imageButtonCol);
-            imageButtonCol.DataField = "userId";
-            imageButtonCol.Display = false;
+            var userIdColumn = new GridBoundColumn();
+            userGrid.MasterTableView.Columns.Add(userIdColumn);
+            userIdColumn.DataField = "userId";
+            userIdColumn.Display = false;
             //Create user detail columns
             var fieldList = GetFieldList(Utility.FieldType.UserList);
             Session["fieldList"] = fieldList;
@@ -800,11 +800,11 @@ namespace Zennotec.DirectoryManager
             var exportFields = _appSettings.GetExportFieldList();
 
             var count = exportFields.Count;
-            var tables = e.ExportStructure.Tables[0].Rows;
+            var rows = e.ExportStructure.Tables[0].Rows;
 
-            for (var i = 1; i <= tables.Count; i++)
+            for (var i = 1; i <= rows.Count; i++)
                 for (var j = 1; j <= count; j++)
-                    tables[i].Cells[j, i].Format = "@";
+                    rows[i].Cells[j, i].Format = "@";
         }
 
         protected void GridToolbar_OnClick(object sender, RadToolBarEventArgs e)

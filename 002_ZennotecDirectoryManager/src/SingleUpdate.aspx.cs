@@ -15,7 +15,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Telerik.Web.UI;
-using identitytype = System.DirectoryServices.AccountManagement.IdentityType;
 
 namespace Zennotec.DirectoryManager
 {
@@ -148,9 +147,9 @@ namespace Zennotec.DirectoryManager
 			((ADUser)Session["user"])?.Dispose();
 			((ADGroup)Session["adGroup"])?.Dispose();
 
-			ADPerson user = new ADPerson(_application, domainName, userId, identitytype.DistinguishedName);
-			ADUser aduser = new ADUser(_application, domainName, userId, identitytype.DistinguishedName);
-			ADGroup adGroup = new ADGroup(_application, domainName, userId, identitytype.DistinguishedName, (string)ViewState["objectType"]);
+			ADPerson user = new ADPerson(_application, domainName, userId, IdentityType.DistinguishedName);
+			ADUser aduser = new ADUser(_application, domainName, userId, IdentityType.DistinguishedName);
+			ADGroup adGroup = new ADGroup(_application, domainName, userId, IdentityType.DistinguishedName, (string)ViewState["objectType"]);
 			Session["person"] = user;
 			Session["user"] = aduser;
 			Session["adGroup"] = adGroup;
@@ -1229,12 +1228,12 @@ namespace Zennotec.DirectoryManager
 
 		private void SetCountryPhoneValidation()
 		{
-			// get css, example, and message from directory settings
+			// get regex, example, and message from directory settings
 			CommonField countryField = (CommonField)sectionsPanel.FindControl("country");
 			if (countryField != null && countryField.SetPhoneValidation)
 			{
 				string message;
-				var css = _dirSettings.GetRegexValidation((string)countryField.Value, out message);
+				var regexValidation = _dirSettings.GetRegexValidation((string)countryField.Value, out message);
 
 				// update note field
 				NoteField telephoneNoteField = (NoteField)sectionsPanel.FindControl("telephonesNote");
@@ -1247,9 +1246,9 @@ namespace Zennotec.DirectoryManager
 					CommonField control = (CommonField)sectionsPanel.FindControl(phoneField);
 					if (control != null)
 					{
-						if (css.Length > 0)
+						if (regexValidation.Length > 0)
 						{
-							control.RegexValidation = css;
+							control.RegexValidation = regexValidation;
 							control.RegexErrorMessage = control.Label + _appSettings.RegularExpressionErrorMessage + message;
 						}
 						else
@@ -1532,13 +1531,13 @@ namespace Zennotec.DirectoryManager
 			string croppedPhotoPath = Server.MapPath(_photoFolder + "Cropped_" + fileName);
 
 			// cast strings to decimals first and then to integers
-			int widht = (int)Convert.ToDecimal(W.Value);
+			int width = (int)Convert.ToDecimal(W.Value);
 			int height = (int)Convert.ToDecimal(H.Value);
 			int x = (int)Convert.ToDecimal(X.Value);
 			int y = (int)Convert.ToDecimal(Y.Value);
 
 			// create crop photo
-			PhotoGenerator inputPhoto = new PhotoGenerator(inputFile, croppedPhotoPath, widht, height);
+			PhotoGenerator inputPhoto = new PhotoGenerator(inputFile, croppedPhotoPath, width, height);
 			inputPhoto.CropPhoto(x, y);
 
 			return croppedPhotoPath;
@@ -1681,8 +1680,8 @@ namespace Zennotec.DirectoryManager
 							{
 								// check if specified OU exists
 								string formattedOu = Utility.GetFormattedOu(ouName);
-								ADHelper aDHelper = new ADHelper(_application, (string)Session["domainName"]);
-								if (aDHelper.DoesOuExist(formattedOu))
+								ADHelper adHelper = new ADHelper(_application, (string)Session["domainName"]);
+								if (adHelper.DoesOuExist(formattedOu))
 								{
 									user.MoveOu(formattedOu);
 								}
