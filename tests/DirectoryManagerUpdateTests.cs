@@ -13,7 +13,7 @@ using Zennotec.Common;
 
 namespace Zennotec.Tests
 {
-    // Directory Manager (app 002) part 2 over HTTP at http://127.0.0.1:8002: the update window
+    // Directory Manager (app 002) over HTTP at http://127.0.0.1:8002: the update window
     // (SingleUpdate.aspx and its tabs) and the user creation window, signed in as admin1
     // (Directory Admins: every tab and advanced mode). Each test creates its own user or contact
     // through the creation window and deletes it at the end. Mail goes to the pickup folder, the
